@@ -1,0 +1,38 @@
+using System.ComponentModel;
+
+namespace MelmeTro.AlgoS70FL01GS
+{
+   #region Enumerations
+
+   public enum ProtectionType
+   {
+      [Description("0xFF: Default Persistent Protection Mode (default)")]
+      DefaultPersistentProtection = 0xFF,
+
+      [Description("0xFD: Select Persistent Protection Mode")]
+      PersistentProtectionMode      = 0xFD,
+
+      [Description("0xFB: Select Password Protection Mode")]
+      PasswordProtectionMode        = 0xFB
+   }
+
+   /// <summary>
+   /// Values are byte counts: 65536 and 262144.
+   /// </summary>
+   public enum S25XSectorSize
+   {
+      Sectors64Kb   = 64       * 1024,
+      Sectors256Kb  = 64 * 4   * 1024,
+   }
+
+   /// <summary>
+   /// Die selector; only die 0 and die 1 exist.
+   /// </summary>
+   public enum DieIndex
+   {
+      DIE_INDEX0 = 0x0,
+      DIE_INDEX1 = 0x1
+   }
+
+   #endregion Enumerations
+}
