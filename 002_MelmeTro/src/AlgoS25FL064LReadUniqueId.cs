@@ -3,7 +3,6 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlgoBase;
 using MelmeTro.AlgoS25FL064L;
 using AlgoFoundation;
 using DataIO.Logger;
@@ -47,7 +46,7 @@ namespace MelmeTro
                 0x04,   //  Concurrent Read and Write; bit settings for DIO mode, add read Command + read Dummy 
                 8,  //  commandBitLength - 1 byte
                 1); //  wordSize
-            if (apiResponse.Status!= spiApiResponseStatus.kSuccess)
+            if (apiResponse.Status!= spiApiResponseStatus.apiSuccess)
                 throw new ViperException(ErrorCodes.AlgoBasicFail, "Read Unique ID Error !!! ");
             // The length is checked before the copy, so a short response gets its own error rather
             // than an exception from Array.Copy.

@@ -1,30 +1,22 @@
 using System;
 using System.ComponentModel;
-using MelmeTro.AlgoS25FL064L.CFI;
 
 using AlgoApi;
-using AlgoBase;
 
-using AlgoCyp.AlgoBase;
 
 using AlgoFoundation;
 
 using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.ViperApi;
 
-using HsDataIO.Einstein.JvInterface.Tools;
 
 using Newtonsoft.Json;
 
-using Viper.DriverInterface.ViperApi;
 
-using ViperApi.ProductionTest;
 
 using ViperExceptions;
 
-using static AlgoFoundation.ProgressReportHelper;
 
 namespace MelmeTro.AlgoS25FL064L
 {
@@ -57,6 +49,15 @@ namespace MelmeTro.AlgoS25FL064L
    {
        Sectors64Kb = 64 * 1024,
        Sectors256Kb = 64 * 4 * 1024,
+   }
+
+   /// <summary>
+   /// Read opcodes of the status register and configuration register 1.
+   /// </summary>
+   public enum SpecialLabel
+   {
+      StatusReg0ByteOffset = 0x05,
+      ConfigReg1ByteOffset = 0x35,
    }
 
    #endregion Enumerations
@@ -136,19 +137,7 @@ namespace MelmeTro.AlgoS25FL064L
             case AlgoApi.JobOperation.Program:
                Logger.Info("   DUT{0} - Programming and Verify - Device Register ", _parms.DutId);
 
-               SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Registers",
-                                                              instructionCode: 0x01,
-                                                              addressLengthBytes       : 0x01,
-                                                              instructionLengthBytes        : 0x01,
-                                                              dummyByteLength         : 0x01,
-                                                              quadMode                : 0x00,
-                                                              ddrMode                 : 0x00,
-                                                              cyclesPerSclk           : 0x00,
-                                                              dataLengthBits          : 0x05,
-                                                              dataRate                : 0x06,
-                                                              chipSelect              : 0xFFFFFFFE,
-                                                              ancillaryBits           : 0x00,
-                                                              frameSize               : 0xFFFFFFFF);
+               SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Registers", 0x01, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
 
 
                apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Configuration Register
@@ -363,19 +352,7 @@ namespace MelmeTro.AlgoS25FL064L
 
       public void Run()
       {
-         SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Status and Configuration Register",
-                                                              instructionCode              : 0x01,
-                                                              addressLengthBytes           : 0x01,
-                                                              instructionLengthBytes       : 0x01,
-                                                              dummyByteLength              : 0x01,
-                                                              quadMode                     : 0x00,
-                                                              ddrMode                      : 0x00,
-                                                              cyclesPerSclk                : 0x00,
-                                                              dataLengthBits               : 0x05,
-                                                              dataRate                     : 0x06,
-                                                              chipSelect                   : 0xFC,
-                                                              ancillaryBits                : 0x00,
-                                                              frameSize                    : 0b1011_1111);
+         SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Status and Configuration Register", 0x01, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFC, 0x00, 0b1011_1111);
 
          apiResponseDetails readConfigResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Read Configuration Register
          // Configuration is the low byte and status the high byte. For example, status 0x00 and

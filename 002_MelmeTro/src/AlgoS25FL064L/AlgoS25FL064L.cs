@@ -46,6 +46,11 @@ namespace MelmeTro.AlgoS25FL064L
             "See Notes for more info... ", ConfigurationPresentation.Text)]
         public byte ConfigReg1 { get; set; }
 
+        /// <summary>
+        /// Bits 2 to 5 select the security registers being programmed; set when the queue is built.
+        /// </summary>
+        public byte OtpDataFlags { get; set; }
+
         #endregion
         /// <summary>
         /// Sets the device description only. Command structures, regions and operations are not
@@ -136,45 +141,20 @@ namespace MelmeTro.AlgoS25FL064L
               "Read Quad", 0x6b, 1, 1, 4, 3, 0, 8);
 
             // Normal page program command programming command
+            // Status mask, busy bit and response mask according to S25FL064 SPIxCx6DVb 10 October 2018
+            // Erase and Programming Performance
             var pCommandQuad = new SQspiCommandParameters(
-              "Page Programming Quad",
-              commandByte: 0x32,
-              addressCycles: 3,
-              dataBits: 4, // setting the dataMode overrules this!!
-              checkForBusyBit: true,
-              checkWriteEnableBit: true,
-              waitTimeBeforeCommand: 0,
-              responseBytes: 0,
-              statusMask: 0xfc, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
-              busyBit: 0x00, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
-              responseMask: 0xbf); // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
+              "Page Programming Quad", 0x32, 1, 1, 4, 3, 0, 0, 5, 6, 0xfc, 0x00, 0xbf);
             //.. See Electrical specification for readyBit, busyBit and responseMask
 
 
             // Read command for the security registers
             var srp1Command = new SQspiCommandParameters(
-              "Read Security Register",
-              commandByte: 0x48,
-              addressCycles: 3,
-              dataBits: 1, // setting the dataMode overrules this!!
-              checkForBusyBit: true,
-              checkWriteEnableBit: true,
-              waitTimeBeforeCommand: 0,
-              responseBytes: 0x8);
+              "Read Security Register", 0x48, 1, 1, 1, 3, 0, 0x8);
 
             // page program command for programming special pages
             var readOtpRegCommandByte = new SQspiCommandParameters(
-              "Program Security Registers",
-              commandByte: 0x42,
-              addressCycles: 3,
-              dataBits: 1, // setting the dataMode overrules this!!
-              checkForBusyBit: true,
-              checkWriteEnableBit: true,
-              waitTimeBeforeCommand: 0,
-              responseBytes: 0, // see programming examples of device
-              statusMask: 0xfc, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
-              busyBit: 0x00, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
-              responseMask: 0xff); // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
+              "Program Security Registers", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xfc, 0x00, 0xff);
 
             // Every operation and region built below shares this one settings object, so a later
             // change to JobOperation is visible to all of them.
@@ -313,30 +293,36 @@ namespace MelmeTro.AlgoS25FL064L
             // program or verify step.
             int job = System.Convert.ToInt32(JobProcessEnum);
 
-            // The ID check is queued first in every flow, including Reprogram.
-            operationQueue.Enqueue(new DriverOperation(DriverOperationType.DevicePowerUp, PreRegionOperations[0], null));
+            // The ID check is queued first in every flow, including the read flow.
+            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
 
-            if (type == ExecutionFlowType.Add)
+            if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
-                // Only job 0 uses Blank. Every other job, including verify only, sets JobOperation
-                // to Erase, and that skips the protection and status steps below.
-                Parameters.JobOperation = (job == 0) ? JobOperation.Blank : JobOperation.Erase;
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.DevicePowerUp, PreRegionOperations[1], null));
+                // Only job 0 uses Program. Every other job, including verify only, sets JobOperation
+                // to Verify, and that skips the protection and status steps below.
+                Parameters.JobOperation = (job == 0) ? JobOperation.Program : JobOperation.Verify;
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
 
-                if (Parameters.JobOperation == JobOperation.Blank) //only when erase not required
+                if (Parameters.JobOperation == JobOperation.Program) //only when erase not required
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DevicePowerUp, PreRegionOperations[2], null));
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DevicePowerUp, PreRegionOperations[3], null));
+                    // Bits 2 to 5 select the security registers 1 to 4 (regions 1 to 4) being programmed.
+                    OtpDataFlags = 0;
+                    foreach (int region in enabledRegions ?? new int[0])
+                    {
+                        if (region >= 1 && region <= 4) OtpDataFlags |= (byte)(0x04 << (region - 1));
+                    }
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));
                 }
 
 
-                // Value 4 queues ProtRsv_1, then erase, then the explicit DP step. Value 3 queues
-                // erase and DP. Value 1 queues only erase, and value 2 queues only DP. Values 0
-                // and 5 or more add none of these.
+                // Value 4 queues a blank check report, then erase, then the blank check. Value 3 queues
+                // erase and blank check. Value 1 queues only erase, and value 2 queues only the blank
+                // check. Values 0 and 5 or more add none of these.
                 int BceWithProtRsv = System.Convert.ToInt32(JobBceProcessEnum);   // two bits per job type BCE, WithProtRestore, ProtRsv
-                if (BceWithProtRsv == 4) // same as 'ProtRsv_1'
+                if (BceWithProtRsv == 4) // blank check before the erase
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProtRsv_1, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null, enabledRegions));
                 }
 
                 if ((BceWithProtRsv == 4) || (BceWithProtRsv == 3) || (BceWithProtRsv == 1))
@@ -345,10 +331,10 @@ namespace MelmeTro.AlgoS25FL064L
                 }
                 if ((BceWithProtRsv == 4) || (BceWithProtRsv == 3) || (BceWithProtRsv == 2))
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DpExplicitWithRvs, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
             
-                // If no region is enabled, the Add flow still runs the erase and DP steps but
+                // If no region is enabled, the flow still runs the erase and blank check steps but
                 // queues no program or verify.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
@@ -367,16 +353,16 @@ namespace MelmeTro.AlgoS25FL064L
                     }
                 }
             }
-            else if (type == ExecutionFlowType.Reprogram)
+            else if (type == ExecutionFlowType.ReadFlow)
             {
-                // Reprogram needs at least one enabled region and throws without one. It skips
+                // The read flow needs at least one enabled region and throws without one. It skips
                 // every pre-region step except the ID check.
-                Parameters.JobOperation = JobOperation.NoBlank;
+                Parameters.JobOperation = JobOperation.Read;
 
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Replace, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
@@ -389,11 +375,11 @@ namespace MelmeTro.AlgoS25FL064L
             //Add Always operations:
             foreach (var oper in PostRegionOperations)
             {
-                // Reprogram queues every post-region operation whether or not it is enabled. Add
-                // queues only the enabled ones.
-                if (oper.Enabled || (type == ExecutionFlowType.Reprogram))
+                // The read flow queues every post-region operation whether or not it is enabled. The
+                // program and verify flow queues only the enabled ones.
+                if (oper.Enabled || (type == ExecutionFlowType.ReadFlow))
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DevicePowerUp, oper, null));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, oper, null));
                 }
             }
 
@@ -416,6 +402,18 @@ namespace MelmeTro.AlgoS25FL064L
                 }
             }
             return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+        }
+
+        public override string CollectDeviceInfo()
+        {
+            // Shows UniqueId from Parameters. It holds data only after the unique ID has been
+            // read.
+            var deviceInfo = new
+            {
+                UniqueId = FpgaApiV04.CreateStringFromBuffer("", Parameters.UniqueId)
+            };
+
+            return Newtonsoft.Json.JsonConvert.SerializeObject(new { deviceInfo });
         }
     }
 

@@ -51,7 +51,7 @@ namespace MelmeTro.AlgoS25FL064L
 
     public bool ProgrammingErrorBitIsSet()
     {
-      apiResponseDetails respInfo = _apiV04.ReadSpecialData(0x05, 1, dataLength: 8, address: 8);   //05h = Read Status register
+      apiResponseDetails respInfo = _apiV04.ReadSpecialData(0x05, 1, 8, 8);   //05h = Read Status register
       // Returns true when bit 6 or bit 5 of the first status byte is set.
       return (((respInfo.ResponseData[0] & 0x40) == 0x40) || ((respInfo.ResponseData[0] & 0x20) == 0x20));
     }

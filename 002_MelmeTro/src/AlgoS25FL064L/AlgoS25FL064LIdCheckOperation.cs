@@ -105,13 +105,13 @@ namespace MelmeTro.AlgoS25FL064L
       // clear status reg
       var dummy = new byte[0];
       // The response from command 04h is not checked.
-      _apiV04.ReadSpecialMemory(dummy, nSpiCommandByte: 0x04, nSpecialReadLength: 10, address: 8, responseByteCount: 1);
+      _apiV04.ReadSpecialMemory(dummy, 0x04, 10, 8, 1);
 
       // READID
 	  
-      apiResponseDetails respInfo = _apiV04.ReadSpecialData(0x9F, NumDeviceIdBytes, dataLength: 10, address: 0);
+      apiResponseDetails respInfo = _apiV04.ReadSpecialData(0x9F, NumDeviceIdBytes, 10, 0);
 
-      if (respInfo.Status != spiApiResponseStatus.DataVerifyPass)
+      if (respInfo.Status != spiApiResponseStatus.apiSuccess)
         throw new ViperException(ErrorCodes.DevIdError, "Device ID Error !!! ");
       // The length is checked first so that a short response gets its own message instead of the
       // generic mismatch.

@@ -1,16 +1,12 @@
 using System;
 
-using AlgoBase;
-using AlgoCyp.AlgoBase;
 using AlgoApi;
 
 using System.Collections.Generic;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverBase.Driver;
-using AlgoCyp.MemTest;
 using ViperExceptions;
-using static AlgoFoundation.ProgressReportHelper;
 using AlgoFoundation;
 
 namespace MelmeTro.AlgoS25FL064L

@@ -1,0 +1,170 @@
+// Stand-in for the programmer host SDK's standard operations (AlgoDioBase.StdOperations): the main
+// flash region and the power steps, doing their work through the hardware API.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using AlgoApi;
+using AlgoFoundation;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using ViperExceptions;
+
+namespace AlgoDioBase.StdOperations
+{
+    /// <summary>
+    /// The main flash array as one region of numUserPages pages: program with writeCommand, read with
+    /// readCommand, verify and blank check with readCommand, or with programVerifyCommand in a program job.
+    /// </summary>
+    public class FlashOperationCrc32 : MemoryRegionV4
+    {
+        public FlashOperationCrc32(string name, long numUserPages, IDictionary<string, string> regionFeature,
+            IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand,
+            SQspiCommandParameters programVerifyCommand, SQspiCommandParameters writeCommand)
+            : base(name, numUserPages, parameters.PageSize, 0, 0xFF, parameters.PageSize, false, 0, regionFeature)
+        {
+            Operations.Add(new FlashDataOperation(api, parameters, writeCommand, writeCommand, true, name));
+            Operations.Add(new FlashDataOperation(api, parameters, readCommand, readCommand, false, name));
+            Operations.Add(new FlashDataOperation(api, parameters, readCommand, programVerifyCommand, false, name));
+            BlankCheckOperation.Add(new FlashDataOperation(api, parameters, readCommand, programVerifyCommand, false, name));
+        }
+    }
+
+    /// <summary>
+    /// One operation of the flash region: write when it modifies the device, otherwise read, verify or
+    /// blank check (the blank pattern is one page of 0xFF, streamed by the host as the expected data).
+    /// </summary>
+    internal class FlashDataOperation : IRepeatDataV3, IProduceData
+    {
+        private readonly IAlgoFpgaV04 _api;
+        private readonly StdSpiAlgorithmSettings _parms;
+        private readonly SQspiCommandParameters _command;
+        private readonly SQspiCommandParameters _programJobCommand;
+        private readonly string _regionName;
+        private IMemoryRegion _region;
+        private byte[] _blankPage;
+
+        public FlashDataOperation(IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters, SQspiCommandParameters command,
+            SQspiCommandParameters programJobCommand, bool modifiesDevice, string regionName)
+        {
+            _api = api;
+            _parms = parameters;
+            _command = command;
+            _programJobCommand = programJobCommand;
+            _regionName = regionName;
+            ModifiesDevice = modifiesDevice;
+            Enabled = true;
+        }
+
+        public string Name => (ModifiesDevice ? "Program " : "Verify ") + _regionName;
+        public bool Optional => true;
+        public bool Enabled { get; set; }
+        public bool ModifiesDevice { get; }
+        public long SliceSize { get => _parms.PageSize; set { } }
+        public long RepeatLength { get => _parms.PageSize; set { } }
+
+        public byte[] RepeatData
+        {
+            get
+            {
+                if (_blankPage == null)
+                {
+                    _blankPage = new byte[_parms.PageSize];
+                    Array.Fill(_blankPage, (byte)0xFF);
+                }
+                return _blankPage;
+            }
+            set { }
+        }
+
+        public void BeginRange(IMemoryRegion region, long startSliceIndex)
+        {
+            _region = region;
+        }
+
+        public void BeginWrite(IMultiSlice slice)
+        {
+            spiApiResponse response = ModifiesDevice
+                ? _api.BeginWriteData(_command, slice.NumberOfSlices, _parms.PageSize, slice.SliceOffset)
+                : _api.BeginVerifyData(_parms.JobOperation == JobOperation.Program ? _programJobCommand : _command,
+                    slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+            if (response.Fail)
+                throw new ViperException(ModifiesDevice ? ErrorCodes.ProgrammingError : ErrorCodes.VerifyFailed,
+                    $"{_regionName} page {slice.SliceOffset}: {response.ResponseString}");
+        }
+
+        public void EndWrite(IMultiSlice slice)
+        {
+            spiApiResponse response = _api.EndVerifyData(9000);
+            if (response.Fail)
+                throw new ViperException(ModifiesDevice ? ErrorCodes.ProgrammingError : ErrorCodes.VerifyFailed,
+                    $"{_regionName} {(ModifiesDevice ? "Program" : "Verify")} {response.ResponseString}");
+        }
+
+        public void Read(IMultiSlice dataSlice)
+        {
+            _api.ReadData(_command, (uint)dataSlice.SliceOffset, (uint)dataSlice.NumberOfSlices,
+                (uint)_region.SliceSizeBytes, dataSlice.Data, (uint)_parms.BusyTimeoutMs);
+        }
+
+        public void EndRange()
+        {
+        }
+
+        public void EndRange(int[] rangeCrcs)
+        {
+        }
+
+        public bool Validate(Collection<DriverValidationError> errors) => false;
+        public bool Test(Collection<DriverValidationError> errors) => false;
+        public string Get(string msg) => null;
+        public string Put(string cmd) => null;
+    }
+
+    /// <summary>
+    /// Switches the device supply on (powerOn) or off on the programmer.
+    /// </summary>
+    public abstract class PowerOperation : IRun
+    {
+        private readonly IAlgoApi _api;
+        private readonly bool _powerOn;
+
+        protected PowerOperation(IAlgoApi api, bool powerOn)
+        {
+            _api = api;
+            _powerOn = powerOn;
+            Enabled = true;
+        }
+
+        public string Name => _powerOn ? "Power Up" : "Power Down";
+        public bool Optional => false;
+        public bool Enabled { get; set; }
+        public bool ModifiesDevice => false;
+        public bool RunSerial => false;
+
+        public void Run()
+        {
+            ((AlgoFpgaApiv04)_api).SetDevicePower(_powerOn);
+        }
+
+        public bool Validate(Collection<DriverValidationError> errors) => false;
+        public bool Test(Collection<DriverValidationError> errors) => false;
+        public string Get(string msg) => null;
+        public string Put(string cmd) => null;
+        public byte[] GetData(byte[] data) => null;
+        public byte[] PutData(byte[] data) => null;
+    }
+
+    public class PowerUpOperation : PowerOperation
+    {
+        public PowerUpOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters) : base(api, true)
+        {
+        }
+    }
+
+    public class PowerDownOperation : PowerOperation
+    {
+        public PowerDownOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters) : base(api, false)
+        {
+        }
+    }
+}
