@@ -11,6 +11,7 @@ using AlgoApi;
 using AlgoDioBase;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
 using DataIO.Viper.Host;
 
 internal static class Program
@@ -47,7 +48,8 @@ internal static class Program
                 case "program":
                 case "verify":
                 case "read":
-                    hardware ??= new AlgoFpgaApiv04(new SimulatedFlashChip(FamilyOf(algorithmType), chipId, probe.NumUserPages * probe.PageSize));
+                    hardware ??= new AlgoFpgaApiv04(new SimulatedFlashChip(FamilyOf(algorithmType), chipId,
+                        probe.NumUserPages * probe.PageSize, DiesOf(algorithmType)));
                     var step = (HostStep)Enum.Parse(typeof(HostStep), args[i], true);
                     failed |= !RunStep(algorithmType, hardware, step, bce, images, regions, sets, outDir);
                     break;
@@ -120,9 +122,17 @@ internal static class Program
         return candidates[0];
     }
 
+    /// <summary>
+    /// The chip family in the socket, from the algorithm's folder.
+    /// </summary>
     private static ChipFamily FamilyOf(Type algorithmType)
     {
-        return ChipFamily.FlL;
+        return algorithmType.Namespace.EndsWith("AlgoS25FL064L") ? ChipFamily.FlL : ChipFamily.FlS;
+    }
+
+    private static int DiesOf(Type algorithmType)
+    {
+        return typeof(MelmeTro.AlgoS70FL01GS.AlgoS70FL01GS).IsAssignableFrom(algorithmType) ? 2 : 1;
     }
 
     private static int RegionIndex(BaseAlgo algorithm, string region)
@@ -167,7 +177,14 @@ internal static class Program
         {
             foreach (PropertyInfo property in Configurables(owner.Value).Where(p => p.Name == name))
             {
-                property.SetValue(owner.Value, Convert(property.PropertyType, value));
+                if (property.GetValue(owner.Value) is SpecialFeature feature)
+                {
+                    feature.Value = ParseNumber(value);
+                }
+                else
+                {
+                    property.SetValue(owner.Value, Convert(property.PropertyType, value));
+                }
                 found = true;
             }
         }
@@ -204,6 +221,7 @@ internal static class Program
         return value switch
         {
             byte b => $"0x{b:X2}",
+            SpecialFeature feature => $"0x{feature.Value:X2}",
             byte[] bytes => string.Join(",", bytes.Select(x => x.ToString("X2"))),
             IEnumerable list and not string => string.Join(",", list.Cast<object>()),
             _ => value?.ToString() ?? "",

@@ -49,6 +49,7 @@ namespace AlgoApi
 
         public void EnableChipSelect2(bool enable)
         {
+            Chip.SelectDie(enable ? 1 : 0);
         }
 
         public void ResetCommandInterface()
@@ -122,7 +123,7 @@ namespace AlgoApi
             {
                 long address = (pageOffset + page) * pageSize;
                 WriteEnable(cmd);
-                Write((byte)cmd.Instruction, address, _hostData.Skip((int)(page * pageSize)).Take((int)pageSize).ToArray());
+                Write((byte)cmd.Instruction, address, _hostData.AsSpan((int)(page * pageSize), (int)pageSize).ToArray());
                 _pending = CheckStatus(cmd, true, $"Program at 0x{address:X}");
             }
             return new spiApiResponse();

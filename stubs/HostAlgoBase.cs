@@ -23,6 +23,7 @@ namespace AlgoDioBase
         public string PartNamesString { get; set; }
         public string DevicePackage { get; set; }
         public string AdapterListString { get; set; }
+        public bool HasResetPin { get; set; }
         public string FootNotes { get; set; }
         public string[] PinResourceFilter { get; set; }
         public int AlgoTypeVersion { get; set; }

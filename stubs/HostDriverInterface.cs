@@ -124,8 +124,16 @@ namespace DataIO.Viper.DriverInterface.Driver
 
         public int Code { get; }
         public string Message { get; }
+
+        public static class Severity
+        {
+            public const int FatalError = 200;
+        }
     }
 
+    /// <summary>
+    /// Who may change a setting; a label the host shows, spelled differently from file to file.
+    /// </summary>
     [Flags]
     public enum ConfigurationAccess
     {
@@ -133,23 +141,74 @@ namespace DataIO.Viper.DriverInterface.Driver
         DEVICE = 2,
         WRITEONLY = 4,
         Settable = 8,
+        ConfigurableAfterConnect = 16,
+        Write = 32,
+        WriteEnable = 64,
+        ReadWrite = 128,
+        ReadWriteAlways = 256,
+        OperationEdit = 512,
+        JobEdit = 1024,
     }
 
+    /// <summary>
+    /// How the host shows a setting; a label spelled differently from file to file.
+    /// </summary>
     [Flags]
     public enum ConfigurationPresentation
     {
         Text = 1,
         Hexadecimal = 2,
+        Array = 4,
+        Normal = 8,
+        ReadOnly = 16,
+        EnableDisable = 32,
+        Hex = 64,
+        Binary = 128,
+        HiddenFromUser = 256,
+        LumenXAll = 512,
+        Password = 1024,
+        BinaryDown = 2048,
+        ComboBoxSpecial = 4096,
+    }
+
+    public enum Condition
+    {
+        Equals,
     }
 
     public enum VoltageLevel
     {
         Vcc330 = 330,
+        VoltageLevel330 = 330,
+        V3_3 = 330,
     }
 
     public enum ClockFrequency
     {
         Clock33MHz,
+        ClockFrequency9,
+        SpiClk40MHz,
+    }
+
+    /// <summary>
+    /// The values of JobProcessEnum: a program job or a verify-only job.
+    /// </summary>
+    public enum JobProcessType
+    {
+        ProgrammingOnly = 0,
+        VerificationOnly = 1,
+    }
+
+    /// <summary>
+    /// The values of JobBceProcessEnum: 1 erase, 2 blank check, 3 erase and blank check,
+    /// 4 blank check, erase and blank check.
+    /// </summary>
+    public enum JobBceProcessType
+    {
+        EraseOnly = 1,
+        EraseProgram = 2,
+        BlankCheckProgram = 3,
+        EraseBlankCheckProgram = 4,
     }
 
     /// <summary>
@@ -170,5 +229,43 @@ namespace DataIO.Viper.DriverInterface.Driver
         public ConfigurationAccess Access { get; set; }
         public string HelpText { get; set; }
         public ConfigurationPresentation Presentation { get; set; }
+    }
+
+    /// <summary>
+    /// A setting the host shows only while the named switch of the same class has the given value.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class DependentConfigurableAttribute : Attribute
+    {
+        public DependentConfigurableAttribute(string dependsOn, Condition condition = Condition.Equals, bool value = true)
+        {
+            DependsOn = dependsOn;
+        }
+
+        public string DependsOn { get; }
+    }
+}
+
+namespace DataIO.Viper.DriverInterface.Driver.SpecialFeature
+{
+    /// <summary>
+    /// A value the user sets for bytes of a special area, such as OTP lock bytes.
+    /// </summary>
+    public class SpecialFeature
+    {
+        public long Value { get; set; }
+    }
+
+    public class ImageSpecialFeature : SpecialFeature
+    {
+        public ImageSpecialFeature(long value, long address, long length)
+        {
+            Value = value;
+            Address = address;
+            Length = length;
+        }
+
+        public long Address { get; }
+        public long Length { get; }
     }
 }

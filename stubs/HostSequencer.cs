@@ -186,7 +186,7 @@ namespace DataIO.Viper.Host
             for (long first = 0; first < region.SliceCount; first += slicesPerRange)
             {
                 long count = Math.Min(slicesPerRange, region.SliceCount - first);
-                var slice = new MultiSlice(region.FirstSliceIndex + first, count, data.Skip((int)(first * sliceSize)).Take((int)(count * sliceSize)).ToArray());
+                var slice = new MultiSlice(region.FirstSliceIndex + first, count, data.AsSpan((int)(first * sliceSize), (int)(count * sliceSize)).ToArray());
                 if (operation is IProduceData producer && type == DriverOperationType.Read)
                 {
                     producer.BeginRange(region, slice.SliceOffset);

@@ -136,7 +136,7 @@ namespace MelmeTro.Tests
         public void UniqueIdIsReadInEveryProgramJobAndReported()
         {
             JobResult result = _bench.Run(HostStep.Program, Flash(_image));
-            string uniqueId = string.Join(" ", _bench.Hardware.Chip.UniqueId.Select(b => b.ToString("X2")));
+            string uniqueId = string.Join(" ", _bench.Hardware.Chip.UniqueId().Select(b => b.ToString("X2")));
             Assert.Contains(result.Steps, s => s.Contains("Read Unique ID: ok"));
             Assert.Equal("{\"deviceInfo\":{\"UniqueId\":\"" + uniqueId + "\"}}", result.DeviceInfo);
         }

@@ -34,5 +34,37 @@ namespace MelmeTro.AlgoS70FL01GS
       DIE_INDEX1 = 0x1
    }
 
+   /// <summary>
+   /// SPI opcodes. ReadSecuritySiliconRegion reads the ASP register, whose bit 2 tells password mode.
+   /// </summary>
+   public enum Command
+   {
+      WriteEnable               = 0x06,
+      ReadSecuritySiliconRegion = 0x2B,
+      WriteRegionLockBits       = 0x42,
+      ReadOTPRegion             = 0x4B,
+      ClearPPB                  = 0xE4,
+   }
+
+   /// <summary>
+   /// Wait for the password unlock, passed to the hardware API.
+   /// </summary>
+   public enum PasswordDelay
+   {
+      tPASSUL = 10,
+   }
+
+   /// <summary>
+   /// Register read opcodes of the memory device.
+   /// </summary>
+   public static class S25X1XSMemoryDevice
+   {
+      public enum RegionCrFmr
+      {
+         StatusRegister = 0x05,
+         Configuration1 = 0x35,
+      }
+   }
+
    #endregion Enumerations
 }

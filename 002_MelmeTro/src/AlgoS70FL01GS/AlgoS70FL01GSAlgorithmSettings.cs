@@ -2,7 +2,7 @@ using System.Diagnostics;
 using AlgoApi;
 using AlgoDioBase;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Debug = System.Diagnostics.Debug;
 
 namespace MelmeTro.AlgoS70FL01GS

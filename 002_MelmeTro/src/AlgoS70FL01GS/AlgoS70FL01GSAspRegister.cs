@@ -55,7 +55,7 @@ namespace MelmeTro.AlgoS70FL01GS
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.JobOpWrite:
+                case JobOperation.Program:
                     {
                         // Write Asp Register 
 
@@ -89,12 +89,12 @@ namespace MelmeTro.AlgoS70FL01GS
                         VerifyAspRegister();                        
                     }
                     break;
-                case JobOperation.JobOpVerify:
+                case JobOperation.Verify:
                     {
                         VerifyAspRegister();
                         break;
                     }
-                case JobOperation.JobOpRead:
+                case JobOperation.Read:
                     {
                         // read and get data from Die
                         var response = _api.ReadSpecialData(_readAspRegCommand, (byte)2, 10);

@@ -64,7 +64,7 @@ namespace MelmeTro.AlgoS70FL01GS
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.JobOpWrite:
+                case JobOperation.Program:
                     {
                         // build apiCommandParms
                         SQspiCommandParameters apiCommandParams = new SQspiCommandParameters("Write AutoBoot Register",
@@ -98,12 +98,12 @@ namespace MelmeTro.AlgoS70FL01GS
                         VerifyRegister();
                         break;
                     }
-                case JobOperation.JobOpVerify:
+                case JobOperation.Verify:
                     {
                         VerifyRegister();
                         break;
                     }
-                case JobOperation.JobOpRead:
+                case JobOperation.Read:
                     {
                         SQspiCommandParameters apiCommandParmsRead = new SQspiCommandParameters("Read AutoBoot Register",
                             _readRegisterCommand, // Cmd1Byte 

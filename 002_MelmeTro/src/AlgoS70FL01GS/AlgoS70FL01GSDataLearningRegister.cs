@@ -53,7 +53,7 @@ namespace MelmeTro.AlgoS70FL01GS
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.JobOpWrite:
+                case JobOperation.Program:
                     {
                         // Write Data Learning Register 
 
@@ -85,13 +85,13 @@ namespace MelmeTro.AlgoS70FL01GS
                         VerifyDataLearningRegister();                        
                     }
                     break;
-                case JobOperation.JobOpVerify:
+                case JobOperation.Verify:
                     {
                         VerifyDataLearningRegister();
                         break;
                     }
 
-                case JobOperation.JobOpRead:
+                case JobOperation.Read:
                     {
                         // read and get data from Die
                         SQspiCommandParameters apiCommandParms = new SQspiCommandParameters("Read Data Learning Register", // name

@@ -105,8 +105,8 @@ namespace MelmeTro.AlgoS70FL01GS
                 else if ((i == 0 ? _parms.SectorSetupDie0 : _parms.SectorSetupDie1) == S25XSectorStructureType.TopHybridConfiguration)
                 {
                     Console.WriteLine("Die {0}: *** Device Erase Operation() - 32 x 4k Sectors at top ", i);
-                    // The top 4k sector address starts at (total user page size - 128kByte from the top)
-                    uint _addressForErase = (uint)(_parms.NumUserPages * _parms.PageSize - (0x40 * 0x800));
+                    // The top 4k sector address starts at (user page size of the die - 128kByte from the top)
+                    uint _addressForErase = (uint)(_parms.NumUserPagePerDie * _parms.PageSize - (0x40 * 0x800));
                     _api.EraseDevice(apiCommandParms, 32, 0x1000, _addressForErase, 0x1000);
                     var apiResp1 = _api.EndVerifyData(20000);
                     if (apiResp1.Fail)

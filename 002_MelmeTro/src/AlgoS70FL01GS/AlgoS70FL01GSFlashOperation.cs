@@ -171,7 +171,7 @@ namespace MelmeTro.AlgoS70FL01GS
 
             // Within a write job the program-verify command is used; a verify-only job uses the
             // plain read command.
-            if (_parms.JobOperation == JobOperation.JobOpWrite)
+            if (_parms.JobOperation == JobOperation.Program)
             {
                 ret = _api.BeginVerifyData(_progVerifyCommand, slice.NumberOfSlices, _parms.PageSize, SliceSize,
                     slice.SliceOffset, _parms.PageSize); //Transfer size

@@ -1,12 +1,10 @@
 using AlgoApi;
-using AlgoDriverInterface.Driver;
 using DataIO.Viper.DriverInterface;
 using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using DataIO.Logger;
-using ViperLib;
 
 namespace MelmeTro.AlgoS70FL01GS
 {
@@ -277,7 +275,7 @@ namespace MelmeTro.AlgoS70FL01GS
         {
             //If Uniform, return the number of the selected sector sizes
 
-            if (sectorSetup == S25XSectorStructureType.Uniform)
+            if (sectorSetup == S25XSectorStructureType.UniformSectors)
             {
                 return (sizeInBytes / (uint)sectorSize);
             }

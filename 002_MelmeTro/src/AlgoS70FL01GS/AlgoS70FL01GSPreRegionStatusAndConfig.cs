@@ -1,11 +1,9 @@
 using AlgoApi;
-using AlgoDriverInterface.Driver;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface;
 using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
-using ViperLib;
 
 namespace MelmeTro.AlgoS70FL01GS
 {

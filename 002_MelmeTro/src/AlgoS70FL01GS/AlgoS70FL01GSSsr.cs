@@ -1,5 +1,4 @@
 using AlgoApi;
-using AlgoDriverInterface.Driver;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.SpecialFeature;

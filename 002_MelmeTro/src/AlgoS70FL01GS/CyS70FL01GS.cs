@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using AlbeRo.Viper.DriverBase.DriverComponent;
 using ViperExceptions;
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using Newtonsoft.Json;
@@ -396,57 +394,58 @@ namespace MelmeTro.AlgoS70FL01GS
 
             if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
-                Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.VerifyAfterProgram;
+                Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
                 int jobType = Convert.ToInt32(JobBceProcessEnum);
 
                 // ID checks for both dies always run first in this flow.
                 driverOperations.Enqueue(new
-                DriverOperation(DriverOperationType.Operation,
+                DriverOperation(DriverOperationType.Run,
                     PreRegionOperations[0]));
                 driverOperations.Enqueue(new
-                DriverOperation(DriverOperationType.Operation,
+                DriverOperation(DriverOperationType.Run,
                     PreRegionOperations[1]));
                 // Unique IDs are read in both program and verify jobs.
                 driverOperations.Enqueue(new
-                DriverOperation(DriverOperationType.Operation,
+                DriverOperation(DriverOperationType.Run,
                     PreRegionOperations[2]));
                 driverOperations.Enqueue(new
-                DriverOperation(DriverOperationType.Operation,
+                DriverOperation(DriverOperationType.Run,
                     PreRegionOperations[3]));
                 // Unlocking, PPB clearing and status/config setup change the device, so they are
                 // only queued for a program job.
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.Operation,
+                    DriverOperation(DriverOperationType.Run,
                         PreRegionOperations[4]));
 
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.Operation,
+                    DriverOperation(DriverOperationType.Run,
                         PreRegionOperations[5]));
 
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.Operation,
+                    DriverOperation(DriverOperationType.Run,
                         PreRegionOperations[6]));
 
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.Operation,
+                    DriverOperation(DriverOperationType.Run,
                         PreRegionOperations[7]));
                 }
 
-                // Regions 1 and 2 are the two secure silicon regions, which are normalised here
+                // Regions 1 and 2 are the two secure silicon regions, which are blank checked here
                 // for job types 2, 3 and 4.
                 if (jobType == 4 || jobType == 3 || jobType == 2)//Blank Check, Erase, or Erase & Program (3) and (2) 
                 {
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.NormalizeDataOperation,
+                    DriverOperation(DriverOperationType.BlankCheck,
                         null, new int[2] { 1, 2 }));
                 }
-                // For job type 4, the flash region is normalised only when it is enabled.
+                // For job type 4, the flash region is reported blank or not before the erase, only
+                // when it is enabled.
                 if (jobType == 4 && enabledRegions.Contains<int>(0))
                 {
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.NormalizeRegionOperation,
+                    DriverOperation(DriverOperationType.BlankCheckBeforeErase,
                         null, new int[1] { 0 }));
                 }
                 // Erase is queued for types 1 and 3, and for type 4 only when the flash region is
@@ -456,15 +455,15 @@ namespace MelmeTro.AlgoS70FL01GS
                       jobType == 1)//Program, Erase or Erase & Program
                 {
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.EraseOperation,
+                    DriverOperation(DriverOperationType.Erase,
                        EraseOperation));
                 }
 
-                // Flash data is normalised after the erase step, so it follows the erased state.
+                // The flash region is blank checked after the erase step, so it checks the erased state.
                 if (jobType == 4 || jobType == 3 || jobType == 2) //Erase, Erase & Program, or Blank Check
                 {
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.NormalizeDataOperation,
+                    DriverOperation(DriverOperationType.BlankCheck,
                         null, new int[1] { 0 }));
                 }
 
@@ -477,17 +476,17 @@ namespace MelmeTro.AlgoS70FL01GS
                         case JobOperation.Program:
                             // Each program is followed by a verify of the same regions.
                             driverOperations.Enqueue(new
-                            DriverOperation(DriverOperationType.ProgramRegionOperation,
+                            DriverOperation(DriverOperationType.Program,
                                 null, enabledRegions));
                             
                             driverOperations.Enqueue(new
-                            DriverOperation(DriverOperationType.VerifyRegionOperation,
+                            DriverOperation(DriverOperationType.Verify,
                                 null, enabledRegions));
                             break;
 
-                        case JobOperation.VerifyAfterProgram:
+                        case JobOperation.Verify:
                             driverOperations.Enqueue(new
-                            DriverOperation(DriverOperationType.VerifyRegionOperation,
+                            DriverOperation(DriverOperationType.Verify,
                                 null, enabledRegions));
                             break;
                     }
@@ -500,17 +499,17 @@ namespace MelmeTro.AlgoS70FL01GS
                 Parameters.JobOperation = JobOperation.Read;
 
                 driverOperations.Enqueue(new
-                DriverOperation(DriverOperationType.Operation,
+                DriverOperation(DriverOperationType.Run,
                     PreRegionOperations[0]));
                 driverOperations.Enqueue(new
-                DriverOperation(DriverOperationType.Operation,
+                DriverOperation(DriverOperationType.Run,
                     PreRegionOperations[1]));
 
                 // An empty or null region list is rejected here rather than passed on, so no
                 // region is enabled implicitly.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.ReadRegionOperation,
+                    DriverOperation(DriverOperationType.Read,
                         null, enabledRegions));
                 else //avoid implicitly adding all regions into an enabled state
                     throw new ViperException(ErrorCodes.ProtectViperProtocolFail, "ConstructOperationQueue has been called without a region enabled.");
@@ -523,7 +522,7 @@ namespace MelmeTro.AlgoS70FL01GS
                 if (postRegionOperation.Enabled || type == ExecutionFlowType.ReadFlow)
                 {
                     driverOperations.Enqueue(new
-                    DriverOperation(DriverOperationType.Operation,
+                    DriverOperation(DriverOperationType.Run,
                         postRegionOperation));
                 }
             }

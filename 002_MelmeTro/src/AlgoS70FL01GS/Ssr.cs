@@ -284,9 +284,9 @@ namespace MelmeTro.AlgoS70FL01GS
 			if (slice.SliceOffset == 0 && slice.NumberOfSlices == 1) return;
 
 			byte[] readBuffer;
-			// Only one page is read (count 1, size OtpPageSize) starting at the slice's first
-			// page, so only that page is compared.
-			_api.ReadDataFifo(_readCommand, (uint)(slice.SliceOffset * _parms.OtpPageSize), 1, (uint)_parms.OtpPageSize, out readBuffer);
+			// Every page of the slice is read, starting at the slice's first page, so each page is
+			// compared.
+			_api.ReadDataFifo(_readCommand, (uint)(slice.SliceOffset * _parms.OtpPageSize), 1, (uint)(slice.NumberOfSlices * _parms.OtpPageSize), out readBuffer);
 
 			// Compares in 4-byte words; a page size that is not a multiple of 4 would make the
 			// last Array.Copy run past the buffer.

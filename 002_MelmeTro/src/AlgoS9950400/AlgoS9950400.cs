@@ -1,10 +1,8 @@
 using AlgoApi;
 using MelmeTro.AlgoS70FL01GS;
-using AlgoDioBase.AlgoOperations;
 using AlgoDioBase.StdOperations;
 using AlgoDioBase;
 using AlgoFoundation;
-using Algorithms;
 using DataIO.Viper.DriverInterface.Driver;
 using System.Collections.ObjectModel;
 using ViperExceptions;
@@ -307,36 +305,36 @@ namespace MelmeTro.AlgoS9950400
 
             int jobProcessEnum = Convert.ToInt32(JobProcessEnum);
 
-            if (type == ExecutionFlowType.Programming)
+            if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
-                // ProgrammingOnly maps to BlankCheckProgram, and every other job process maps to
-                // VerifyProgram. The switch at 350 and the check at 300 both rely on this value.
-                Parameters.JobOperation = jobProcessEnum == (int)JobProcessType.ProgrammingOnly ? JobOperation.BlankCheckProgram : JobOperation.VerifyProgram;
+                // ProgrammingOnly maps to Program, and every other job process maps to Verify. The
+                // switch and the check below both rely on this value.
+                Parameters.JobOperation = jobProcessEnum == (int)JobProcessType.ProgrammingOnly ? JobOperation.Program : JobOperation.Verify;
                 int jobBceProcessEnum = Convert.ToInt32(this.JobBceProcessEnum);
 
                 // Pre-region operations 0 to 3 are the ID checks and unique-ID reads for die 0 and
                 // die 1, in the order they were added in Init. These indexes break if that order
                 // changes.
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[0]));
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[1]));
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[2]));
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[3]));
 
                 // Pre-region operations 4 to 7 (unlock and clear PPB, then status/config, for each
-                // die) run only for programming-only jobs. A job that includes verify skips them.
-                if (Parameters.JobOperation == JobOperation.BlankCheckProgram)
+                // die) run only for program jobs. A verify-only job skips them.
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                            PreRegionOperations[4]));
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                            PreRegionOperations[5]));
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                            PreRegionOperations[6]));
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                            PreRegionOperations[7]));
                 }
 
@@ -344,20 +342,19 @@ namespace MelmeTro.AlgoS9950400
                     jobBceProcessEnum == (int)JobBceProcessType.BlankCheckProgram ||
                     jobBceProcessEnum == (int)JobBceProcessType.EraseProgram)
                 {
-                    // Enables regions 1 and 2 (the two per-die OTP regions) for the BCE modes that
-                    // take part in erase or blank check. Erase is not run for erase-program
-                    // itself.
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.SetEnabledRegions,
+                    // Blank checks regions 1 and 2 (the two per-die OTP regions) for the BCE modes
+                    // that blank check. Erase is not run for erase-program itself.
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck,
                                                            null,
                                                            new int[] { 1, 2 }
                                                           ));
                 }
 
                 // With erase-blank-check-program and the main array (region 0) requested, region 0
-                // is disabled before the erase runs, and the step at 342 enables it again.
+                // is reported blank or not before the erase runs, and blank checked after it.
                 if (jobBceProcessEnum == (int)JobBceProcessType.EraseBlankCheckProgram && enabledRegions.Contains(0))
                 {
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.SetDisabledRegions,
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase,
                                                            null,
                                                            new int[] { 0 }
                                                           ));
@@ -378,9 +375,8 @@ namespace MelmeTro.AlgoS9950400
                     jobBceProcessEnum == (int)JobBceProcessType.BlankCheckProgram ||
                     jobBceProcessEnum == (int)JobBceProcessType.EraseProgram)
                 {
-                    // Enables region 0 again after the erase step, so that it goes back into the
-                    // region set the later steps use.
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.SetEnabledRegions,
+                    // Blank checks region 0 after the erase step.
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck,
                                                            null,
                                                            new int[] { 0 }
                                                           ));
@@ -392,62 +388,60 @@ namespace MelmeTro.AlgoS9950400
                 {
                     switch (Parameters.JobOperation)
                     {
-                        case JobOperation.BlankCheckProgram:
-                            // Blank check comes before program, so the blank check runs against
-                            // the enabled regions before any data is written.
-                            Operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheckRegions,
+                        case JobOperation.Program:
+                            // Each program is followed by a verify of the same regions.
+                            Operations.Enqueue(new DriverOperation(DriverOperationType.Program,
                                                                     null,
                                                                     enabledRegions));
 
-                            Operations.Enqueue(new DriverOperation(DriverOperationType.ProgramRegions,
+                            Operations.Enqueue(new DriverOperation(DriverOperationType.Verify,
                                                                     null,
                                                                     enabledRegions));
                             break;
-                        // The VerifyProgram path queues only ProgramRegions. It does not queue a
-                        // separate blank check.
-                        case JobOperation.VerifyProgram:
-                            Operations.Enqueue(new DriverOperation(DriverOperationType.ProgramRegions,
+                        // The verify-only job queues only the verify.
+                        case JobOperation.Verify:
+                            Operations.Enqueue(new DriverOperation(DriverOperationType.Verify,
                                                                     null,
                                                                     enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.Verification)
+            else if (type == ExecutionFlowType.ReadFlow)
             {
-                // The verification flow runs only the ID and unique-ID reads. It never runs the
-                // PPB unlock or the status/config pre-steps.
-                Parameters.JobOperation = JobOperation.VerifyOnly;
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                // The read flow runs only the ID and unique-ID reads. It never runs the PPB
+                // unlock or the status/config pre-steps.
+                Parameters.JobOperation = JobOperation.Read;
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[0]));
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[1]));
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[2]));
-                Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                        PreRegionOperations[3]));
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.VerifyRegions,
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.Read,
                                                             null,
                                                             enabledRegions));
                 }
                 else
                 {
-                    // A verification job must have at least one region to verify, so an empty or
-                    // null region list is treated as an argument error.
+                    // A read must have at least one region to read, so an empty or null region list
+                    // is treated as an argument error.
                     throw new ViperException(ErrorCodes.ArgumentError, "ConstructOperationQueue has been called without a region enabled.");
                 }
             }
 
             // Post-region operations are queued in the order Init added them: all of die 0's
-            // steps, then all of die 1's. In the verification flow every operation is queued even
-            // if it is disabled, so that every register is read back and checked.
+            // steps, then all of die 1's. In the read flow every operation is queued even if it
+            // is disabled, so that every register is read back.
             foreach (IRun op in PostRegionOperations)
             {
-                if (op.Enabled || type == ExecutionFlowType.Verification)
+                if (op.Enabled || type == ExecutionFlowType.ReadFlow)
                 {
-                    Operations.Enqueue(new DriverOperation(DriverOperationType.RunOperation,
+                    Operations.Enqueue(new DriverOperation(DriverOperationType.Run,
                                                             op));
                 }
             }

@@ -80,7 +80,7 @@ namespace MelmeTro.AlgoS9950400
         public bool Enabled { get; set; }
 
         [Configurable("Advanced Sector Protection Selection", access: ConfigurationAccess.ReadWrite,
-                        notes: "See Notes for more info... ", presentation: ConfigurationPresentation.ComboBoxSpecial)]
+                        note: "See Notes for more info... ", presentation: ConfigurationPresentation.ComboBoxSpecial)]
         public ProtectionType ProtectionTypeSelection { get; set; }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace MelmeTro.AlgoS9950400
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.Clear:
+                case JobOperation.Program:
 
                     //Write Advanced Sector Protection Register
                     SQspiCommandParameters pattern = new SQspiCommandParameters("Write Advanced Sector Protection Register",

@@ -60,11 +60,11 @@ namespace MelmeTro.AlgoS9950400
         public bool Enabled { get; set; }
 
         [Configurable("Status Register (Bit: 7-0)", access: ConfigurationAccess.ReadWrite,
-                       notes: "See Notes for more info... ", presentation: ConfigurationPresentation.Binary)]
+                       note: "See Notes for more info... ", presentation: ConfigurationPresentation.Binary)]
         public byte StatusReg { get; set; }
 
         [Configurable("Configuration Register 1 (Bit: 7-0)", access: ConfigurationAccess.ReadWrite,
-                       notes: "See Notes for more info... ", presentation: ConfigurationPresentation.Binary)]
+                       note: "See Notes for more info... ", presentation: ConfigurationPresentation.Binary)]
         public byte ConfigReg { get; set; }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace MelmeTro.AlgoS9950400
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.Clear:
+                case JobOperation.Program:
                     SQspiCommandParameters writeBothConfigStatus = new SQspiCommandParameters("Write Registers", 
                         0x01, 1, (byte)0, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
 

@@ -89,11 +89,11 @@ namespace MelmeTro.AlgoS9950400
             _api.ReadDataFifo(readConfigReg, 0, 1, 1, out configRegVal);
             // Keeps configuration bits 5 and 3 (0x28) that are already set on the device, so the
             // write does not try to clear them.
-            _configRegClearValue = (byte)(_configRegClearValue | (configRegVal[0] & 0x28));
+            byte configRegClearValue = (byte)(_configRegClearValue | (configRegVal[0] & 0x28));
             // Also sets bit 5 when the per-die value recorded during validation has it. For
             // example, a clear value of 0x00, a device value of 0x08 and a recorded 0x20 give
             // 0x28.
-            _configRegClearValue = (byte)(_configRegClearValue | (DieIndex.DIE_INDEX0 == _dieIndex ? 
+            configRegClearValue = (byte)(configRegClearValue | (DieIndex.DIE_INDEX0 == _dieIndex ? 
                 (_parms.Ref.ConfigReg1Die0 & 0x20) : (_parms.Ref.ConfigReg1Die1 & 0x20)));
 
             //Write Status & Configuration Register
@@ -102,7 +102,7 @@ namespace MelmeTro.AlgoS9950400
 
             // The status byte goes first and the configuration byte second, the same order the
             // post-region driver uses.
-            var response = _api.WriteCmdFifoData(writeBothConfigStatus, 0, new byte[] { _statusRegClearValue, _configRegClearValue }, true);
+            var response = _api.WriteCmdFifoData(writeBothConfigStatus, 0, new byte[] { _statusRegClearValue, configRegClearValue }, true);
 
             if(response.Fail)
             {
@@ -127,9 +127,9 @@ namespace MelmeTro.AlgoS9950400
 
             // Mask 0xD7 leaves out bits 5 and 3. Those bits are compared against the recorded
             // per-die value in VerifyOtpBits instead.
-            if ((_configRegClearValue & 0xD7) != (configRegVerifyVal[0] & 0xD7))
+            if ((configRegClearValue & 0xD7) != (configRegVerifyVal[0] & 0xD7))
             {
-                throw new ViperException(ErrorCodes.VerifyFailed, $"Die {(uint)_dieIndex}: Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{_configRegClearValue & 0xD7:X2} - Actual:0x{configRegVerifyVal[0] & 0xD7:X2} ");
+                throw new ViperException(ErrorCodes.VerifyFailed, $"Die {(uint)_dieIndex}: Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{configRegClearValue & 0xD7:X2} - Actual:0x{configRegVerifyVal[0] & 0xD7:X2} ");
             }
             // Runs only after both registers have been written and checked.
             VerifyOtpBits();
@@ -142,11 +142,11 @@ namespace MelmeTro.AlgoS9950400
             byte[] configRegCheckVal;
             _api.ReadDataFifo(readCfgRegSiliconId, 0, 1, 1, out configRegCheckVal);
 
-            // Bits 5 and 3 on the device must equal the same bits of the value that the
-            // post-region driver's Validate stored for this die.
-            if ((DieIndex.DIE_INDEX0 == _dieIndex ? _parms.Ref.ConfigReg1Die0 & 0x28 : _parms.Ref.ConfigReg1Die1 & 0x28) != (configRegCheckVal[0] & 0x28))
+            // Bit 5, the one bit Run writes from the value the post-region driver's Validate stored
+            // for this die, must equal that value on the device.
+            if ((DieIndex.DIE_INDEX0 == _dieIndex ? _parms.Ref.ConfigReg1Die0 & 0x20 : _parms.Ref.ConfigReg1Die1 & 0x20) != (configRegCheckVal[0] & 0x20))
             {
-                throw new ViperException(ErrorCodes.VerifyFailed, $"Die {(uint)_dieIndex}: Configuration Register 1 Pre Region Otp Bits - Expected:0x{(DieIndex.DIE_INDEX0 == _dieIndex ? _parms.Ref.ConfigReg1Die0 & 0x28 : _parms.Ref.ConfigReg1Die1 & 0x28):X2} - Actual:0x{configRegCheckVal[0] & 0x28:X2} ");
+                throw new ViperException(ErrorCodes.VerifyFailed, $"Die {(uint)_dieIndex}: Configuration Register 1 Pre Region Otp Bits - Expected:0x{(DieIndex.DIE_INDEX0 == _dieIndex ? _parms.Ref.ConfigReg1Die0 & 0x20 : _parms.Ref.ConfigReg1Die1 & 0x20):X2} - Actual:0x{configRegCheckVal[0] & 0x20:X2} ");
             }
         }
 
