@@ -7,6 +7,7 @@ namespace DataIO.Viper.DriverBase.Driver
     /// <summary>
     /// A region of sliceCount slices of sliceSizeBytes each. Operations holds the write, read and verify
     /// operations in that order; BlankCheckOperation the blank check. Slice offsets start at firstSliceIndex.
+    /// The host hands the operations at most maxTransferSize bytes at a time.
     /// </summary>
     public class MemoryRegionV4 : IMemoryRegion
     {
@@ -17,6 +18,7 @@ namespace DataIO.Viper.DriverBase.Driver
             SliceCount = sliceCount;
             SliceSizeBytes = sliceSizeBytes;
             DefaultFill = defaultFill;
+            MaxTransferSize = maxTransferSize;
             FirstSliceIndex = firstSliceIndex;
             RegionFeature = regionFeature ?? new Dictionary<string, string>();
         }
@@ -25,6 +27,7 @@ namespace DataIO.Viper.DriverBase.Driver
         public long SliceCount { get; }
         public long SliceSizeBytes { get; }
         public byte DefaultFill { get; }
+        public long MaxTransferSize { get; }
         public long FirstSliceIndex { get; }
         public IDictionary<string, string> RegionFeature { get; }
 

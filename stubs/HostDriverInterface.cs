@@ -148,6 +148,11 @@ namespace DataIO.Viper.DriverInterface.Driver
         ReadWriteAlways = 256,
         OperationEdit = 512,
         JobEdit = 1024,
+        UserReadWrite = 2048,
+        Editable = 4096,
+        All = 8192,
+        Environment = 16384,
+        Algorithm = 32768,
     }
 
     /// <summary>
@@ -169,11 +174,18 @@ namespace DataIO.Viper.DriverInterface.Driver
         Password = 1024,
         BinaryDown = 2048,
         ComboBoxSpecial = 4096,
+        HexString = 8192,
+        Dependent = 16384,
+        Symbol = 32768,
+        List = 65536,
+        ComboBox = 131072,
+        Basic = 262144,
     }
 
     public enum Condition
     {
         Equals,
+        EqualTo,
     }
 
     public enum VoltageLevel
@@ -181,6 +193,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         Vcc330 = 330,
         VoltageLevel330 = 330,
         V3_3 = 330,
+        V_3_3 = 330,
+        IoLevelx33 = 330,
     }
 
     public enum ClockFrequency
@@ -188,6 +202,16 @@ namespace DataIO.Viper.DriverInterface.Driver
         Clock33MHz,
         ClockFrequency9,
         SpiClk40MHz,
+        Mhz100,
+        MaxSerialDesiredHz,
+    }
+
+    /// <summary>
+    /// Validation codes, another spelling of the int code.
+    /// </summary>
+    public enum DriverValidationErrorType
+    {
+        NonFatalError = 200,
     }
 
     /// <summary>
@@ -229,6 +253,20 @@ namespace DataIO.Viper.DriverInterface.Driver
         public ConfigurationAccess Access { get; set; }
         public string HelpText { get; set; }
         public ConfigurationPresentation Presentation { get; set; }
+    }
+
+    /// <summary>
+    /// Marks a field holding a memory region the user can select on the start page.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+    public class MemoryRegionAttribute : Attribute
+    {
+        public MemoryRegionAttribute(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
     }
 
     /// <summary>

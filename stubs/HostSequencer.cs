@@ -148,7 +148,8 @@ namespace DataIO.Viper.Host
         }
 
         /// <summary>
-        /// Walks the region in ranges of at most MaxSubRangeSize bytes, one multi-slice per range.
+        /// Walks the region in ranges of at most MaxSubRangeSize bytes, each in multi-slices of at most
+        /// the region's transfer size.
         /// </summary>
         private void RunRegion(MemoryRegionV4 region, int index, DriverOperationType type, IDictionary<int, byte[]> images, JobResult result)
         {
@@ -156,6 +157,7 @@ namespace DataIO.Viper.Host
             long regionSize = region.SliceCount * sliceSize;
             long maxRange = region.RegionFeature.TryGetValue("MaxSubRangeSize", out string text) ? long.Parse(text) : regionSize;
             long slicesPerRange = Math.Max(1, maxRange / sliceSize);
+            long slicesPerTransfer = Math.Max(1, Math.Min(slicesPerRange, region.MaxTransferSize / sliceSize));
 
             byte[] data = new byte[regionSize];
             if (type == DriverOperationType.BlankCheck || type == DriverOperationType.BlankCheckBeforeErase)
@@ -183,26 +185,32 @@ namespace DataIO.Viper.Host
                 DriverOperationType.Verify => region.Operations[2],
                 _ => region.BlankCheckOperation[0],
             };
-            for (long first = 0; first < region.SliceCount; first += slicesPerRange)
+            var producer = operation as IProduceData;
+            var consumer = operation as IConsumeData;
+            bool read = type == DriverOperationType.Read;
+            for (long rangeStart = 0; rangeStart < region.SliceCount; rangeStart += slicesPerRange)
             {
-                long count = Math.Min(slicesPerRange, region.SliceCount - first);
-                var slice = new MultiSlice(region.FirstSliceIndex + first, count, data.AsSpan((int)(first * sliceSize), (int)(count * sliceSize)).ToArray());
-                if (operation is IProduceData producer && type == DriverOperationType.Read)
+                long rangeEnd = Math.Min(rangeStart + slicesPerRange, region.SliceCount);
+                if (read) producer.BeginRange(region, region.FirstSliceIndex + rangeStart);
+                else consumer.BeginRange(region, region.FirstSliceIndex + rangeStart);
+                for (long first = rangeStart; first < rangeEnd; first += slicesPerTransfer)
                 {
-                    producer.BeginRange(region, slice.SliceOffset);
-                    producer.Read(slice);
-                    producer.EndRange();
-                    Array.Copy(slice.Data, 0, data, first * sliceSize, slice.Data.Length);
+                    long count = Math.Min(slicesPerTransfer, rangeEnd - first);
+                    var slice = new MultiSlice(region.FirstSliceIndex + first, count, data.AsSpan((int)(first * sliceSize), (int)(count * sliceSize)).ToArray());
+                    if (read)
+                    {
+                        producer.Read(slice);
+                        Array.Copy(slice.Data, 0, data, first * sliceSize, slice.Data.Length);
+                    }
+                    else
+                    {
+                        _hardware.SupplyHostData(slice.Data);
+                        consumer.BeginWrite(slice);
+                        consumer.EndWrite(slice);
+                    }
                 }
-                else
-                {
-                    var consumer = (IConsumeData)operation;
-                    consumer.BeginRange(region, slice.SliceOffset);
-                    _hardware.SupplyHostData(slice.Data);
-                    consumer.BeginWrite(slice);
-                    consumer.EndWrite(slice);
-                    consumer.EndRange();
-                }
+                if (read) producer.EndRange();
+                else consumer.EndRange();
             }
             if (type == DriverOperationType.Read)
             {

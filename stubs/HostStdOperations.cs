@@ -20,7 +20,7 @@ namespace AlgoDioBase.StdOperations
         public FlashOperationCrc32(string name, long numUserPages, IDictionary<string, string> regionFeature,
             IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand,
             SQspiCommandParameters programVerifyCommand, SQspiCommandParameters writeCommand)
-            : base(name, numUserPages, parameters.PageSize, 0, 0xFF, parameters.PageSize, false, 0, regionFeature)
+            : base(name, numUserPages, parameters.PageSize, 0, 0xFF, numUserPages * parameters.PageSize, false, 0, regionFeature)
         {
             Operations.Add(new FlashDataOperation(api, parameters, writeCommand, writeCommand, true, name));
             Operations.Add(new FlashDataOperation(api, parameters, readCommand, readCommand, false, name));

@@ -96,6 +96,7 @@ namespace AlgoApi
                     [0xE8] = (0xE7, 8, 0xFF, true),   // password, in the order it is sent
                     [0x43] = (0x41, 1, 0x00, false),  // non-volatile data learning register
                     [0x15] = (0x14, 4, 0x00, false),  // AutoBoot
+                    [0x17] = (0x16, 1, 0x00, false),  // bank address register
                 };
 
             private readonly SimulatedFlashChip _chip;

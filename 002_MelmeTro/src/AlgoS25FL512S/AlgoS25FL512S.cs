@@ -296,23 +296,23 @@ Advanced Sector Protection:
             int jobOp = Convert.ToInt32(JobProcessEnum);
 
             // We're running Write/Erase/Verify or Blank Check, else Read All
-            if (type == ExecutionFlowType.RunAfterApplyChanges)
+            if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
                 // Job value 0 means Program. Any other value runs Verify.
                 Parameters.JobOperation = jobOp == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 // The first two pre-region operations run for both Program and Verify.
-                queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[0]));
-                queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[1]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1]));
 
                 // Only Program needs PreRegions 2, 3 and 4
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // The SSR lock check, PPB unlock/clear and register setup run only before a
                     // Program.
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[2]));
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[3]));
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[4]));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2]));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3]));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4]));
                 }
 
                 int jobBceOp = Convert.ToInt32(JobBceProcessEnum);
@@ -320,23 +320,23 @@ Advanced Sector Protection:
                 // Blank Check if set in GUI
                 if (jobBceOp == 4) // 4 == Yes - Blank Check and erase; 3 == Yes - Always Erase; 2 == No - Regional erase if needed; 1 == No - Full Chip erase if needed
                 {
-                    // Regional Blank Check
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Blank, null!, enabledRegions));
+                    // Regional Blank Check, reported before the erase
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null!, enabledRegions));
                 }
 
                 // if we need/want to erase before programming region
                 if (jobBceOp == 4 || jobBceOp == 3 || jobBceOp == 1)
                 {
                     // Global Erase
-                    queue.Enqueue(new DriverOperation(DriverOperationType.EraseAll, EraseOperation));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 }
 
-                // Choices 4 and 3 queue both a global erase and a regional erase. Choice 1 only
-                // erases globally, and choice 2 only erases by region.
-                if (jobBceOp == 4 || jobBceOp == 3 || jobBceOp == 2) // 2 == regional erase
+                // Choices 4 and 3 queue both a global erase and a regional blank check. Choice 1
+                // only erases globally, and choice 2 only blank checks by region.
+                if (jobBceOp == 4 || jobBceOp == 3 || jobBceOp == 2) // 2 == regional blank check
                 {
-                    // Regional Erase
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, null!, enabledRegions));
+                    // Regional Blank Check
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null!, enabledRegions));
                 }
 
                 // With no regions enabled there is no write or read, but the pre- and post-region
@@ -347,30 +347,30 @@ Advanced Sector Protection:
                     switch (Parameters.JobOperation)
                     {
                         case JobOperation.Program:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.Write, null!, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null!, enabledRegions));
                             // Reads back each region right after writing it, so the written data
                             // is checked.
-                            queue.Enqueue(new DriverOperation(DriverOperationType.Read, null!, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null!, enabledRegions));
                             break;
 
                         case JobOperation.Verify:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.Read, null!, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null!, enabledRegions));
                             break;
                     }
                 }
 
             }
-            else if (type == ExecutionFlowType.RunBeforeReadAll)
+            else if (type == ExecutionFlowType.ReadFlow)
             {
                 // If Read All is being ran, and regions drivers properties are set, ensure we dump all regions else fail
                 Parameters.JobOperation = JobOperation.Read;
 
-                queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[0]));
-                queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[1]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1]));
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.ReadOtp, null!, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Read, null!, enabledRegions));
                 }
                 else
                 {
@@ -384,9 +384,9 @@ Advanced Sector Protection:
             {
                 // Read All queues every post-region operation, even disabled ones, so all
                 // registers get dumped.
-                if (operation.Enabled || type == ExecutionFlowType.RunBeforeReadAll)
+                if (operation.Enabled || type == ExecutionFlowType.ReadFlow)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Operation, operation));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, operation));
                 }
             }
 
@@ -395,6 +395,13 @@ Advanced Sector Protection:
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
+            int jobBceOp = Convert.ToInt32(JobBceProcessEnum);
+            // A verify-only job with an erase selected gets warning 200, which does not stop it.
+            if (Convert.ToInt32(JobProcessEnum) == 1 && (jobBceOp == 4 || jobBceOp == 3 || jobBceOp == 1))
+            {
+                errors.Add(new DriverValidationError(200, "Warning - BlankCheck/Erase Selection - An Erase operation is selected with a Verify Only job - Ignore this message if this is intentional"));
+            }
+
             bool error = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
 
             return error;

@@ -72,7 +72,7 @@ namespace MelmeTro.AlgoS25FL512S
 
 			switch(_parms.JobOperation)
 			{
-				case JobOperation.WritePart:
+				case JobOperation.Program:
                     SQspiCommandParameters srWriteCmd = new SQspiCommandParameters("Write Advanced Sector Protection Register",
                                                             0x2F,
                                                             1, 0, 1, 0, 0, 0,
@@ -91,12 +91,12 @@ namespace MelmeTro.AlgoS25FL512S
                     VerifyAspRegister();
                     break;
 
-                case JobOperation.VerifyPart:
+                case JobOperation.Verify:
 
                     VerifyAspRegister();
                     break;
 
-				case JobOperation.ReadPart:
+				case JobOperation.Read:
                     SQspiCommandParameters srReadCmd = new SQspiCommandParameters("Read Advanced Sector Protection Register",
                                                             (uint)_readAspRegCommand,
                                                             1, 0, 1, 0, 0, 0);

@@ -68,7 +68,7 @@ namespace MelmeTro.AlgoS25FL512S
 
             switch (_parms.JobOperation)
 			{
-				case JobOperation.WritePart:
+				case JobOperation.Program:
 
                     srRegCmd = new SQspiCommandParameters("Write AutoBoot Register",
                                                             (uint)_writeRegisterCommand,
@@ -86,12 +86,12 @@ namespace MelmeTro.AlgoS25FL512S
                     VerifyRegister();
                     break;
 
-                case JobOperation.VerifyPart:
+                case JobOperation.Verify:
 
                     VerifyRegister();
                     break;
 
-				case JobOperation.ReadPart:
+				case JobOperation.Read:
 
                     SQspiCommandParameters srReadAutoBootCmd = new SQspiCommandParameters("Read AutoBoot Register",
                                                             (uint)_readRegisterCommand,

@@ -65,7 +65,7 @@ namespace MelmeTro.AlgoS25FL512S
 
             switch (_parms.JobOperation)
 			{
-				case JobOperation.WritePart:
+				case JobOperation.Program:
 
                     srRegCmd = new SQspiCommandParameters("Write Data Learning Register",
                                                             0x43,
@@ -81,12 +81,12 @@ namespace MelmeTro.AlgoS25FL512S
                     VerifyDataLearningRegister();
                     break;
 
-                case JobOperation.VerifyPart:
+                case JobOperation.Verify:
 
                     VerifyDataLearningRegister();
                     break;
 
-				case JobOperation.ReadPart:
+				case JobOperation.Read:
 
                     srRegCmd = new SQspiCommandParameters("Read Data Learning Register", (uint)_readCommand, 1, 0, 1, 0, 0, 0);
                     byte[] results;

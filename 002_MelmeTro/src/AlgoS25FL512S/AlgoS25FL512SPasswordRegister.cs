@@ -70,7 +70,7 @@ namespace MelmeTro.AlgoS25FL512S
 		{
 			switch(_parms.JobOperation)
 			{
-				case JobOperation.WritePart:
+				case JobOperation.Program:
 
                     // i.e. If the passwords wirite word is obstensibly all 0x00's or 0xFF's 
                     //      after having been written already, then this routine should skip over 
@@ -107,14 +107,14 @@ namespace MelmeTro.AlgoS25FL512S
                     } // Password Protection Mode Enabled fence
                     break;
 
-				case JobOperation.VerifyPart:
+				case JobOperation.Verify:
                     if(!PasswordProtectionModeEnabled())
                     {
                         VerifyPasswordRegister();
                     }
                     break;
 
-				case JobOperation.ReadPart:
+				case JobOperation.Read:
 
                     if (!PasswordProtectionModeEnabled())
                     { 

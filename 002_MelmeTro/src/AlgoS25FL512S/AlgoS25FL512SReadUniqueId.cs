@@ -3,7 +3,6 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
@@ -47,7 +46,7 @@ namespace MelmeTro.AlgoS25FL512S
             
             // The 16 ID bytes come back in the out array, not in apiResponse, which only carries
             // pass or fail.
-            var apiResponse = _api.ReadDataFifo(qCommand, numPreCommandbits:0, numPreCommandBytesToDuplicate: 1, numBytesToRead: 16, out var spiIoExecuteStatus);
+            var apiResponse = _api.ReadDataFifo(qCommand, 0, 1, 16, out var spiIoExecuteStatus);
             if (apiResponse.Fail)
                 throw new ViperException(ErrorCodes.AlgoBasicFail, "Read Unique ID Error !!! ");
             // Assert

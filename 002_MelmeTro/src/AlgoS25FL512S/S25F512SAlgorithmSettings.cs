@@ -1,8 +1,6 @@
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.Driver.FpgaHardware;
-using DataIO.Viper.DriverInterface.Driver.ShmooTypes;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -64,10 +62,9 @@ namespace MelmeTro.AlgoS25FL512S
             if (slice.SliceOffset==0)
                 realIdx++;
 
-            // do/while runs the body at least once. When slice offset is 0 and NumberOfSlices is
-            // 1, the index is already 1 on entry, so page 1 is still checked even though it lies
-            // past the slice's page count.
-            do
+            // The loop stops at the slice's page count, so with slice offset 0 and one page
+            // nothing is read.
+            while (realIdx < slice.NumberOfSlices)
             {
                 // Device address is the absolute page number times the OTP page size. For example,
                 // with a 32-byte page, slice offset 2 and index 1 give address (1 + 2) * 32 = 96.
@@ -93,7 +90,7 @@ namespace MelmeTro.AlgoS25FL512S
                     throw new ViperException(ErrorCodes.DeviceInProtected, "OTP Memory - Check Log for more info.");
                 }                
                 realIdx++;
-            } while (realIdx < slice.NumberOfSlices);
+            }
         }
 
         public void EndWrite(IMultiSlice slice) { }
@@ -183,7 +180,7 @@ namespace MelmeTro.AlgoS25FL512S
             if (slice.SliceOffset == 0)
                 realIdx++;
 
-            do
+            while (realIdx < slice.NumberOfSlices)
             {
                 uint addr = (uint)((realIdx + slice.SliceOffset) * _parms.OtpPageSize);
                 byte[] data;
@@ -203,7 +200,7 @@ namespace MelmeTro.AlgoS25FL512S
                 }
 
                 realIdx++;
-            } while (realIdx < slice.NumberOfSlices);
+            }
 
         }
 
@@ -292,13 +289,11 @@ namespace MelmeTro.AlgoS25FL512S
 
             for (uint i = 0; i < dataSlice.NumberOfSlices; i++)
             {
-                // The same value is used as the device address and as the offset into the slice
-                // buffer. Reads therefore always start at device address 0, whatever the slice
-                // offset or the start computed in BeginRange. _startOffset is used only in the log
-                // line.
+                // index is the offset into the slice buffer; the device address adds the slice
+                // offset. _startOffset is used only in the log line.
                 var index = (uint)(i * _parms.OtpPageSize);
                 byte[] buffer;
-                var transaction = _api.ReadDataFifo(_readCommand, index, 1, (uint)_parms.OtpPageSize, out buffer);
+                var transaction = _api.ReadDataFifo(_readCommand, (uint)((i + dataSlice.SliceOffset) * _parms.OtpPageSize), 1, (uint)_parms.OtpPageSize, out buffer);
                 // The length check comes before the failure check, so a failed read that returns a
                 // short buffer is reported as a length error.
                 if (buffer.Length != (_parms.OtpPageSize))
@@ -435,12 +430,12 @@ namespace MelmeTro.AlgoS25FL512S
                     {
                         var readCommand = new SQspiCommandParameters("Read Region Lock Bits",
                                                                                    0x4B,
-                                                                                   numCmdBytes: 1,
-                                                                                   numAddrBytes: 1,
-                                                                                   numDataBits: 1,
-                                                                                   numAddrXfers: 3,
-                                                                                   numDataXfers: 0,
-                                                                                   numModeClks: 8);
+                                                                                   1,
+                                                                                   1,
+                                                                                   1,
+                                                                                   3,
+                                                                                   0,
+                                                                                   8);
 
                         byte[] deviceLockingBytes;
                         // Reads 4 bytes starting at address 0x10, which covers all four lock
@@ -458,17 +453,17 @@ namespace MelmeTro.AlgoS25FL512S
                         {
                             var writeCommand = new SQspiCommandParameters("Write Region Lock Bits",
                                                       0x42,
-                                                      numCmdBytes: 1,
-                                                      numAddrBytes: 1,
-                                                      numDataBits: 1,
-                                                      numAddrXfers: 3,
-                                                      numDataXfers: 0,
-                                                      numModeClks: 0,
-                                                      pollCmdByteOffset: 5,
-                                                      pollCmdBitOffset: 6,
-                                                      pollActiveMask: 0xFE,
-                                                      pollBusyBitOffset: 0,
-                                                      pollBusyState: 0xFF);
+                                                      1,
+                                                      1,
+                                                      1,
+                                                      3,
+                                                      0,
+                                                      0,
+                                                      5,
+                                                      6,
+                                                      0xFE,
+                                                      0,
+                                                      0xFF);
 
                             var txn = _api.WriteCmdFifoData(writeCommand, 0x10, _regionBytes, true, true);
 
@@ -487,17 +482,17 @@ namespace MelmeTro.AlgoS25FL512S
                         VerifyLockBytes();
                     }
                     break;
-                // Blank check only logs the current lock bytes. It never fails on their values.
-                case JobOperation.BlankCheck:
+                // Read only logs the current lock bytes. It never fails on their values.
+                case JobOperation.Read:
                     {
                         var readCommand = new SQspiCommandParameters("Read Region Lock Bits",
                                                                                    0x4B,
-                                                                                   numCmdBytes: 1,
-                                                                                   numAddrBytes: 1,
-                                                                                   numDataBits: 1,
-                                                                                   numAddrXfers: 3,
-                                                                                   numDataXfers: 0,
-                                                                                   numModeClks: 8);
+                                                                                   1,
+                                                                                   1,
+                                                                                   1,
+                                                                                   3,
+                                                                                   0,
+                                                                                   8);
 
                         byte[] deviceLockingBytes;
                         var command = _api.ReadDataFifo(readCommand, 0x10, 1, 0x04, out deviceLockingBytes);
@@ -525,12 +520,12 @@ namespace MelmeTro.AlgoS25FL512S
         {
             var readCommand = new SQspiCommandParameters("Read Region Lock Bits",
                                                                       0x4B,
-                                                                      numCmdBytes: 1,
-                                                                      numAddrBytes: 1,
-                                                                      numDataBits: 1,
-                                                                      numAddrXfers: 3,
-                                                                      numDataXfers: 0,
-                                                                      numModeClks: 8);
+                                                                      1,
+                                                                      1,
+                                                                      1,
+                                                                      3,
+                                                                      0,
+                                                                      8);
 
             byte[] deviceLockingBytes;
 
@@ -626,12 +621,12 @@ namespace MelmeTro.AlgoS25FL512S
             var readAspCommand = new SQspiCommandParameters(
                     "Read ASP Register",
                     0x2B,
-                    numCmdBytes: 1,
-                    numAddrBytes: 0,
-                    numDataBits: 1,
-                    numAddrXfers: 0,
-                    numDataXfers: 0,
-                    numModeClks: 0);
+                    1,
+                    0,
+                    1,
+                    0,
+                    0,
+                    0);
 
             // The transaction result is discarded, so a failed read is not reported here.
             // aspData[0] is used as returned.
@@ -648,17 +643,17 @@ namespace MelmeTro.AlgoS25FL512S
                 var unlockPasswordCommand = new SQspiCommandParameters(
                     "Password Unlock",
                     0xE9,
-                    numCmdBytes: 1,
-                    numAddrBytes: 0,
-                    numDataBits: 1,
-                    numAddrXfers: 0,
-                    numDataXfers: 0,
-                    numModeClks: 0,
-                    pollCmdByteOffset: 5,
-                    pollCmdBitOffset: 6,
-                    pollActiveMask: 0xFC,
-                    pollBusyBitOffset: 0,
-                    pollBusyState: 0xBF);
+                    1,
+                    0,
+                    1,
+                    0,
+                    0,
+                    0,
+                    5,
+                    6,
+                    0xFC,
+                    0,
+                    0xBF);
 
                 var result = _api.WriteCmdFifoData(unlockPasswordCommand, 0, pwd, true, true);
                 if (result.Fail)
@@ -668,17 +663,17 @@ namespace MelmeTro.AlgoS25FL512S
             }
 
             var clearPpbCommand = new SQspiCommandParameters("Clear PPB", 0xE4,
-                                                    numCmdBytes: 1,
-                                                    numAddrBytes: 0,
-                                                    numDataBits: 0,
-                                                    numAddrXfers: 0,
-                                                    numDataXfers: 0,
-                                                    numModeClks: 0,
-                                                    pollCmdByteOffset: 5,
-                                                    pollCmdBitOffset: 6,
-                                                    pollActiveMask: 0xFC,
-                                                    pollBusyBitOffset: 0,
-                                                    pollBusyState: 0xBF);
+                                                    1,
+                                                    0,
+                                                    0,
+                                                    0,
+                                                    0,
+                                                    0,
+                                                    5,
+                                                    6,
+                                                    0xFC,
+                                                    0,
+                                                    0xBF);
             // PPB clear carries no data bytes. The command is sent and then polled until the
             // device is no longer busy.
             var clearPbbStatus = _api.WriteCmdFifoData(clearPpbCommand, 0, Array.Empty<byte>(), true, true);

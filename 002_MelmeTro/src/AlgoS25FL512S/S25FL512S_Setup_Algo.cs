@@ -1,5 +1,4 @@
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
@@ -118,7 +117,7 @@ namespace MelmeTro.AlgoS25FL512S
             {
                 case JobOperation.Program:
                     /* Read Configuration Register 1,  We need to mask the user input to only program new values */
-                    query = new SQspiCommandParameters("Read Configuration Register", ReadCommand.ReadConfigurationRegister, 1, 0, 1, 0U, 0U, 0U, 0U);
+                    query = new SQspiCommandParameters("Read Configuration Register", ReadCommand.ReadConfigurationRegister, 1, 0, 1, 0U, 0U, 0U);
                     response = _api.ReadDataFifo(query, 0, 1, 1, out var cr1);
                     // Bits 0x28 of the current CR1 are kept as the device reports them, whatever
                     // the user value holds there, and only the remaining user bits are added.
@@ -545,7 +544,7 @@ namespace MelmeTro.AlgoS25FL512S
         /// </summary>
         public static long PpbRegistersCount(long sizeInBytes, S25XSectorStructureType sectorSetup, S25XSectorSize sectorSize)
         {
-            if (sectorSetup == S25XSectorStructureType.Uniform)
+            if (sectorSetup == S25XSectorStructureType.UniformSectors)
             {
                 return sizeInBytes / (uint)sectorSize;
             }
@@ -821,13 +820,13 @@ namespace MelmeTro.AlgoS25FL512S
             // Bits 0x2C (CR1 bits 5, 3 and 2) are carried into the clear value instead of being
             // cleared, both from the device and from the reference. Example: device 0x24 and
             // reference 0x08 turn a clear value of 0x00 into 0x2C.
-            _configRegClearValue |= (byte)(cr1[0] & 0x2C);
-            _configRegClearValue |= (byte)(_parms.Ref.ConfigReg1 & 0x2C);
-            Logger.Info("Config Register clear value: {0}", _configRegClearValue.ToString("X2"));
+            byte configRegClearValue = (byte)(_configRegClearValue | (cr1[0] & 0x2C));
+            configRegClearValue |= (byte)(_parms.Ref.ConfigReg1 & 0x2C);
+            Logger.Info("Config Register clear value: {0}", configRegClearValue.ToString("X2"));
 
             // Write Value
             query = new SQspiCommandParameters("Write Status and Configuration Register", WriteCommand.WriteRegister_0x01, 1, 0, 1, 0U, 0U, 0U, 5U, 6U, 0xFCU, 0U, 0xBFU);
-            response = _api.WriteCmdFifoData(query, 0, new byte[2] { _statusRegClearValue, _configRegClearValue }, true, true);
+            response = _api.WriteCmdFifoData(query, 0, new byte[2] { _statusRegClearValue, configRegClearValue }, true, true);
             if (response.Fail)
             {
                 throw new ViperException((ErrorCodes)6, string.Format(" Failed to write Status and Configuration Register - Status: {0:X}  ",
@@ -849,10 +848,10 @@ namespace MelmeTro.AlgoS25FL512S
             // Mask 0xD3 is the complement of 0x2C, so this check covers only the bits that were
             // actually cleared. The carried bits 5, 3 and 2 are checked separately in
             // VerifyOtpBits.
-            if ((_configRegClearValue & 0xD3) != (returnValues[0] & 0xD3))
+            if ((configRegClearValue & 0xD3) != (returnValues[0] & 0xD3))
             {
                 throw new ViperException((ErrorCodes)11, string.Format("Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{0:X} - Actual:0x{1:X} ",
-                    (_configRegClearValue & 0xD3), (returnValues[0] & 0xD3)));
+                    (configRegClearValue & 0xD3), (returnValues[0] & 0xD3)));
             }
             VerifyOtpBits();
         }

@@ -9,7 +9,6 @@ using AlgoApi;
 using ViperExceptions;
 using AlgoFoundation;
 using DataIO.Logger;
-using ViperUtilities;
 using System.Collections.ObjectModel;
 
 namespace MelmeTro.AlgoS25FL512S

@@ -2,8 +2,7 @@ using AlgoApi;
 using MelmeTro.AlgoS25FL512S;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverBase;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -11,7 +10,7 @@ using ViperExceptions;
 
 namespace MelmeTro.AlgoS25FLxxS
 {
-    public class AlgoS25FLxxS: AlgoS25FL512S
+    public class AlgoS25FLxxS: AlgoS25FL512S.AlgoS25FL512S
     {
         public bool UniformSectors { get; set; }
 
@@ -108,7 +107,7 @@ The TBPROT & TBPARM bits must not be programmed after programming or erasing is 
             // The PPB count is computed from the total byte size (32768 x 512 = 16777216 with
             // uniform sectors) and the same sector layout later passed to the algorithm settings.
             // Both places must change together.
-            long numPpbRegisters = AlgoS25FL512SPpbSettings.PpbRegistersCount(NumUserPages * PageSize, UniformSectors ? S25XSectorStructureType.Uniform : S25XSectorStructureType.BottomHybridConfiguration, UniformSectors ? S25XSectorSize.Sectors256Kb : S25XSectorSize.Sectors64Kb);
+            long numPpbRegisters = AlgoS25FL512SPpbSettings.PpbRegistersCount(NumUserPages * PageSize, UniformSectors ? S25XSectorStructureType.UniformSectors : S25XSectorStructureType.BottomHybridConfiguration, UniformSectors ? S25XSectorSize.Sectors256Kb : S25XSectorSize.Sectors64Kb);
             FootNotes += @"    In the devices default state a Persistent Protection bit register is assigned to each 64KB block in memory with the exception of the BOTTOM
     128KB's which is divided into 32 4KB sectors.
     
@@ -208,7 +207,7 @@ The TBPROT & TBPARM bits must not be programmed after programming or erasing is 
                 ConfigurationRegisterMask = 0xEE,
                 Support4ByteAddressing = false,
                 SectorSize = UniformSectors ? S25XSectorSize.Sectors256Kb : S25XSectorSize.Sectors64Kb,
-                SectorSetup = UniformSectors ? S25XSectorStructureType.Uniform : S25XSectorStructureType.BottomHybridConfiguration
+                SectorSetup = UniformSectors ? S25XSectorStructureType.UniformSectors : S25XSectorStructureType.BottomHybridConfiguration
             };
 
             // This must run before the Write Bar and SSR lock-bit operations below are created,
@@ -264,88 +263,87 @@ The TBPROT & TBPARM bits must not be programmed after programming or erasing is 
         {
             Queue<DriverOperation> driverOpQueue = new Queue<DriverOperation>();
 
-            // A JobProcessEnum value of 0 selects the erase/program path. Any other value falls to
-            // blank check plus verify only.
+            // A JobProcessEnum value of 0 selects the program path. Any other value runs verify
+            // only.
             int jobOperationInt = System.Convert.ToInt32(this.JobProcessEnum);
 
             //Update the driver operation order listed below:
-            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.EnabledCheckIdOperation, PreRegionOperations[0], null));  //Identification
+            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));  //Identification
 
-            // Identification and Write BAR are queued for every flow type, including ReadStatus,
-            // before any flow-specific step.
-            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.EnabledCheckIdOperation, PreRegionOperations[4], null));  //Write Bar
+            // Identification and Write BAR are queued for every flow type, including the read
+            // flow, before any flow-specific step.
+            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4], null));  //Write Bar
 
-            if (type == ExecutionFlowType.RunFlow)
+            if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
-                Parameters.JobOperation = JobOperation.BlankCheckOperation;
+                Parameters.JobOperation = JobOperation.Verify;
                 if (jobOperationInt == 0)
-                    Parameters.JobOperation = JobOperation.EraseOperation;
+                    Parameters.JobOperation = JobOperation.Program;
 
                 int jobBceOperationInt = System.Convert.ToInt32(this.JobBceProcessEnum);
 
-                driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.EnabledCheckIdOperation, PreRegionOperations[1], null));  //Read ID
-                if (Parameters.JobOperation == JobOperation.EraseOperation)
+                driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));  //Read ID
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    // PPB unlock and status/config setup run only on the erase path. A verify-only
+                    // PPB unlock and status/config setup run only on the program path. A verify-only
                     // job leaves protection and registers untouched.
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.EnabledCheckIdOperation, PreRegionOperations[2], null));  //Unlock and Clear PPB
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.EnabledCheckIdOperation, PreRegionOperations[3], null));  //Status Config
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));  //Unlock and Clear PPB
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));  //Status Config
                 }
 
                 // BCE choices 2, 3 and 4 blank-check region 1 before any erase runs.
                 if (jobBceOperationInt == 4 || jobBceOperationInt == 3 || jobBceOperationInt == 2)
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckOperation, null, new int[] { 1 }));
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 1 }));
 
                 // Choice 4 resets device status and erases only when region 0 is enabled. Without
                 // region 0 it is a blank check only.
                 if (jobBceOperationInt == 4 && enabledRegions != null && enabledRegions.Contains(0))
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.ResetDeviceStatusOperation, null, new int[] { 0 }));
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null, new int[] { 0 }));
 
                 // Choices 1 and 3 always erase, choice 4 erases only as above, and choice 2 never
                 // erases. The erase is a single pass/fail step over the whole device.
                 if ((jobBceOperationInt == 4 && enabledRegions != null && enabledRegions.Contains(0)) || jobBceOperationInt == 3 || jobBceOperationInt == 1) //Bulk erase if chosen or need erase region 0
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.SingleOperationPassFail, EraseOperation, null));
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
 
                 // Region 0 is blank-checked after the optional erase, so an erase choice is
                 // checked against its result.
                 if (jobBceOperationInt == 4 || jobBceOperationInt == 3 || jobBceOperationInt == 2)
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckOperation, null, new int[] { 0 }));
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));
 
-                // In RunFlow, a null or empty region list simply skips program and verify.
-                // ReadStatus throws in the same case instead.
+                // In the program and verify flow, a null or empty region list simply skips program
+                // and verify. The read flow throws in the same case instead.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     switch (Parameters.JobOperation)
                     {
-                        case JobOperation.EraseOperation:
-                            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramDataOperation, null, enabledRegions));
-                            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyDataOperation, null, enabledRegions));
+                        case JobOperation.Program:
+                            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case JobOperation.BlankCheckOperation:
-                            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyDataOperation, null, enabledRegions));
+                        case JobOperation.Verify:
+                            driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
 
             }
-            else if (type == ExecutionFlowType.ReadStatus)
+            else if (type == ExecutionFlowType.ReadFlow)
             {
-                // NoOperation marks this flow as read-only for operations that inspect
-                // JobOperation.
-                Parameters.JobOperation = JobOperation.NoOperation;
+                // Read marks this flow as read-only for operations that inspect JobOperation.
+                Parameters.JobOperation = JobOperation.Read;
                 if (enabledRegions != null && enabledRegions.Length > 0)
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.UploadOperation, null, enabledRegions));
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 else
                     throw new ViperException(ErrorCodes.InternalEngineException, "ConstructOperationQueue has been called without a region enabled.");
             }
 
             foreach (var postOp in PostRegionOperations)
             {
-                // For ReadStatus, every post-region operation is queued even when disabled, so all
-                // registers are read back.
-                if (postOp.Enabled || type == ExecutionFlowType.ReadStatus)
+                // For the read flow, every post-region operation is queued even when disabled, so
+                // all registers are read back.
+                if (postOp.Enabled || type == ExecutionFlowType.ReadFlow)
                 {
-                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.EnabledCheckIdOperation, postOp, null));
+                    driverOpQueue.Enqueue(new DriverOperation(DriverOperationType.Run, postOp, null));
                 }
             }
 

@@ -1,7 +1,6 @@
 using AlgoApi;
 using MelmeTro.AlgoS25FL512S;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.DA;
+using DataIO.Logger;
 using System;
 using ViperExceptions;
 
@@ -9,7 +8,7 @@ namespace MelmeTro.AlgoS25FLxxS
 {
     public class AlgoS25FLxxSData
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         protected IAlgoFpgaV04 _api;
         protected AlgoS25FL512SAlgorithmSettings _parms;
 

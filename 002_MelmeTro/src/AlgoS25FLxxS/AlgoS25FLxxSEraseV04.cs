@@ -1,8 +1,8 @@
 using AlgoApi;
 using MelmeTro.AlgoS25FL512S;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.DA;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using AlgoFoundation;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using ViperExceptions;
@@ -12,7 +12,7 @@ namespace MelmeTro.AlgoS25FLxxS
     [Serializable]
     public class AlgoS25FLxxSEraseV04 : IRun
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private AlgoFpgaApiv04 _api;
         private AlgoS25FL512SAlgorithmSettings _parms;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
@@ -10,7 +9,6 @@ using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ViperExceptions;
-using MelmeTro.AlgoS25FS512S;
 using MelmeTro.AlgoS25FL512S;
 
 namespace MelmeTro.AlgoS25FLxxS
@@ -59,10 +57,10 @@ namespace MelmeTro.AlgoS25FLxxS
                     VerifyLockBytes();
                     break;
 
-                case JobOperation.Test:
+                case JobOperation.Read:
                     // Reads four bytes starting at lock byte address 0x10. The values are only
                     // logged, and the device is not changed.
-                    var cmd = AlgoS25FS512SData.GetCommandByteArray(0x4B, 0x10, _parms.Support4ByteAddressing, true);
+                    var cmd = AlgoS25FLxxSData.GetCommandByteArray(0x4B, 0x10, _parms.Support4ByteAddressing, true);
                     var resp = _api.ReadSpecialMemory(cmd, 4, 4, 8, 1);
                     Logger.Info("Lock byte value at address 0x{0:X} - 0x:{1:X}", 0x10, resp.ResponseData[0]);
                     Logger.Info("Lock byte value at address 0x{0:X} - 0x:{1:X}", 0x11, resp.ResponseData[1]);
@@ -78,7 +76,7 @@ namespace MelmeTro.AlgoS25FLxxS
         /// </summary>
         private void VerifyLockBytes()
         {
-            var cmd = AlgoS25FS512SData.GetCommandByteArray(0x4B, 0x10, _parms.Support4ByteAddressing, true);
+            var cmd = AlgoS25FLxxSData.GetCommandByteArray(0x4B, 0x10, _parms.Support4ByteAddressing, true);
             var resp = _api.ReadSpecialMemory(cmd, 4, 4, 8, 1);
             // The configured feature value is cast to byte, so only its low eight bits take part
             // in the comparison.
@@ -127,7 +125,7 @@ namespace MelmeTro.AlgoS25FLxxS
                 Console.WriteLine("Write Enable Command Failed Status Value = {0}", response);
             }
 
-            var cmd = AlgoS25FS512SData.GetCommandByteArray(0x42, 0x10, _parms.Support4ByteAddressing);
+            var cmd = AlgoS25FLxxSData.GetCommandByteArray(0x42, 0x10, _parms.Support4ByteAddressing);
             _api.WriteSpecialMemory(cmd,
                                     new byte[] { (byte)_parms.Ref.SecureSiliconRegionV04.OtpLockBits0X10.Value,
                                                  (byte)_parms.Ref.SecureSiliconRegionV04.OtpLockBits0X11.Value, 

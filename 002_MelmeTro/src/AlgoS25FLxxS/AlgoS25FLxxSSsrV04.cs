@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using AlgoApi;
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;

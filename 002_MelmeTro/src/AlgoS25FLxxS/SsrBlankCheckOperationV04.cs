@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoApi;
 using AlgoFoundation;
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.SpecialFeature;

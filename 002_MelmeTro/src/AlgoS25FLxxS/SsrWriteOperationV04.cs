@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
