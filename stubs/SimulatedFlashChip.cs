@@ -96,7 +96,6 @@ namespace AlgoApi
                     [0xE8] = (0xE7, 8, 0xFF, true),   // password, in the order it is sent
                     [0x43] = (0x41, 1, 0x00, false),  // non-volatile data learning register
                     [0x15] = (0x14, 4, 0x00, false),  // AutoBoot
-                    [0x17] = (0x16, 1, 0x00, false),  // bank address register
                 };
 
             private readonly SimulatedFlashChip _chip;
@@ -111,6 +110,7 @@ namespace AlgoApi
             private byte _errors;
             private bool _writeEnabled;
             private bool _passwordUnlocked;
+            private byte _bankAddress;
 
             public Die(SimulatedFlashChip chip, long sizeBytes, int index)
             {
@@ -178,6 +178,8 @@ namespace AlgoApi
                         return _statusConfig[2];
                     case 0x33:
                         return _statusConfig[3];
+                    case 0x16:
+                        return _bankAddress;
                     case 0x4B:
                         return address < UniqueId.Length ? UniqueId[address] : _otp[address % _otp.Length];
                     case 0x48:
@@ -203,6 +205,9 @@ namespace AlgoApi
                         return;
                     case 0x30:
                         _errors = 0;
+                        return;
+                    case 0x17:
+                        _bankAddress = data[0];
                         return;
                 }
 

@@ -1,0 +1,220 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using AlgoApi;
+using DataIO.Viper.Host;
+using MelmeTro.AlgoS25FL512S;
+using Xunit;
+
+namespace MelmeTro.Tests
+{
+    public class S25FL512STests : FlsTests<AlgoS25FL512S.AlgoS25FL512S>
+    {
+        [Fact]
+        public void SsrLockBitsAreProgrammedVerifiedReadAndCheckedBeforeProgramming()
+        {
+            void Lock(AlgoS25FL512S.AlgoS25FL512S a) => Set(a, "Enabled", true, "RegionLockBits0X10", (byte)0xFD);
+            Assert.True(_bench.Run(HostStep.Program, Ssr(), settings: Lock).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Lock).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "Enabled", true)).Passed);
+            Assert.Contains("Secure Silicon Region Locking Bits (0x10-0x13): FD FF FF FF", ReadLog());
+
+            JobResult refused = _bench.Run(HostStep.Program, regions: new int[0]);
+            Assert.False(refused.Passed);
+            Assert.Contains("Unable to write already programmed OTP Bit", refused.Steps.Last());
+            Assert.False(_bench.Run(HostStep.Program, Ssr(), settings: Lock).Passed);
+        }
+    }
+
+    public class S25FLxxSTests : FlsTests<AlgoS25FLxxS.AlgoS25FLxxS>
+    {
+        [Fact]
+        public void SsrLockBitsAreProgrammedVerifiedAndRead()
+        {
+            void Lock(AlgoS25FLxxS.AlgoS25FLxxS a)
+            {
+                ((AlgoS25FLxxS.AlgoS25FLxxSSsrV04)a.SecureSiliconRegionV04).SsrLockBitProgrammingEnabled = true;
+                ((AlgoS25FLxxS.AlgoS25FLxxSSsrV04)a.SecureSiliconRegionV04).OtpLockBits0X10.Value = 0xFD;
+            }
+            Assert.True(_bench.Run(HostStep.Program, Ssr(), settings: Lock).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Lock).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0],
+                settings: a => ((AlgoS25FLxxS.AlgoS25FLxxSSsrV04)a.SecureSiliconRegionV04).SsrLockBitProgrammingEnabled = true).Passed);
+            Assert.Equal(0xFD, _bench.Run(HostStep.Read, regions: new[] { 1 }).RegionData[1][0x10]);
+            Assert.False(_bench.Run(HostStep.Program, Ssr()).Passed);
+        }
+
+        [Fact]
+        public void BankAddressRegisterIsWrittenBeforeTheRegions()
+        {
+            JobResult result = _bench.Run(HostStep.Program, Ssr());
+            Assert.True(result.Passed);
+            Assert.True(result.Steps.FindIndex(s => s.StartsWith("Run") && s.Contains("Clear Device Register")) < result.Steps.FindIndex(s => s.StartsWith("Program")));
+            Assert.Equal(new byte[] { 0x80 }, _bench.Hardware.Chip.Read(0x16, 0, 1));
+        }
+    }
+
+    /// <summary>
+    /// The jobs of the S25FL512S and of the algorithms built on its operations.
+    /// </summary>
+    public abstract class FlsTests<TAlgorithm> where TAlgorithm : AlgoS25FL512S.AlgoS25FL512S, new()
+    {
+        protected readonly Bench<TAlgorithm> _bench = new Bench<TAlgorithm>(ChipFamily.FlS);
+        protected readonly byte[] _ssr = Bench<TAlgorithm>.Pattern(1024, 3);
+        private readonly byte[] _image = Bench<TAlgorithm>.Pattern(0x30000, 4);
+        private static readonly byte[] Password = { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88 };
+
+        protected static void Set(TAlgorithm algorithm, params object[] pairs)
+        {
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                if (algorithm.GetType().GetProperty((string)pairs[i]) is { } property) property.SetValue(algorithm, pairs[i + 1]);
+                Bench<TAlgorithm>.Set(algorithm, (string)pairs[i], pairs[i + 1]);
+            }
+        }
+
+        protected Dictionary<int, byte[]> Ssr() => new Dictionary<int, byte[]> { [1] = _ssr };
+
+        private Dictionary<int, byte[]> Flash(byte[] image) => new Dictionary<int, byte[]> { [0] = image };
+
+        protected string ReadLog()
+        {
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
+            Assert.True(_bench.Run(HostStep.Read, regions: new[] { 1 }).Passed);
+            Trace.Listeners.Remove(listener);
+            return log.ToString();
+        }
+
+        private static void PasswordMode(TAlgorithm a) => Set(a, "Password", Password, "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PasswordProtectionMode);
+
+        [Fact]
+        public void IdCheckAndUniqueId()
+        {
+            JobResult result = _bench.Run(HostStep.Verify, regions: new int[0]);
+            Assert.True(result.Passed);
+            Assert.Contains(string.Join(" ", _bench.Hardware.Chip.UniqueId().Select(b => b.ToString("X2"))), result.DeviceInfo);
+
+            var other = new Bench<TAlgorithm>(ChipFamily.FlS, new byte[] { 0x01, 0x60, 0x17 });
+            JobResult wrong = other.Run(HostStep.Program, Flash(_image));
+            Assert.False(wrong.Passed);
+            Assert.Contains("Device ID", wrong.Steps.Single(s => s.Contains("FAILED")));
+        }
+
+        [Fact]
+        public void FlashIsProgrammedVerifiedAndRead()
+        {
+            Assert.True(_bench.Run(HostStep.Program, Flash(_image)).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, Flash(_image)).Passed);
+            byte[] other = (byte[])_image.Clone();
+            other[0x2FFFF] ^= 0x80;
+            Assert.False(_bench.Run(HostStep.Verify, Flash(other)).Passed);
+            Assert.Equal(_image, _bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0].Take(_image.Length));
+        }
+
+        [Fact]
+        public void EraseAndBlankChecks()
+        {
+            Assert.True(_bench.Run(HostStep.Program, Flash(_image), bce: 2).Passed);
+            JobResult notBlank = _bench.Run(HostStep.Program, Flash(_image), bce: 2);
+            Assert.False(notBlank.Passed);
+            Assert.StartsWith("BlankCheck            Flash: FAILED", notBlank.Steps.Last());
+
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], bce: 1).Passed);
+            Assert.True(Bench<TAlgorithm>.Blank(_bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0]));
+
+            Assert.True(_bench.Run(HostStep.Program, Flash(_image), bce: 3).Passed);
+            JobResult four = _bench.Run(HostStep.Program, Flash(_image), bce: 4);
+            Assert.True(four.Passed);
+            Assert.Contains(four.Steps, s => s.StartsWith("BlankCheckBeforeErase Flash: not blank"));
+            Assert.True(four.Steps.FindIndex(s => s.StartsWith("Erase")) < four.Steps.FindIndex(s => s.StartsWith("BlankCheck            Flash: ok")));
+        }
+
+        [Fact]
+        public void SecureSiliconRegionIsProgrammedVerifiedReadAndBlankChecked()
+        {
+            Assert.True(_bench.Run(HostStep.Program, Ssr(), bce: 2).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, Ssr()).Passed);
+            byte[] other = (byte[])_ssr.Clone();
+            other[31 * 32] ^= 0x01;
+            Assert.False(_bench.Run(HostStep.Verify, new Dictionary<int, byte[]> { [1] = other }).Passed);
+            Assert.Equal(_ssr.Skip(32), _bench.Run(HostStep.Read, regions: new[] { 1 }).RegionData[1].Skip(32));
+            JobResult notBlank = _bench.Run(HostStep.Program, Ssr(), bce: 2);
+            Assert.False(notBlank.Passed);
+            Assert.StartsWith("BlankCheck            Secure Silicon Region: FAILED", notBlank.Steps.Last());
+        }
+
+        [Fact]
+        public void PasswordUnlockPpbClearAndRegistersClearedBeforeProgramming()
+        {
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0],
+                settings: a => { PasswordMode(a); Set(a, "Enabled", true, "PersistentProtectionBits", "3", "StatusReg", (byte)0x1C); }).Passed);
+            Assert.False(_bench.Run(HostStep.Program, regions: new int[0],
+                settings: a => { PasswordMode(a); Set(a, "Password", new byte[8]); }).Passed);
+            JobResult result = _bench.Run(HostStep.Program, regions: new int[0],
+                settings: a => { PasswordMode(a); a.PostRegionOperations.ForEach(op => op.Enabled = false); });
+            Assert.True(result.Passed);
+            Assert.Contains("Run                   Device Setup: ok", result.Steps);
+
+            ReadLog();
+            Assert.Equal(0x00, _bench.Last.StatusReg);
+            Assert.Equal(0x02, _bench.Last.ConfigReg1 & 0x02);
+        }
+
+        [Fact]
+        public void StatusAndConfigurationRegistersAreSetVerifiedAndRead()
+        {
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: a => { a.StatusReg = 0x1C; a.ConfigReg1 = 0x02; }).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { a.StatusReg = 0x1C; a.ConfigReg1 = 0x02; }).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { a.StatusReg = 0x0C; a.ConfigReg1 = 0x02; }).Passed);
+            ReadLog();
+            Assert.Equal(0x1C, _bench.Last.StatusReg);
+            Assert.Equal(0x02, _bench.Last.ConfigReg1);
+        }
+
+        [Fact]
+        public void PpbProtectionFromARangeString()
+        {
+            void Protect(TAlgorithm a) => Set(a, "Enabled", true, "PersistentProtectionBits", "13,22-27");
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: Protect).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Protect).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "Enabled", true, "PersistentProtectionBits", "13,22-26")).Passed);
+
+            JobResult bad = _bench.Run(HostStep.Program, regions: new int[0], settings: a => Set(a, "PersistentProtectionBits", "13,2x"));
+            Assert.False(bad.Passed);
+            Assert.Contains(bad.ValidationErrors, e => e.Code == 200 && e.Message.Contains("x"));
+            Assert.Empty(bad.Steps);
+        }
+
+        [Fact]
+        public void PasswordAspDataLearningAndAutoBootRegisters()
+        {
+            byte learning = (byte)(0x40 + typeof(TAlgorithm).Name.Length);
+            void Registers(TAlgorithm a) => Set(a, "Password", Password, "DataLearningRegister", learning, "AutoBootReg", new byte[] { 1, 2, 3, learning },
+                "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PersistentProtectionMode);
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: Registers).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Registers).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { Registers(a); Set(a, "DataLearningRegister", (byte)0x55); }).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { Registers(a); Set(a, "AutoBootReg", new byte[4]); }).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0],
+                settings: a => { Registers(a); Set(a, "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PasswordProtectionMode); }).Passed);
+
+            string log = ReadLog();
+            object post(string property) => _bench.Last.PostRegionOperations.Select(op => op.GetType().GetProperty(property)?.GetValue(op)).First(v => v != null);
+            Assert.Equal(Password, post("Password"));
+            Assert.Equal(learning, post("DataLearningRegister"));
+            Assert.Contains($"Read - AutoBoot Register - Bit:[31-0]: 01-02-03-{learning:X2}", log);
+            Assert.Contains("Read - Advanced Sector Protection Register (Protection Type Mode): 0xFD", log);
+        }
+
+        [Fact]
+        public void VerifyOnlyWithEraseSelectedWarns()
+        {
+            JobResult result = _bench.Run(HostStep.Verify, regions: new int[0], bce: 3);
+            Assert.Contains(result.ValidationErrors, e => e.Code == 200 && e.Message.StartsWith("Warning"));
+            Assert.True(result.Passed);
+        }
+    }
+}
