@@ -7,6 +7,24 @@ using AlgoFoundation;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 
+namespace AlgoBase
+{
+    /// <summary>
+    /// Device facts of one job for CollectDeviceInfo: what identifies the device and its status.
+    /// </summary>
+    public class AlgoFpgaDeviceInfo<TIdentity, TStatus>
+    {
+        public AlgoFpgaDeviceInfo(TIdentity deviceIdentity, TStatus deviceStatus)
+        {
+            DeviceIdentity = deviceIdentity;
+            DeviceStatus = deviceStatus;
+        }
+
+        public TIdentity DeviceIdentity { get; }
+        public TStatus DeviceStatus { get; }
+    }
+}
+
 namespace AlgoDioBase
 {
     /// <summary>
@@ -56,6 +74,7 @@ namespace AlgoDioBase
         public object JobBceProcessEnum { get; set; }
 
         public AlgoDioBase.StdOperations.FlashOperationCrc32 FlashCrc32 { get; set; }
+        public AlgoDioBase.StdOperations.FlashOperation Flash { get; set; }
         public List<MemoryRegionV4> MemoryRegions { get; } = new List<MemoryRegionV4>();
         public IRun PowerUp { get; set; }
         public IRun PowerDown { get; set; }

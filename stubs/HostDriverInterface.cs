@@ -132,6 +132,15 @@ namespace DataIO.Viper.DriverInterface.Driver
     }
 
     /// <summary>
+    /// Validation codes by category, another spelling of the int code.
+    /// </summary>
+    public static class ValidationCategory
+    {
+        public const int Error = 200;
+        public const int RangeError = 201;
+    }
+
+    /// <summary>
     /// Who may change a setting; a label the host shows, spelled differently from file to file.
     /// </summary>
     [Flags]
@@ -153,6 +162,12 @@ namespace DataIO.Viper.DriverInterface.Driver
         All = 8192,
         Environment = 16384,
         Algorithm = 32768,
+        Public = 65536,
+        Confidential = 131072,
+        Intermediate = 262144,
+        RW = 524288,
+        RUN = 1048576,
+        READ_ONLY = 2097152,
     }
 
     /// <summary>
@@ -180,12 +195,18 @@ namespace DataIO.Viper.DriverInterface.Driver
         List = 65536,
         ComboBox = 131072,
         Basic = 262144,
+        AsciiHexBox = 524288,
+        Visible = 1048576,
+        Hidden = 2097152,
+        SPECIAL = 4194304,
+        REGULAR = 8388608,
     }
 
     public enum Condition
     {
         Equals,
         EqualTo,
+        EQUAL_TO,
     }
 
     public enum VoltageLevel
@@ -195,6 +216,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         V3_3 = 330,
         V_3_3 = 330,
         IoLevelx33 = 330,
+        Volt3_30 = 330,
+        SW33 = 330,
     }
 
     public enum ClockFrequency
@@ -204,6 +227,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         SpiClk40MHz,
         Mhz100,
         MaxSerialDesiredHz,
+        Mhz108,
+        FIXED_12MHZ,
     }
 
     /// <summary>

@@ -15,9 +15,9 @@ namespace AlgoDioBase.StdOperations
     /// The main flash array as one region of numUserPages pages: program with writeCommand, read with
     /// readCommand, verify and blank check with readCommand, or with programVerifyCommand in a program job.
     /// </summary>
-    public class FlashOperationCrc32 : MemoryRegionV4
+    public class FlashOperation : MemoryRegionV4
     {
-        public FlashOperationCrc32(string name, long numUserPages, IDictionary<string, string> regionFeature,
+        public FlashOperation(string name, long numUserPages, IDictionary<string, string> regionFeature,
             IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand,
             SQspiCommandParameters programVerifyCommand, SQspiCommandParameters writeCommand)
             : base(name, numUserPages, parameters.PageSize, 0, 0xFF, numUserPages * parameters.PageSize, false, 0, regionFeature)
@@ -26,6 +26,19 @@ namespace AlgoDioBase.StdOperations
             Operations.Add(new FlashDataOperation(api, parameters, readCommand, readCommand, false, name));
             Operations.Add(new FlashDataOperation(api, parameters, readCommand, programVerifyCommand, false, name));
             BlankCheckOperation.Add(new FlashDataOperation(api, parameters, readCommand, programVerifyCommand, false, name));
+        }
+    }
+
+    /// <summary>
+    /// The main flash region the host also reports a CRC32 of.
+    /// </summary>
+    public class FlashOperationCrc32 : FlashOperation
+    {
+        public FlashOperationCrc32(string name, long numUserPages, IDictionary<string, string> regionFeature,
+            IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand,
+            SQspiCommandParameters programVerifyCommand, SQspiCommandParameters writeCommand)
+            : base(name, numUserPages, regionFeature, api, parameters, readCommand, programVerifyCommand, writeCommand)
+        {
         }
     }
 
@@ -60,7 +73,7 @@ namespace AlgoDioBase.StdOperations
         public bool Enabled { get; set; }
         public bool ModifiesDevice { get; }
         public long SliceSize { get => _parms.PageSize; set { } }
-        public long RepeatLength { get => _parms.PageSize; set { } }
+        public long RepeatLength { get => RepeatData.Length; set { } }
 
         public byte[] RepeatData
         {
@@ -84,9 +97,9 @@ namespace AlgoDioBase.StdOperations
         public void BeginWrite(IMultiSlice slice)
         {
             spiApiResponse response = ModifiesDevice
-                ? _api.BeginWriteData(_command, slice.NumberOfSlices, _parms.PageSize, slice.SliceOffset)
+                ? _api.BeginWriteData(_command, slice.NumberOfSlices, _region.SliceSizeBytes, slice.SliceOffset)
                 : _api.BeginVerifyData(_parms.JobOperation == JobOperation.Program ? _programJobCommand : _command,
-                    slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
+                    slice.NumberOfSlices, _region.SliceSizeBytes, _region.SliceSizeBytes, slice.SliceOffset);
             if (response.Fail)
                 throw new ViperException(ModifiesDevice ? ErrorCodes.ProgrammingError : ErrorCodes.VerifyFailed,
                     $"{_regionName} page {slice.SliceOffset}: {response.ResponseString}");

@@ -123,7 +123,7 @@ namespace AlgoApi
                 {
                     _registers[register.Read] = Enumerable.Repeat(register.Blank, register.Size).ToArray();
                 }
-                _oneTimeBits = chip.Family == ChipFamily.FlL ? new byte[] { 0, 0x3C, 0, 0 } : new byte[] { 0, 0x2C, 0, 0 };
+                _oneTimeBits = chip.Family == ChipFamily.FlL ? new byte[] { 0, 0x3C, 0, 0 } : new byte[] { 0, 0x2C, 0xE0, 0 };
             }
 
             public byte[] UniqueId { get; }
@@ -258,8 +258,9 @@ namespace AlgoApi
                         if (!_passwordUnlocked) _errors |= ProgramErrorBit;
                         break;
                     case 0xE3:
+                        // The sector address comes in the address phase, or as the four register bytes.
                         if (ProtectionLocked) _errors |= ProgramErrorBit;
-                        else _ppb[address] = 0x00;
+                        else _ppb[data.Length == 4 ? (long)data[0] << 24 | (long)data[1] << 16 | (long)data[2] << 8 | data[3] : address] = 0x00;
                         break;
                     case 0xE4:
                         if (ProtectionLocked) _errors |= EraseErrorBit;
@@ -286,8 +287,13 @@ namespace AlgoApi
                     case 0x21:
                     case 0xD8:
                     case 0xDC:
+                        if (address >= _array.Length)
+                        {
+                            _errors |= EraseErrorBit;
+                            break;
+                        }
                         long size = opcode == 0x20 || opcode == 0x21 ? 0x1000 : sectorSize;
-                        long start = (address % _array.Length) / size * size;
+                        long start = address / size * size;
                         Array.Fill(_array, (byte)0xFF, (int)start, (int)Math.Min(size, _array.Length - start));
                         break;
                     case 0x44:

@@ -266,96 +266,93 @@ namespace MelmeTro.AlgoS25FL127S
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             // Order of the queue is the execution order: ID check, unique ID, pre-region setup,
-            // blank-check/erase/compression, the region transfers, then post-region operations.
+            // blank-check/erase, the region transfers, then post-region operations.
             Queue<DriverOperation> x = new Queue<DriverOperation>();
 
 
 
             Int32 jobProcessEnum = Convert.ToInt32(JobProcessEnum);
 
-            // Runs for both modification and verification flows, so the wrong chip is rejected
+            // Runs for both the program and verify flow and the read flow, so the wrong chip is rejected
             // before anything else.
             x.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null)); // Id check
-            if (type == ExecutionFlowType.Modification)
+            if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
-                // A JobProcessEnum value of 0 means program then verify. Any other value in a
-                // modification flow is treated as program only.
-                Parameters.JobOperation = (jobProcessEnum == 0) ? JobOperation.VerifyAfterProgram : JobOperation.ProgramOnly;
+                // A JobProcessEnum value of 0 means program then verify. Any other value in the
+                // program and verify flow is treated as verify only.
+                Parameters.JobOperation = (jobProcessEnum == 0) ? JobOperation.Program : JobOperation.Verify;
 
                 Int32 jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
 
                 x.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null)); // Unique Id Get
 
-                // SSR lock check, PPB clear and register setup run only for a verify-after-program
-                // job.
-                if (Parameters.JobOperation==JobOperation.VerifyAfterProgram)
+                // SSR lock check, PPB clear and register setup run only for a program job.
+                if (Parameters.JobOperation==JobOperation.Program)
                 {
                     x.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null)); // Pre Region ops - check SSR lock bits
                     x.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null)); // Pre Region ops - unlock and clear PPBs
                     x.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4], null)); // Pre Region ops - status and configuration registers
                 }
 
-                // DataCompressionBlank
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)  // if selected to full compression or interval or never 
+                // Blank check
+                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)  // if blank check selected
                 {
-                    // Values 2, 3 and 4 use compression. The int array names region 1 for this
-                    // step.
-                    x.Enqueue(new DriverOperation(DriverOperationType.DataCompression, null, new int[] { 1 })); // set regions to blanks
+                    // Values 2, 3 and 4 blank-check region 1, the secure silicon region.
+                    x.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 1 })); // set regions to blanks
                 }
                 // A full blank check (4) runs only when the main flash region 0 is enabled.
                 // Otherwise value 4 skips both the check and the erase.
-                if (jobBceProcessEnum == 4 && enabledRegions.Contains(0))
+                if (jobBceProcessEnum == 4 && enabledRegions != null && enabledRegions.Contains(0))
                 {
-                    x.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[1]));  // fully check all regions first.     
+                    x.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null, new int[1]));  // fully check all regions first.     
                 }
                 // The && binds tighter than ||. So the erase runs for 4 only with region 0
                 // enabled, and for 3 and 1 always.
-                if (jobBceProcessEnum == 4 && enabledRegions.Contains(0) || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)  // Do erase now.
+                if (jobBceProcessEnum == 4 && enabledRegions != null && enabledRegions.Contains(0) || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)  // Do erase now.
                 {
                     x.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));  // if user wanted to do full check, erase all after check completed.                    
                 }
-                //DataCompressionBlank                
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)  // if selected to full compression or interval or never 
+                // Blank check
+                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)  // if blank check selected
                 {
-                    // Runs after any erase, so the run-length data is built against the post-erase
-                    // state.
-                    x.Enqueue(new DriverOperation(DriverOperationType.DataCompression, null, new int[1]));  //Create run length array   
+                    // Runs after any erase, so region 0 is checked in its post-erase state.
+                    x.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[1]));
                 }
 
-                // In a modification flow, an empty or null region list queues no transfers and
-                // does not throw, unlike the verification branch.
+                // In the program and verify flow, an empty or null region list queues no transfers
+                // and does not throw, unlike the read flow.
                 if (enabledRegions != null && enabledRegions.Length > 0)  // if any regions are enable Queue up the regions.
                 {
                     switch (Parameters.JobOperation)
                     {
-                        case JobOperation.VerifyAfterProgram:
+                        case JobOperation.Program:
                             // Add regions as one big write followed by one big read. This allows them to be processed
                             x.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             x.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
 
-                        case JobOperation.ProgramOnly:
+                        case JobOperation.Verify:
                             // Add regions as one big read
                             x.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
 
                 }
-            } // All of this is modification step.
+            } // All of this is the program and verify flow.
 
-            else if (type == ExecutionFlowType.Verification)
+            else if (type == ExecutionFlowType.ReadFlow)
             {
-                // Verification jobs run neither the erase nor the pre-region register setup, only
-                // the ID check, the unique ID read and the comparison.
-                Parameters.JobOperation = JobOperation.VerifyOnly;
+                // The read flow runs neither the erase nor the pre-region register setup, only the
+                // ID check, the unique ID read and the read.
+                Parameters.JobOperation = JobOperation.Read;
                 x.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null)); // Unique Id Get
                 if (enabledRegions != null && enabledRegions.Length > 0)  // if any regions are enable Queue up the regions.
                 {
-                    x.Enqueue(new DriverOperation(DriverOperationType.VerifyOnly, null, enabledRegions));  // Verify Only Operation 
+                    x.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));  // Read Operation 
                 }
                 else
                 {
-                    // Verification needs at least one region. With none, the job is stopped here
+                    // The read flow needs at least one region. With none, the job is stopped here
                     // before any post-region operation is queued.
                     throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.NoActiveRegionsFlagged, $"ConstructOperationQueue has been called without a region enabled.");
                 }
@@ -363,9 +360,9 @@ namespace MelmeTro.AlgoS25FL127S
 
             foreach (var Ops in PostRegionOperations)
             {
-                // In verification, every post-region operation is queued even if it is disabled.
-                // In modification, only enabled ones are queued.
-                if (Ops.Enabled || (type == ExecutionFlowType.Verification))
+                // In the read flow, every post-region operation is queued even if it is disabled.
+                // In the program and verify flow, only enabled ones are queued.
+                if (Ops.Enabled || (type == ExecutionFlowType.ReadFlow))
                 {
                     x.Enqueue(new DriverOperation(DriverOperationType.Run, Ops, null)); 
                 }
@@ -387,7 +384,7 @@ namespace MelmeTro.AlgoS25FL127S
             Int32 jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
 
 
-            if (Convert.ToInt32(JobProcessEnum) == (int)JobProcessType.VerifyOnly)
+            if (Convert.ToInt32(JobProcessEnum) == (int)JobProcessType.VerificationOnly)
             {
                 if (jobBceProcessEnum == 3 || jobBceProcessEnum == 1 || jobBceProcessEnum == 4)
                 {

@@ -2,7 +2,6 @@ using System;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoApi;
-using AlgoApi.V04;
 using ViperExceptions;
 using AlgoFoundation;
 using MelmeTro.AlgoS25FL512S;
@@ -48,7 +47,7 @@ namespace MelmeTro.AlgoS25FL127S
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.WRITE:
+                case JobOperation.Program:
                     SQspiCommandParameters statusRegisterParms = new SQspiCommandParameters("Read Configuration Register",
                         FL127SCsrCommands.ReadConfigurationRegister, 1, 0, 1, 0, 0, 0);
                     _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut);
@@ -71,13 +70,13 @@ namespace MelmeTro.AlgoS25FL127S
                     VerifyRegister();
                     break;
 
-                case JobOperation.VERIFY:
+                case JobOperation.Verify:
                     VerifyRegister();
                     break;
 
                 // No job operation is set, so the current device registers are copied into the
                 // reference settings. This lets a later WRITE or VERIFY use the chip's own values.
-                case JobOperation.UNDEFINED:
+                case JobOperation.Read:
                     parms = new SQspiCommandParameters("Read Status Register 1",
                         FL127SCsrCommands.ReadStatusRegister1, 1, 0, 1, 0, 0, 0);
                     response = _api.ReadDataFifo(parms, 0, 1, 1, out byte[] data);
@@ -145,6 +144,8 @@ namespace MelmeTro.AlgoS25FL127S
 
 
             // Status register 2 bit 6 selects a 512-byte page; otherwise the page is 256 bytes.
+            // The array size stays the same, so the page count follows the page size.
+            long arraySize = _parms.NumUserPages * _parms.PageSize;
             if ((statusRegister2[0] & 0x40) == 0x40)
             {
                 _parms.PageSize = 512;
@@ -153,6 +154,7 @@ namespace MelmeTro.AlgoS25FL127S
             {
                 _parms.PageSize = 256;
             }
+            _parms.NumUserPages = arraySize / _parms.PageSize;
             _parms.SectorSetup = S25XSectorStructureType.BottomHybridConfiguration;
             _parms.SectorSize = S25XSectorSize.Sectors64Kb;
             // Configuration register bit 2 moves the small sectors from the bottom to the top of

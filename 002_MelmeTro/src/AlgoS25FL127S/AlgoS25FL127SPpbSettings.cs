@@ -2,7 +2,6 @@ using System;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoApi;
-using AlgoApi.V04;
 using ViperExceptions;
 using AlgoFoundation;
 using MelmeTro.AlgoS25FL512S;
@@ -63,16 +62,16 @@ namespace MelmeTro.AlgoS25FL127S
             _numberOfPpbRegisters = PpbRegistersCount();
             switch (_parms.JobOperation)
             {
-                case JobOperation.WRITE:
+                case JobOperation.Program:
                     ProgramPersistentProtectionBits();
                     VerifyPersistentProtectionBits();
                     break;
 
-                case JobOperation.VERIFY:
+                case JobOperation.Verify:
                     VerifyPersistentProtectionBits();
                     break;
 
-                case JobOperation.UNDEFINED:
+                case JobOperation.Read:
                     ReadSectorProtection();
                     break;
             }

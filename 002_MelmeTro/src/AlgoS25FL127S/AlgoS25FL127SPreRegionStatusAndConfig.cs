@@ -2,11 +2,9 @@ using System;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoApi;
-using AlgoApi.V04;
 using ViperExceptions;
 using AlgoFoundation;
 using MelmeTro.AlgoS25FL512S;
-using MelmeTro.AlgoS25FL512S.AlgorithmCommon;
 using System.Collections.ObjectModel;
 
 namespace MelmeTro.AlgoS25FL127S
@@ -53,9 +51,9 @@ namespace MelmeTro.AlgoS25FL127S
             // Configuration bits 5, 3 and 2 (mask 0x2C) that are set on the device or in the
             // reference are kept in the clear value. For example, a device value of 0x04 and a
             // reference of 0x20 give 0x24.
-            _configRegClearValue |= (byte)(dataOut2[0] & 0x2C);
-            _configRegClearValue |= (byte)(_parms.Ref.ConfigReg1 & 0x2C);
-            Logger.Info($"Config Register clear value: {_configRegClearValue:X2}");
+            byte configRegClearValue = (byte)(_configRegClearValue | (dataOut2[0] & 0x2C));
+            configRegClearValue |= (byte)(_parms.Ref.ConfigReg1 & 0x2C);
+            Logger.Info($"Config Register clear value: {configRegClearValue:X2}");
             statusRegisterParms = new SQspiCommandParameters("Read Status Register 2",
                 FL127SCsrCommands.ReadStatusRegister2, 1, 0, 1, 0, 0, 0);
             response = _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut3);
@@ -67,28 +65,16 @@ namespace MelmeTro.AlgoS25FL127S
 
             SQspiCommandParameters parms = new(
                 "Write Status and Configuration Register",
-                cmd: FL127SCsrCommands.WriteStatusAndConfigurationRegister,
-                cmd_io: 1,
-                dat_io: 0,
-                dat_mtsl: 1,
-                add: 0,
-                add_io: 0, 
-                day_add: 0,
-                day_en: 5,
-                day_min: 6,
-                day_max: 0xfc,
-                dum: 0,
-                dummy_byte_pattern: 0xBF
-            );
+                FL127SCsrCommands.WriteStatusAndConfigurationRegister, 1, 0, 1, 0, 0, 0, 5, 6, 0xfc, 0, 0xBF);
             // The third data byte, for status register 2, is sent only when bits 1 and 2 of the
             // ASP register are both set. Otherwise only two bytes are written.
             if ((dataOut1[0] & 0x06) == 0x06)
             {
-                response = _api.WriteCmdFifoData(parms, 0, new byte[3] { _statusRegClearValue, _configRegClearValue, _statusReg2ClearValue }, true);
+                response = _api.WriteCmdFifoData(parms, 0, new byte[3] { _statusRegClearValue, configRegClearValue, _statusReg2ClearValue }, true);
             }
             else
             {
-                response = _api.WriteCmdFifoData(parms, 0, new byte[2] { _statusRegClearValue, _configRegClearValue }, true);
+                response = _api.WriteCmdFifoData(parms, 0, new byte[2] { _statusRegClearValue, configRegClearValue }, true);
             }
             if (response.Fail)
             {
@@ -105,10 +91,10 @@ namespace MelmeTro.AlgoS25FL127S
             parms1 = new SQspiCommandParameters("Read Configuration Register",
                 FL127SCsrCommands.ReadConfigurationRegister, 1, 0, 1, 0, 0, 0);
             _api.ReadDataFifo(parms1, 0, 1, 1, out byte[] configurationRegister);
-            if (_configRegClearValue != configurationRegister[0])
+            if (configRegClearValue != configurationRegister[0])
             {
                 throw new ViperException(ErrorCodes.FlashReadbackCompareError, string.Format
-                    ("Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{0:X} - Actual:0x{1:X} ", _configRegClearValue, configurationRegister[0]));
+                    ("Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{0:X} - Actual:0x{1:X} ", configRegClearValue, configurationRegister[0]));
             }
             // Checks again that bits 5, 3 and 2 match the reference. The clear value ORs in device
             // bits, so a bit set on the device but not in the reference fails here.
@@ -147,6 +133,8 @@ namespace MelmeTro.AlgoS25FL127S
             _api.ReadDataFifo(parms, 0, 1, 1, out byte[] configurationRegister);
 
 
+            // The array size stays the same, so the page count follows the page size.
+            long arraySize = _parms.NumUserPages * _parms.PageSize;
             if ((statusRegister2[0] & 0x40) == 0x40)
             {
                 _parms.PageSize = 512;
@@ -155,6 +143,7 @@ namespace MelmeTro.AlgoS25FL127S
             {
                 _parms.PageSize = 256;
             }
+            _parms.NumUserPages = arraySize / _parms.PageSize;
             _parms.SectorSetup = S25XSectorStructureType.BottomHybridConfiguration;
             _parms.SectorSize = S25XSectorSize.Sectors64Kb;
             if ((configurationRegister[0] & 0x04) == 0x04)

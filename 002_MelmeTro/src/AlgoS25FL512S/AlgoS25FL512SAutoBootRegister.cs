@@ -19,6 +19,12 @@ namespace MelmeTro.AlgoS25FL512S
     [Serializable]
     public class AlgoS25FL512SAutoBootRegister : IRun, DataIO.Viper.DriverInterface.Driver.IOperation
 	{
+        /// <summary>
+        /// The device status this operation reports in the device info; it reports nothing yet.
+        /// </summary>
+        public class OperationResults
+        {
+        }
 
 		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 		private IAlgoFpgaV04 _api;

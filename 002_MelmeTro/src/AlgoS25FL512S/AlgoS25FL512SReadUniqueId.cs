@@ -28,6 +28,19 @@ namespace MelmeTro.AlgoS25FL512S
         public bool Enabled { get; set; }
 
         /// <summary>
+        /// The unique ID read by this operation, as reported in the device info.
+        /// </summary>
+        public class OperationResults<T>
+        {
+            public OperationResults(T uniqueId)
+            {
+                UniqueId = uniqueId;
+            }
+
+            public T UniqueId { get; }
+        }
+
+        /// <summary>
         /// Constructor
         /// </summary>
         /// <param name="api"></param>

@@ -187,7 +187,7 @@ namespace MelmeTro.AlgoS25FS127S
 
             // Set the values to be filtered out from Predefined Resource List
             PinResourceFilter = new[] { "EX1 &SKIP", "EX9", "EX10", "EX11", "EX12", "EX18" };
-            AlgoVersioning = new AlgoVersioning();
+            AlgoVersioning = new AlgoVersioning("spi_V04");
             AlgoS25FData= new AlgoS25FL127SData();
         }
 
@@ -280,13 +280,13 @@ namespace MelmeTro.AlgoS25FS127S
 
             PreRegionOperations.Add(new AlgoS25FL512SReadUniqueId(FpgaApi, Parameters));
 
-            PreRegionOperations.Add(new AlgoS25FL512SUnlockAndClearPPB(FpgaApi, Parameters, AlgoS25FData));
+            PreRegionOperations.Add(new AlgoS25FL512SUnlockAndClearPPB(FpgaApi, Parameters));
 
             // Set the Status and Configuration Registers and get their values
             PreRegionOperations.Add(new  AlgoS25FL127SPreRegionStatusAndConfig(FpgaApi, Parameters, AlgoS25FData, 0, 2, 0));
 
             // Protect the SSR
-            PostRegionOperations.Add(new AlgoS25FL512SSsrLockBits(FpgaApi, Parameters, AlgoS25FData));
+            PostRegionOperations.Add(new AlgoS25FL512SSsrLockBits(FpgaApi, Parameters));
 
             // Set the Status and Configuration Registers and get their values
             // User input set set to false
@@ -303,7 +303,7 @@ namespace MelmeTro.AlgoS25FS127S
             PostRegionOperations.Add(new AlgoS25FL512SAspRegister(FpgaApi, Parameters));
 
             // Set the AutoBoot Register
-            PostRegionOperations.Add(new AlgoS25FL512SAutoBootRegister(FpgaApi, Parameters, 0));
+            PostRegionOperations.Add(new AlgoS25FL512SAutoBootRegister(FpgaApi, Parameters));
 
             EraseOperation = new AlgoS25FL127SErase(FpgaApi, Parameters);
 
@@ -327,7 +327,7 @@ namespace MelmeTro.AlgoS25FS127S
         }
 
         /// <summary>
-        /// Index 0, the ID check, is always queued first. For Job runs, index 1 (unique ID) is
+        /// Index 0, the ID check, is always queued first. In the program and verify flow, index 1 (unique ID) is
         /// queued for both Program and Verify, while indexes 2 and 3 (PPB unlock and register
         /// setup) are queued only for Program.
         /// </summary>
@@ -337,21 +337,21 @@ namespace MelmeTro.AlgoS25FS127S
 
             int jobProcess = Convert.ToInt32(JobProcessEnum);
 
-            operationQueue.Enqueue(new DriverOperation(DriverOperationType.RUN_COMMAND, PreRegionOperations[0], null));
+            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
 
-            if (type == ExecutionFlowType.Job)
+            if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
                 // Any JobProcessEnum value other than 0 is treated as Verify.
                 Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 int JobBceProcessEnum_t = Convert.ToInt32(JobBceProcessEnum);
 
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.RUN_COMMAND, PreRegionOperations[1], null));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
 
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RUN_COMMAND, PreRegionOperations[2], null));
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RUN_COMMAND, PreRegionOperations[3], null));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));
 
                     // A null enabledRegions counts as region 0 not being enabled.
                     bool regionZeroEnabled = enabledRegions != null && enabledRegions.Contains(0);
@@ -360,7 +360,7 @@ namespace MelmeTro.AlgoS25FS127S
                     // erase. Region 1 is never erased here, since it is OTP.
                     if (JobBceProcessEnum_t == 4 ||
                         JobBceProcessEnum_t == 3 ||
-                        JobBceProcessEnum_t == 2) { operationQueue.Enqueue(new DriverOperation(DriverOperationType.BLANK_CHECK, null, new[] { 1 })); }
+                        JobBceProcessEnum_t == 2) { operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { 1 })); }
 
 
                     // Mode 4 erases only when the flash region is selected, and does a pre-program
@@ -368,21 +368,21 @@ namespace MelmeTro.AlgoS25FS127S
                     // only checks.
                     if (JobBceProcessEnum_t == 4 && regionZeroEnabled)
                     {
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.PRE_PROGRAM_BLANK_CHECK, null, new[] { 0 }));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null, new[] { 0 }));
                     }
 
                     if ((JobBceProcessEnum_t == 4 && regionZeroEnabled) ||
                         JobBceProcessEnum_t == 3 ||
                         JobBceProcessEnum_t == 1)
                     {
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.ERASE, EraseOperation, null)); // Use local IRun to erase flash
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null)); // Use local IRun to erase flash
                     }
 
                     // Modes 2, 3 and 4 blank-check the flash after the erase step. In mode 2 no
                     // erase has run, so this checks the existing contents.
                     if (JobBceProcessEnum_t == 4 ||
                         JobBceProcessEnum_t == 3 ||
-                        JobBceProcessEnum_t == 2) { operationQueue.Enqueue(new DriverOperation(DriverOperationType.BLANK_CHECK, null, new[] { 0 })); }
+                        JobBceProcessEnum_t == 2) { operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { 0 })); }
 
 
                 }
@@ -396,27 +396,27 @@ namespace MelmeTro.AlgoS25FS127S
                             // Using the regions user enabled queue operation to program region(s)
                             // Only Data is presented to to driver for programming, 
                             // all padding is applied within the region
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.PROGRAM, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             // Using the regions user enabled queue operation to verify region(s)
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.VERIFY, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
 
                         case JobOperation.Verify:
                             // Using the regions user enabled queue operation to verify region(s)
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.VERIFY, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.Direct)
+            else if (type == ExecutionFlowType.ReadFlow)
             {
-                // Direct commands do not use operations
-                Parameters.JobOperation = JobOperation.NoOp;
+                // The read flow does not use pre-region operations
+                Parameters.JobOperation = JobOperation.Read;
 
                 // try direct command using the regions user enabled
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DIRECT, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
@@ -430,10 +430,10 @@ namespace MelmeTro.AlgoS25FS127S
             // the queue regardless of the device setting made
             foreach (IRun postRegionOperation in PostRegionOperations)
             {
-                // Disabled post operations are still queued for Direct runs.
-                if (postRegionOperation.Enabled || type == ExecutionFlowType.Direct)
+                // Disabled post operations are still queued for the read flow.
+                if (postRegionOperation.Enabled || type == ExecutionFlowType.ReadFlow)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RUN_COMMAND, postRegionOperation, null));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, postRegionOperation, null));
                 }
             }
             return operationQueue;

@@ -10,6 +10,7 @@ namespace MelmeTro.AlgoS25FS127S
     {
 
         public byte StatusRegister2Mask { get; set; }
+        public uint AutoBootRegisterMask { get; set; }
         public AlgoS25FL127S Ref;
 
         public AlgoS25FL127SAlgorithmSettings(AlgoS25FL127S classRef) : base(classRef)

@@ -92,11 +92,11 @@ namespace MelmeTro.AlgoS25FS127S
                 erase_size = 4;
             }
 
-            // For 64KB: the limit is 65536/512*4 = 512 and the step is 32, giving 16 batches. Each
-            // batch sends 32 erases of 64KB, and address = i*0x10000 gives 0, 0x200000, ... For
-            // 256KB: the limit is 128 and the step is 8, with 8 erases of 256KB at i*0x40000,
-            // which gives the same addresses.
-            for (uint i = 0; i < _parms.NumUserPages / 0x200 * erase_size; i += 8 * (uint)erase_size)
+            // The limit counts the 256KB blocks of the array. For 64KB: 16 MiB / 256KB * 4 = 256 and
+            // the step is 32, giving 8 batches. Each batch sends 32 erases of 64KB, and address =
+            // i*0x10000 gives 0, 0x200000, ... For 256KB: the limit is 64 and the step is 8, with 8
+            // erases of 256KB at i*0x40000, which gives the same addresses.
+            for (uint i = 0; i < _parms.NumUserPages * _parms.PageSize / 0x40000 * erase_size; i += 8 * (uint)erase_size)
             {
                 Console.WriteLine(" *** Device Erase Operation() - Page count {0} ", i);
                 uint address = (uint)(i * (0x40000/erase_size));

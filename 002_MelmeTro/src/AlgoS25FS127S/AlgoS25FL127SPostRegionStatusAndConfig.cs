@@ -1,11 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using AlgoCommon;
 using MelmeTro.AlgoS25FL512S;
 using ViperExceptions;
 
@@ -14,7 +12,7 @@ namespace MelmeTro.AlgoS25FS127S
 {
     /// <summary>
     /// Writes the user's status and configuration registers after the region steps, and checks them
-    /// on Program and Read jobs. Probe copies the device values into the settings instead.
+    /// on Program and Verify jobs. Read copies the device values into the settings instead.
     /// </summary>
     [Serializable]
     public class AlgoS25FL127SPostRegionStatusAndConfig : IRun, IOperation
@@ -83,16 +81,16 @@ namespace MelmeTro.AlgoS25FS127S
                         VerifyRegister();
                         break;
                     }
-                case JobOperation.Read: //Verify or Read
+                case JobOperation.Verify: //Verify
                     {
                         VerifyRegister();
                         break;
                     }
-                case JobOperation.Probe:
+                case JobOperation.Read:
                     {
                         apiResponseDetails details = _api.ReadSpecialData(0x05, 1, 10, 0);
                         Logger.Info(_api.CreateStringFromBuffer("Read - Status Register: ",details.ResponseData));
-                        // Probe overwrites the user's register settings with the values read from
+                        // Read overwrites the user's register settings with the values read from
                         // the device.
                         _parms.Ref.StatusReg = details.ResponseData[0];
 

@@ -5,7 +5,6 @@ using AlgoApi;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using AlgoCommon;
 using MelmeTro.AlgoS25FL512S;
 using ViperExceptions;
 
@@ -79,19 +78,19 @@ namespace MelmeTro.AlgoS25FS127S
                     {
                         // The register count depends on the device size and sector layout. It is
                         // computed again for each job, so Run does not depend on Validate's count
-                        // for Probe.
+                        // for Read.
                         _numberOfPpbRegisters = PpbRegistersCount(_parms.PageSize * _parms.NumUserPages, _parms.SectorSetup, _parms.SectorSize);
                         ProgramPersistentProtectionBits();
                         VerifyPersistentProtectionBits();
                         break;
                     }
-                case JobOperation.Read:
+                case JobOperation.Verify:
                     {
                         _numberOfPpbRegisters = PpbRegistersCount(_parms.PageSize * _parms.NumUserPages, _parms.SectorSetup, _parms.SectorSize);
                         VerifyPersistentProtectionBits();
                         break;
                     }
-                case JobOperation.Probe:
+                case JobOperation.Read:
                     {
                         _numberOfPpbRegisters = PpbRegistersCount(_parms.PageSize * _parms.NumUserPages, _parms.SectorSetup, _parms.SectorSize);
                         ReadSectorProtection();

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using AlgoCommon;
 using MelmeTro.AlgoS25FL512S;
 using ViperExceptions;
 
@@ -73,8 +71,8 @@ namespace MelmeTro.AlgoS25FS127S
             apiResponseDetails details = _api.ReadSpecialData(0x35, 1, 10, 0);
             Logger.Info("   Configuration Register Value - {0:X2}", details.ResponseData[0]);
             //Read and ad reserved bits of the configuration register to clear value.
-            _configRegClearValue = (byte)(_configRegClearValue | (details.ResponseData[0] & 0x2c));
-            _configRegClearValue = (byte)(_configRegClearValue | (_parms.Ref.ConfigReg1 & 0x2c));
+            byte configRegClearValue = (byte)(_configRegClearValue | (details.ResponseData[0] & 0x2c));
+            configRegClearValue = (byte)(configRegClearValue | (_parms.Ref.ConfigReg1 & 0x2c));
 
             details = _api.ReadSpecialData(0x07, 1, 10, 0);
             Logger.Info("   Status Register 2 Value - {0:X2}", details.ResponseData[0]);
@@ -95,11 +93,11 @@ namespace MelmeTro.AlgoS25FS127S
             {
                 // Packs the bytes most significant first, e.g. status 0x00, config 0x24 and status
                 // 2 0x60 give 0x002460, sent as 3 bytes.
-                response = _api.WriteRegister(cmdParam, ((uint)_statusRegClearValue << 16) + ((uint)_configRegClearValue << 8) + _statusReg2ClearValue, 3);
+                response = _api.WriteRegister(cmdParam, ((uint)_statusRegClearValue << 16) + ((uint)configRegClearValue << 8) + _statusReg2ClearValue, 3);
             }
             else
             {
-                response = _api.WriteRegister(cmdParam, ((uint)_statusRegClearValue << 8) + _configRegClearValue, 2);
+                response = _api.WriteRegister(cmdParam, ((uint)_statusRegClearValue << 8) + configRegClearValue, 2);
             }
 
             if (response.Fail)
@@ -112,8 +110,8 @@ namespace MelmeTro.AlgoS25FS127S
                 throw new ViperException(ErrorCodes.PvrValidationFail, string.Format("Failed to Clear Status Register - Bit:[7-0] - Expected:0x{0:X} - Actual:0x{1:X} ", _statusRegClearValue, details.ResponseData[0]));
 
             details = _api.ReadSpecialData(0x35, 1, 10, 0);
-            if (_configRegClearValue != details.ResponseData[0])
-                throw new ViperException(ErrorCodes.PvrValidationFail, string.Format("Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{0:X} - Actual:0x{1:X} ", _configRegClearValue, details.ResponseData[0]));
+            if (configRegClearValue != details.ResponseData[0])
+                throw new ViperException(ErrorCodes.PvrValidationFail, string.Format("Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{0:X} - Actual:0x{1:X} ", configRegClearValue, details.ResponseData[0]));
             
             // Checks again that the one-time bits on the device match the user's value. A bit that
             // is set on the chip but clear in the user's value can never match, so this throws.
