@@ -14,21 +14,36 @@ namespace MelmeTro.Tests
         [Fact]
         public void SsrLockBitsAreProgrammedVerifiedReadAndCheckedBeforeProgramming()
         {
-            void Lock(AlgoS25FL512S.AlgoS25FL512S a) => Set(a, "Enabled", true, "RegionLockBits0X10", (byte)0xFD);
-            Assert.True(_bench.Run(HostStep.Program, Ssr(), settings: Lock).Passed);
-            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Lock).Passed);
-            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "Enabled", true)).Passed);
-            Assert.Contains("Secure Silicon Region Locking Bits (0x10-0x13): FD FF FF FF", ReadLog());
+            SsrLockBits(true);
+        }
 
-            JobResult refused = _bench.Run(HostStep.Program, regions: new int[0]);
-            Assert.False(refused.Passed);
-            Assert.Contains("Unable to write already programmed OTP Bit", refused.Steps.Last());
-            Assert.False(_bench.Run(HostStep.Program, Ssr(), settings: Lock).Passed);
+        [Fact]
+        public void DataLearningRegisterIsProgrammedVerifiedAndRead()
+        {
+            DataLearningRegister();
+        }
+
+        [Fact]
+        public void VerifyOnlyJobWithEraseSelectedWarns()
+        {
+            VerifyOnlyWithEraseSelectedWarns();
         }
     }
 
     public class S25FLxxSTests : FlsTests<AlgoS25FLxxS.AlgoS25FLxxS>
     {
+        [Fact]
+        public void DataLearningRegisterIsProgrammedVerifiedAndRead()
+        {
+            DataLearningRegister();
+        }
+
+        [Fact]
+        public void VerifyOnlyJobWithEraseSelectedWarns()
+        {
+            VerifyOnlyWithEraseSelectedWarns();
+        }
+
         [Fact]
         public void SsrLockBitsAreProgrammedVerifiedAndRead()
         {
@@ -86,6 +101,44 @@ namespace MelmeTro.Tests
             Assert.True(_bench.Run(HostStep.Read, regions: new[] { 1 }).Passed);
             Trace.Listeners.Remove(listener);
             return log.ToString();
+        }
+
+        protected object PostValue(string property) =>
+            _bench.Last.PostRegionOperations.Select(op => op.GetType().GetProperty(property)?.GetValue(op)).First(v => v != null);
+
+        /// <summary>
+        /// The data learning register: programmed, checked in a verify job and read back.
+        /// </summary>
+        protected void DataLearningRegister()
+        {
+            byte learning = (byte)(0x40 + typeof(TAlgorithm).Name.Length);
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: a => Set(a, "DataLearningRegister", learning)).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "DataLearningRegister", learning)).Passed);
+            JobResult wrong = _bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "DataLearningRegister", (byte)0x55));
+            Assert.False(wrong.Passed);
+            Assert.Contains("Data Learning", wrong.Steps.Last());
+            ReadLog();
+            Assert.Equal(learning, PostValue("DataLearningRegister"));
+        }
+
+        protected static object Get(TAlgorithm algorithm, string property) => algorithm.GetType().GetProperty(property).GetValue(algorithm);
+
+        /// <summary>
+        /// The SSR lock bits of the base operation; preCheck: the algorithm refuses lock bits the chip
+        /// already has against the user's before programming.
+        /// </summary>
+        protected void SsrLockBits(bool preCheck)
+        {
+            void Lock(TAlgorithm a) => Set(a, "Enabled", true, "RegionLockBits0X10", (byte)0xFD);
+            Assert.True(_bench.Run(HostStep.Program, Ssr(), settings: Lock).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Lock).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "Enabled", true)).Passed);
+            Assert.Contains("Secure Silicon Region Locking Bits (0x10-0x13): FD FF FF FF", ReadLog());
+
+            JobResult refused = _bench.Run(HostStep.Program, regions: new int[0]);
+            Assert.Equal(!preCheck, refused.Passed);
+            Assert.True(refused.Passed || refused.Steps.Last().Contains("Unable to write already programmed OTP Bit"));
+            Assert.False(_bench.Run(HostStep.Program, Ssr(), settings: Lock).Passed);
         }
 
         private static void PasswordMode(TAlgorithm a) => Set(a, "Password", Password, "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PasswordProtectionMode);
@@ -159,19 +212,19 @@ namespace MelmeTro.Tests
             Assert.Contains("Run                   Device Setup: ok", result.Steps);
 
             ReadLog();
-            Assert.Equal(0x00, _bench.Last.StatusReg);
-            Assert.Equal(0x02, _bench.Last.ConfigReg1 & 0x02);
+            Assert.Equal((byte)0x00, Get(_bench.Last, "StatusReg"));
+            Assert.Equal(0x02, (byte)Get(_bench.Last, "ConfigReg1") & 0x02);
         }
 
         [Fact]
         public void StatusAndConfigurationRegistersAreSetVerifiedAndRead()
         {
-            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: a => { a.StatusReg = 0x1C; a.ConfigReg1 = 0x02; }).Passed);
-            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { a.StatusReg = 0x1C; a.ConfigReg1 = 0x02; }).Passed);
-            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { a.StatusReg = 0x0C; a.ConfigReg1 = 0x02; }).Passed);
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: a => Set(a, "StatusReg", (byte)0x1C, "ConfigReg1", (byte)0x02)).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "StatusReg", (byte)0x1C, "ConfigReg1", (byte)0x02)).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "StatusReg", (byte)0x0C, "ConfigReg1", (byte)0x02)).Passed);
             ReadLog();
-            Assert.Equal(0x1C, _bench.Last.StatusReg);
-            Assert.Equal(0x02, _bench.Last.ConfigReg1);
+            Assert.Equal((byte)0x1C, Get(_bench.Last, "StatusReg"));
+            Assert.Equal((byte)0x02, Get(_bench.Last, "ConfigReg1"));
         }
 
         [Fact]
@@ -189,28 +242,27 @@ namespace MelmeTro.Tests
         }
 
         [Fact]
-        public void PasswordAspDataLearningAndAutoBootRegisters()
+        public void PasswordAspAndAutoBootRegisters()
         {
             byte learning = (byte)(0x40 + typeof(TAlgorithm).Name.Length);
-            void Registers(TAlgorithm a) => Set(a, "Password", Password, "DataLearningRegister", learning, "AutoBootReg", new byte[] { 1, 2, 3, learning },
+            void Registers(TAlgorithm a) => Set(a, "Password", Password, "AutoBootReg", new byte[] { 1, 2, 3, learning },
                 "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PersistentProtectionMode);
             Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: Registers).Passed);
             Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Registers).Passed);
-            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { Registers(a); Set(a, "DataLearningRegister", (byte)0x55); }).Passed);
             Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { Registers(a); Set(a, "AutoBootReg", new byte[4]); }).Passed);
             Assert.False(_bench.Run(HostStep.Verify, regions: new int[0],
                 settings: a => { Registers(a); Set(a, "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PasswordProtectionMode); }).Passed);
 
             string log = ReadLog();
-            object post(string property) => _bench.Last.PostRegionOperations.Select(op => op.GetType().GetProperty(property)?.GetValue(op)).First(v => v != null);
-            Assert.Equal(Password, post("Password"));
-            Assert.Equal(learning, post("DataLearningRegister"));
+            Assert.Equal(Password, PostValue("Password"));
             Assert.Contains($"Read - AutoBoot Register - Bit:[31-0]: 01-02-03-{learning:X2}", log);
             Assert.Contains("Read - Advanced Sector Protection Register (Protection Type Mode): 0xFD", log);
         }
 
-        [Fact]
-        public void VerifyOnlyWithEraseSelectedWarns()
+        /// <summary>
+        /// A verify-only job with an erase selected gets the warning and still runs.
+        /// </summary>
+        protected void VerifyOnlyWithEraseSelectedWarns()
         {
             JobResult result = _bench.Run(HostStep.Verify, regions: new int[0], bce: 3);
             Assert.Contains(result.ValidationErrors, e => e.Code == 200 && e.Message.StartsWith("Warning"));
