@@ -24,7 +24,22 @@ internal static class Program
             Console.Error.WriteLine("STEP: program | verify | read; options apply to the steps after them");
             return 2;
         }
-        Type algorithmType = FindAlgorithm(args[0]);
+        try
+        {
+            return RunSteps(args, FindAlgorithm(args[0])) ? 1 : 0;
+        }
+        catch (Exception e) when (e is ArgumentException || e is FormatException || e is IOException)
+        {
+            Console.Error.WriteLine($"error: {e.Message}");
+            return 2;
+        }
+    }
+
+    /// <summary>
+    /// Runs the steps in order on one simulated chip; true when a step failed.
+    /// </summary>
+    private static bool RunSteps(string[] args, Type algorithmType)
+    {
         var probe = (BaseAlgo)Activator.CreateInstance(algorithmType);
         byte[] chipId = probe.ChipId;
         var images = new Dictionary<string, string>();
@@ -34,7 +49,6 @@ internal static class Program
         string outDir = null;
         AlgoFpgaApiv04 hardware = null;
         bool failed = false;
-
         for (int i = 1; i < args.Length; i++)
         {
             switch (args[i])
@@ -54,11 +68,10 @@ internal static class Program
                     failed |= !RunStep(algorithmType, hardware, step, bce, images, regions, sets, outDir);
                     break;
                 default:
-                    Console.Error.WriteLine($"unknown argument: {args[i]}");
-                    return 2;
+                    throw new ArgumentException($"unknown argument: {args[i]}");
             }
         }
-        return failed ? 1 : 0;
+        return failed;
     }
 
     private static bool RunStep(Type algorithmType, AlgoFpgaApiv04 hardware, HostStep step, int bce,
@@ -127,7 +140,8 @@ internal static class Program
     /// </summary>
     private static ChipFamily FamilyOf(Type algorithmType)
     {
-        return algorithmType.Namespace.EndsWith("AlgoS25FL064L") ? ChipFamily.FlL : ChipFamily.FlS;
+        return algorithmType.Namespace.EndsWith("AlgoS25FL064L") ? ChipFamily.FlL
+            : algorithmType.Namespace.EndsWith("P") ? ChipFamily.FlP : ChipFamily.FlS;
     }
 
     private static int DiesOf(Type algorithmType)

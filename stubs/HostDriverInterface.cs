@@ -200,6 +200,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         Hidden = 2097152,
         SPECIAL = 4194304,
         REGULAR = 8388608,
+        HexadecimalString = 16777216,
+        Boolean = 33554432,
     }
 
     public enum Condition
@@ -218,6 +220,7 @@ namespace DataIO.Viper.DriverInterface.Driver
         IoLevelx33 = 330,
         Volt3_30 = 330,
         SW33 = 330,
+        V3P3 = 330,
     }
 
     public enum ClockFrequency
@@ -229,6 +232,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         MaxSerialDesiredHz,
         Mhz108,
         FIXED_12MHZ,
+        Mhz12P5,
+        Mhz50,
     }
 
     /// <summary>

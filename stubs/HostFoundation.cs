@@ -6,7 +6,7 @@ namespace AlgoFoundation
 {
     /// <summary>
     /// Error codes carried by ViperException, a label for the log. The files spell the same roles
-    /// differently and keep their own spellings.
+    /// differently and keep their own spellings. The warning codes are the validation warning 200.
     /// </summary>
     public enum ErrorCodes
     {
@@ -57,7 +57,7 @@ namespace AlgoFoundation
         Otp_Verify,
         OutputVerificationFailure,
         PLGA_ILLEGAL_PARAMETER,
-        PLGA_WARNING_CODE,
+        PLGA_WARNING_CODE = 200,
         PostReadReferenceDataFailed,
         ProblemErasingAlgorithm,
         ProblemReadingData,
@@ -79,7 +79,7 @@ namespace AlgoFoundation
         VerifyFail,
         VerifyFailed,
         VerifyOtpFail,
-        WarnPropertyValue,
+        WarnPropertyValue = 200,
         WriteFail,
     }
 

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using AlgoApi;
 using AlgoFoundation;
 using DataIO.Viper.DriverBase.Driver;
@@ -38,6 +39,13 @@ namespace AlgoDioBase.StdOperations
             IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand,
             SQspiCommandParameters programVerifyCommand, SQspiCommandParameters writeCommand)
             : base(name, numUserPages, regionFeature, api, parameters, readCommand, programVerifyCommand, writeCommand)
+        {
+        }
+
+        public FlashOperationCrc32(string name, long numUserPages, IDictionary<string, string> regionFeature,
+            IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand,
+            SQspiCommandParameters writeCommand)
+            : this(name, numUserPages, regionFeature, api, parameters, readCommand, readCommand, writeCommand)
         {
         }
     }
@@ -134,30 +142,27 @@ namespace AlgoDioBase.StdOperations
     }
 
     /// <summary>
-    /// Switches the device supply on (powerOn) or off on the programmer.
+    /// A standard step the host queues through the algorithm: Run does the work.
     /// </summary>
-    public abstract class PowerOperation : IRun
+    public abstract class StdOperation : IRun
     {
-        private readonly IAlgoApi _api;
-        private readonly bool _powerOn;
-
-        protected PowerOperation(IAlgoApi api, bool powerOn)
+        protected StdOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters)
         {
-            _api = api;
-            _powerOn = powerOn;
+            Api = api;
+            Parameters = parameters;
             Enabled = true;
         }
 
-        public string Name => _powerOn ? "Power Up" : "Power Down";
-        public bool Optional => false;
-        public bool Enabled { get; set; }
-        public bool ModifiesDevice => false;
-        public bool RunSerial => false;
+        protected IAlgoApi Api { get; }
+        protected StdSpiAlgorithmSettings Parameters { get; }
 
-        public void Run()
-        {
-            ((AlgoFpgaApiv04)_api).SetDevicePower(_powerOn);
-        }
+        public abstract string Name { get; }
+        public virtual bool Optional => true;
+        public bool Enabled { get; set; }
+        public virtual bool ModifiesDevice => true;
+        public virtual bool RunSerial => false;
+
+        public abstract void Run();
 
         public bool Validate(Collection<DriverValidationError> errors) => false;
         public bool Test(Collection<DriverValidationError> errors) => false;
@@ -165,19 +170,133 @@ namespace AlgoDioBase.StdOperations
         public string Put(string cmd) => null;
         public byte[] GetData(byte[] data) => null;
         public byte[] PutData(byte[] data) => null;
+
+        /// <summary>
+        /// Writes status register 1 with the write registers command and checks that it reads back.
+        /// </summary>
+        protected void WriteStatusRegister(byte value)
+        {
+            var command = new SQspiCommandParameters("Write Status Register", 0x01, 1, 0, 1, 0, 0, 0, 5, 6, 0xFC, 0, 0xFF);
+            spiApiResponse response = Api.WriteRegister(command, value, 1);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.ProgrammingError, $"Failed to write Status Register - {response.ResponseString}");
+            CheckStatusRegister(value);
+        }
+
+        protected void CheckStatusRegister(byte expected)
+        {
+            byte actual = Api.ReadSpecialData(0x05, 1).ResponseData[0];
+            if (actual != expected)
+                throw new ViperException(ErrorCodes.VerifyFailed, $"Status Register - Expected:0x{expected:X2} - Actual:0x{actual:X2}");
+        }
+    }
+
+    /// <summary>
+    /// Switches the device supply on (powerOn) or off on the programmer.
+    /// </summary>
+    public abstract class PowerOperation : StdOperation
+    {
+        private readonly bool _powerOn;
+
+        protected PowerOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters, bool powerOn) : base(api, parameters)
+        {
+            _powerOn = powerOn;
+        }
+
+        public override string Name => _powerOn ? "Power Up" : "Power Down";
+
+        public override void Run()
+        {
+            ((AlgoFpgaApiv04)Api).SetDevicePower(_powerOn);
+        }
     }
 
     public class PowerUpOperation : PowerOperation
     {
-        public PowerUpOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters) : base(api, true)
+        public PowerUpOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters) : base(api, parameters, true)
         {
         }
     }
 
     public class PowerDownOperation : PowerOperation
     {
-        public PowerDownOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters) : base(api, false)
+        public PowerDownOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters) : base(api, parameters, false)
         {
+        }
+    }
+
+    /// <summary>
+    /// Reads the JEDEC ID (0x9F) and compares it with ChipId; a mismatch stops the job.
+    /// </summary>
+    public class IdCheckOperation : StdOperation
+    {
+        public IdCheckOperation(IAlgoApi api, StdSpiAlgorithmSettings parameters) : base(api, parameters)
+        {
+        }
+
+        public override string Name => "ID Check";
+        public override bool Optional => false;
+        public override bool ModifiesDevice => false;
+        public override bool RunSerial => true;
+
+        public override void Run()
+        {
+            byte[] id = Api.ReadSpecialData(0x9F, (uint)Parameters.ChipId.Length).ResponseData;
+            if (!id.SequenceEqual(Parameters.ChipId))
+                throw new ViperException(ErrorCodes.DevIdError,
+                    $"Device ID Error - {Api.CreateStringFromBuffer("Expected: ", Parameters.ChipId)} - {Api.CreateStringFromBuffer("From Chip: ", id)}");
+        }
+    }
+
+    /// <summary>
+    /// Writes status register 1 with the clear value before programming and checks it.
+    /// </summary>
+    public class ClearStatusRegister : StdOperation
+    {
+        private readonly byte _clearValue;
+
+        public ClearStatusRegister(IAlgoApi api, StdSpiAlgorithmSettings parameters, byte clearValue) : base(api, parameters)
+        {
+            _clearValue = clearValue;
+        }
+
+        public override string Name => "Clear Status Register";
+
+        public override void Run()
+        {
+            WriteStatusRegister(_clearValue);
+        }
+    }
+
+    /// <summary>
+    /// Status register 1 after the regions: written and checked in a program job, checked in a
+    /// verify-only job, read in the read flow.
+    /// </summary>
+    public class StatusRegister : StdOperation
+    {
+        private readonly byte _value;
+
+        public StatusRegister(IAlgoApi api, StdSpiAlgorithmSettings parameters, byte value) : base(api, parameters)
+        {
+            _value = value;
+        }
+
+        public override string Name => "Status Register";
+
+        public override void Run()
+        {
+            switch (Parameters.JobOperation)
+            {
+                case JobOperation.Program:
+                    WriteStatusRegister(_value);
+                    break;
+                case JobOperation.Verify:
+                    CheckStatusRegister(_value);
+                    break;
+                case JobOperation.Read:
+                    System.Diagnostics.Trace.WriteLine(Api.CreateStringFromBuffer("Read - Status Register: ", Api.ReadSpecialData(0x05, 1).ResponseData));
+                    break;
+            }
         }
     }
 }

@@ -16,6 +16,9 @@ namespace AlgoApi
         FlL,
         /// <summary>FL-S: 32 OTP regions of 32 bytes, locked by the bits of the lock bytes 0x10-0x13.</summary>
         FlS,
+        /// <summary>FL-P: OTP bytes 0x102-0x2FF in groups locked by the bits of the lock bytes 0x100,
+        /// 0x112, 0x113, 0x214 and 0x215.</summary>
+        FlP,
     }
 
     /// <summary>
@@ -312,6 +315,7 @@ namespace AlgoApi
             /// <summary>
             /// FL-L: CR1 bit 2 + n locks security region n (one-time, set only). FL-S: a cleared bit n of
             /// the lock bytes at 0x10 locks the 32-byte region n; region 0 holds the lock bytes themselves.
+            /// FL-P: a cleared bit of a lock byte locks its group of 8 (0x100) or 16 bytes.
             /// </summary>
             private bool OtpRegionLocked(long address)
             {
@@ -319,6 +323,19 @@ namespace AlgoApi
                 if (_chip.Family == ChipFamily.FlL)
                 {
                     return (_statusConfig[1] & (0x04 << (int)(offset / 0x100))) != 0;
+                }
+                if (_chip.Family == ChipFamily.FlP)
+                {
+                    (long first, long lockByte, long group) = offset switch
+                    {
+                        >= 0x102 and < 0x112 => (0x102L, 0x100L, 8L),
+                        >= 0x114 and < 0x194 => (0x114L, 0x112L, 16L),
+                        >= 0x194 and < 0x214 => (0x194L, 0x113L, 16L),
+                        >= 0x216 and < 0x296 => (0x216L, 0x214L, 16L),
+                        >= 0x296 and < 0x300 => (0x296L, 0x215L, 16L),
+                        _ => (-1L, 0L, 1L),
+                    };
+                    return first >= 0 && (_otp[lockByte] & (1 << (int)((offset - first) / group))) == 0;
                 }
                 long region = offset / 32;
                 return (_otp[0x10 + region / 8] & (1 << (int)(region % 8))) == 0;

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 
 using AlgoApi;
-using AlgoBase;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
@@ -166,13 +165,13 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         var queue = new Queue<DriverOperation>();
 
         var t = Convert.ToInt32(JobProcessEnum);
-        if (type == ExecutionFlowType.PreRegion)
+        if (type == ExecutionFlowType.ProgramVerifyFlow)
         {
             // A job process value of 0 means blank check. Any other value is treated as erase.
-            Parameters.JobOperation = (t == 0) ? JobOperation.Blank : JobOperation.Erase;
+            Parameters.JobOperation = (t == 0) ? JobOperation.Program : JobOperation.Verify;
 
             queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null)); // id check
-            if (Parameters.JobOperation == JobOperation.Blank)
+            if (Parameters.JobOperation == JobOperation.Program)
             {
                 queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null)); // clear status register
             }
@@ -182,7 +181,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
             // too.
             if (bceJobProcess == 4) //BC
             {
-                queue.Enqueue(new DriverOperation(DriverOperationType.NopToInject, null, enabledRegions));
+                queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null, enabledRegions));
             }
 
             // Erase is queued for values 4, 3 and 1. Values outside 1–4 queue neither erase nor
@@ -195,7 +194,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
             // Verify is queued for values 4, 3 and 2, so 2 verifies without erasing.
             if ((bceJobProcess == 4) || (bceJobProcess == 3) || (bceJobProcess == 2)) //Verify  BCE || E || VE || VER
             { 
-                queue.Enqueue(new DriverOperation(DriverOperationType.InjectVerify, null, enabledRegions)); 
+                queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions)); 
             }
 
             // With no region enabled, the pre-region flow silently skips the blank check.
@@ -203,27 +202,27 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
             {
                 switch (Parameters.JobOperation)
                 {
-                    case JobOperation.Blank:
+                    case JobOperation.Program:
                         // A blank job needs the start step before the check. An erase job only
                         // runs the check.
-                        queue.Enqueue(new DriverOperation(DriverOperationType.StartBlankCheck, null, enabledRegions));
-                        queue.Enqueue(new DriverOperation(DriverOperationType.PerformBlankCheck, null, enabledRegions));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                         break;
-                    case JobOperation.Erase:
-                        queue.Enqueue(new DriverOperation(DriverOperationType.PerformBlankCheck, null, enabledRegions));
+                    case JobOperation.Verify:
+                        queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                         break;
                 }
             }
         }
-        else if (type == ExecutionFlowType.PostRegion)
+        else if (type == ExecutionFlowType.ReadFlow)
         {
             // The post-region flow always treats the job as programming, whatever the pre-region
             // flow set.
-            Parameters.JobOperation = JobOperation.Program;
+            Parameters.JobOperation = JobOperation.Read;
 
             if (enabledRegions != null && enabledRegions.Length > 0)
             {
-                queue.Enqueue(new DriverOperation(DriverOperationType.StartSetBlankState, null, enabledRegions));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
             }
             else
             {
@@ -237,7 +236,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         {
             // In the pre-region flow only enabled post-region operations are queued. In the
             // post-region flow they are all queued, whatever Enabled says.
-            if (operation.Enabled || type == ExecutionFlowType.PostRegion)
+            if (operation.Enabled || type == ExecutionFlowType.ReadFlow)
             {
                 queue.Enqueue(new DriverOperation(DriverOperationType.Run, operation, null));
             }

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ViperExceptions;
-using ViperEnums = AlgoFoundation.ViperEnums;
 
 
 namespace MelmeTro.AlgoS25FLxxP
@@ -211,7 +210,7 @@ namespace MelmeTro.AlgoS25FLxxP
                 StatusRegisterMask = 0x9C,   // SRWD: 0x80,  BP2: 0x10,  BP1: 0x08  BP0: 0x04
                 ConfigurationRegisterMask = (SectorSize == S25XSectorSize.Sectors64Kb) ? (byte)0x2E : (byte)0x2A,   // BP_start: 0x20,  Sector: 0x04  Quad Mode: 0x02
                 Support4ByteAddressing = false,
-                SectorSetup = (SectorSize == S25XSectorSize.Sectors64Kb) ? S25XSectorStructureType.BottomSectorParameterSectorsConfiguration : S25XSectorStructureType.UniformSectorsConfiguration,
+                SectorSetup = (SectorSize == S25XSectorSize.Sectors64Kb) ? S25XSectorStructureType.BottomHybridConfiguration : S25XSectorStructureType.UniformSectors,
                 SectorSize = SectorSize
             };
 
@@ -269,62 +268,61 @@ namespace MelmeTro.AlgoS25FLxxP
             switch (type)
             {
                 // Normal Otp Blank-Check/Program/Verify Flow
-                case ExecutionFlowType.DriverOperation:
+                case ExecutionFlowType.ProgramVerifyFlow:
 
                     // If the job writes and verifies, set it for standard flash operations.
                     if (jobOperation == (int)RunOperationsEnum.All)
-                        Parameters.JobOperation = JobOperation.StandardFlash;
+                        Parameters.JobOperation = JobOperation.Program;
                     else  // Otherwise only otp region operations.
-                        Parameters.JobOperation = JobOperation.Otp;
+                        Parameters.JobOperation = JobOperation.Verify;
 
                     // Id Check
                     // Regardless of region enable state.
-                    sm.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[0], null));
+                    sm.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
 
                     // Standard Flash Operations if applicable.
-                    if (Parameters.JobOperation == JobOperation.StandardFlash)
+                    if (Parameters.JobOperation == JobOperation.Program)
                     {
                         // Clear Status and Configuration Register
-                        sm.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[1], null));
+                        sm.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
                     }
 
                     // Erase and blank-check steps are queued before the write, verify or read
-                    // steps, and wrap the erase between an OTP select and a Flash select.
+                    // steps, and wrap the erase between an OTP blank check and a Flash blank check.
                     int jobBceOperation = Convert.ToInt32(JobBceProcessEnum);
-                    // Select the OTP region for the blank-check/erase operations
+                    // Blank-check the OTP region before the erase operations
                     if (jobBceOperation == (int)BceRunOperationsEnum.ForceErase ||
                          jobBceOperation == (int)BceRunOperationsEnum.Erase ||
                          jobBceOperation == (int)BceRunOperationsEnum.BlankCheck)
                     {
 
-                        // Only ForceErase, Erase and BlankCheck switch to the OTP region;
-                        // BlankCheckOnly queues an Erase without this switch.
-                        sm.Enqueue(new DriverOperation(DriverOperationType.SetActiveRegion, null, new[] { (int)RegionMaskEnum.Otp }));
+                        // Only ForceErase, Erase and BlankCheck blank-check the OTP region;
+                        // BlankCheckOnly queues an Erase without this check.
+                        sm.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { (int)RegionMaskEnum.Otp }));
                     }
                     // Blank-Check the flash region for a forced erase
-                    if (jobBceOperation == (int)BceRunOperationsEnum.ForceErase && enabledRegions.Contains((int)RegionMaskEnum.Flash))
+                    if (jobBceOperation == (int)BceRunOperationsEnum.ForceErase && enabledRegions != null && enabledRegions.Contains((int)RegionMaskEnum.Flash))
                     {
-                        // This blank check runs only for ForceErase when Flash is enabled. A null
-                        // enabledRegions throws here, before the null check further down.
-                        sm.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { (int)RegionMaskEnum.Flash }));
+                        // This blank check runs only for ForceErase when Flash is enabled.
+                        sm.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null, new[] { (int)RegionMaskEnum.Flash }));
                     }
                     // Erase operation
-                    if ((jobBceOperation == (int)BceRunOperationsEnum.ForceErase && enabledRegions.Contains((int)RegionMaskEnum.Flash)) ||
+                    if ((jobBceOperation == (int)BceRunOperationsEnum.ForceErase && enabledRegions != null && enabledRegions.Contains((int)RegionMaskEnum.Flash)) ||
                             jobBceOperation == (int)BceRunOperationsEnum.Erase ||
                             jobBceOperation == (int)BceRunOperationsEnum.BlankCheckOnly)
                     {
                         // With BlankCheckOnly, an Erase step is queued even though no region
-                        // switch happens around it.
+                        // blank check happens around it.
                         sm.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                     }
-                    // Select the flash region again
+                    // Blank-check the flash region after the erase
                     if (jobBceOperation == (int)BceRunOperationsEnum.ForceErase ||
                         jobBceOperation == (int)BceRunOperationsEnum.Erase ||
                         jobBceOperation == (int)BceRunOperationsEnum.BlankCheck)
                     {
-                        // The Flash region becomes active again so the write and verify steps that
+                        // The Flash region is checked in its erased state before the write and verify steps that
                         // follow do not stay on OTP.
-                        sm.Enqueue(new DriverOperation(DriverOperationType.SetActiveRegion, null, new[] { (int)RegionMaskEnum.Flash }));
+                        sm.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { (int)RegionMaskEnum.Flash }));
                     }
 
                     // ER22 - Only write, verify and erase operations - No program or verify calls
@@ -338,9 +336,9 @@ namespace MelmeTro.AlgoS25FLxxP
                         // Write
                         case (int)RunOperationsEnum.All:
                             // Write
-                            sm.Enqueue(new DriverOperation(DriverOperationType.WriteMemory, null, enabledRegions));
+                            sm.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             // Verify after Write
-                            sm.Enqueue(new DriverOperation(DriverOperationType.VerifyMemory, null, enabledRegions));
+                            sm.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             // Verify is queued right after write for the same regions.
                             break;
 
@@ -348,7 +346,7 @@ namespace MelmeTro.AlgoS25FLxxP
                         case (int)RunOperationsEnum.Verify:
                             // A verify-only job runs without the register clear step, because
                             // JobOperation is Otp in that case.
-                            sm.Enqueue(new DriverOperation(DriverOperationType.VerifyMemory, null, enabledRegions));
+                            sm.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
 
@@ -357,11 +355,11 @@ namespace MelmeTro.AlgoS25FLxxP
                     break;
 
                 // Otp Read Operation
-                case ExecutionFlowType.ReadOperation:
+                case ExecutionFlowType.ReadFlow:
 
                     // Set to None so that read jobs do not carry over the job mode from an earlier
                     // DriverOperation run.
-                    Parameters.JobOperation = JobOperation.None;
+                    Parameters.JobOperation = JobOperation.Read;
 
                     // This operation is not executed from Job File; goes through the
                     // read operation when user executes only read and verify jobs on the GUI.
@@ -369,7 +367,7 @@ namespace MelmeTro.AlgoS25FLxxP
                     {
                         // A read needs at least one region; a null or empty list throws instead of
                         // queuing nothing.
-                        sm.Enqueue(new DriverOperation(DriverOperationType.ReadMemory, null, enabledRegions));
+                        sm.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                     }
                     else
                     {
@@ -377,7 +375,7 @@ namespace MelmeTro.AlgoS25FLxxP
                         throw new ViperException(Foundation.ErrorCodes.InvalidConfigurableValue, "ConstructOperationQueue has been called without a region enabled.");
                     }
 
-                    // Reading does not erase, so no region switching is queued here.
+                    // Reading does not erase, so no blank check is queued here.
                     break;
 
             }  // end of outer switch
@@ -388,10 +386,10 @@ namespace MelmeTro.AlgoS25FLxxP
             {
                 // For read flows every post operation is queued, even one that is disabled, so the
                 // register restore and OTP lock step also run after a read.
-                if (postOperation.Enabled || type == ExecutionFlowType.ReadOperation)
+                if (postOperation.Enabled || type == ExecutionFlowType.ReadFlow)
                 {
                     // Post operations are passed the operation object directly, not a region list.
-                    sm.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, postOperation, null));
+                    sm.Enqueue(new DriverOperation(DriverOperationType.Run, postOperation, null));
                 }
             }
 

@@ -32,6 +32,36 @@ namespace MelmeTro.AlgoS25FLxxP
     }
 
     /// <summary>
+    /// Values of JobProcessEnum: a program job (All) or a verify-only job.
+    /// </summary>
+    public enum RunOperationsEnum
+    {
+        All    = 0,
+        Verify = 1,
+    }
+
+    /// <summary>
+    /// Values of JobBceProcessEnum: 1 erase, 2 blank check, 3 erase and blank check, 4 blank check,
+    /// erase and blank check.
+    /// </summary>
+    public enum BceRunOperationsEnum
+    {
+        BlankCheckOnly = 1,
+        BlankCheck     = 2,
+        Erase          = 3,
+        ForceErase     = 4,
+    }
+
+    /// <summary>
+    /// Region indexes, in the order Init adds the regions.
+    /// </summary>
+    public enum RegionMaskEnum
+    {
+        Flash = 0,
+        Otp   = 1,
+    }
+
+    /// <summary>
     /// Byte addresses in the OTP area that hold the region lock bits.
     /// </summary>
     internal class LockByteAddress

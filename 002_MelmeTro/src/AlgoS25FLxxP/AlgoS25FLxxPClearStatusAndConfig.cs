@@ -5,6 +5,7 @@ using AlgoApi;
 
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
+using MelmeTro.AlgoS25FL128P;
 
 using ViperExceptions;
 

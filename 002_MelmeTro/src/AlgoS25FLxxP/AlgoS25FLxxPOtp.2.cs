@@ -348,9 +348,8 @@ namespace MelmeTro.AlgoS25FLxxP
 
         public void Read(IMultiSlice dataSlice)
         {
-            // Here SliceOffset is relative to 0x100, unlike the other operations, which use it as
-            // an absolute address.
-            byte[] reqByteCommand = AlgoS25FLxxPOtp.GetCommandByteArray(0x4B, (uint)(0x100 + dataSlice.SliceOffset), true);
+            // SliceOffset is the absolute OTP address, as in the other operations.
+            byte[] reqByteCommand = AlgoS25FLxxPOtp.GetCommandByteArray(0x4B, (uint)dataSlice.SliceOffset, true);
             // Copies exactly dataSlice.Length bytes. The response must hold at least that many, or
             // Array.Copy throws.
             Array.Copy(_api.ReadSpecialMemory(reqByteCommand, (uint)dataSlice.Length, 10,8,1 ).ResponseData, 0,dataSlice.Data,0,dataSlice.Length);
@@ -425,14 +424,14 @@ namespace MelmeTro.AlgoS25FLxxP
             // other operation does nothing.
             switch (_parms.JobOperation)
             {
-                case AlgoApi.JobOperation.SpecialFeatureWrite:
+                case AlgoApi.JobOperation.Program:
                     ProgramLockBytes();
                     VerifyLockBytes();
                     break;
-                case AlgoApi.JobOperation.SpecialFeatureVerify:
+                case AlgoApi.JobOperation.Verify:
                     VerifyLockBytes();
                     break;
-                case AlgoApi.JobOperation.SpecialFeatureRead:
+                case AlgoApi.JobOperation.Read:
                     _parms.Ref.Otp.OtpLockBits0X100.Value = ReadLockByte(0x100);
                     _parms.Ref.Otp.OtpLockBits0X112.Value = ReadLockByte(0x112);
                     _parms.Ref.Otp.OtpLockBits0X113.Value = ReadLockByte(0x113);
