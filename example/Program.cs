@@ -141,6 +141,7 @@ internal static class Program
     private static ChipFamily FamilyOf(Type algorithmType)
     {
         return algorithmType.Namespace.EndsWith("AlgoS25FL064L") ? ChipFamily.FlL
+            : typeof(MelmeTro.AlgoS25FS512S.AlgoS25FS512S).IsAssignableFrom(algorithmType) ? ChipFamily.FsS
             : algorithmType.Namespace.EndsWith("P") ? ChipFamily.FlP : ChipFamily.FlS;
     }
 

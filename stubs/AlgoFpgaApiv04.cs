@@ -106,7 +106,7 @@ namespace AlgoApi
                 WriteEnable(cmd);
                 if (_powered)
                 {
-                    Chip.Erase((byte)cmd.Instruction, address, sectorSize);
+                    Chip.Erase((byte)cmd.Instruction, address, sectorSize, (int)cmd.CmdBusWidth);
                 }
                 _pending = CheckStatus(cmd, true, $"Erase at 0x{address:X}");
             }
@@ -123,7 +123,7 @@ namespace AlgoApi
             {
                 long address = (pageOffset + page) * pageSize;
                 WriteEnable(cmd);
-                Write((byte)cmd.Instruction, address, _hostData.AsSpan((int)(page * pageSize), (int)pageSize).ToArray());
+                Write((byte)cmd.Instruction, address, _hostData.AsSpan((int)(page * pageSize), (int)pageSize).ToArray(), cmd.CmdBusWidth);
                 _pending = CheckStatus(cmd, true, $"Program at 0x{address:X}");
             }
             return new spiApiResponse();
@@ -138,7 +138,7 @@ namespace AlgoApi
                 return _pending;
             }
             long start = pageOffset * pageSize;
-            byte[] device = Read((byte)cmd.Instruction, start, (int)length);
+            byte[] device = Read((byte)cmd.Instruction, start, (int)length, cmd.CmdBusWidth);
             for (long i = 0; i < length; i++)
             {
                 if (device[i] != _hostData[i])
@@ -164,7 +164,7 @@ namespace AlgoApi
 
         public void ReadData(SQspiCommandParameters cmd, UInt32 pageOffset, UInt32 numberOfPages, UInt32 pageSize, byte[] data, UInt32 timeoutMs)
         {
-            Read((byte)cmd.Instruction, (long)pageOffset * pageSize, (int)(numberOfPages * pageSize)).CopyTo(data, 0);
+            Read((byte)cmd.Instruction, (long)pageOffset * pageSize, (int)(numberOfPages * pageSize), cmd.CmdBusWidth).CopyTo(data, 0);
         }
 
         public void ReadData(SQspiCommandParameters cmd, UInt32 pageOffset, UInt32 numberOfPages, UInt32 pageSize, UInt32 transferSize, byte[] data, UInt32 timeoutMs)
@@ -174,14 +174,14 @@ namespace AlgoApi
 
         public spiApiResponse ReadDataFifo(SQspiCommandParameters cmd, UInt32 address, UInt32 numPreCommandBytesToDuplicate, UInt32 numBytesToRead, out byte[] data)
         {
-            data = Read((byte)cmd.Instruction, address, (int)numBytesToRead);
+            data = Read((byte)cmd.Instruction, address, (int)numBytesToRead, cmd.CmdBusWidth);
             return new spiApiResponse { ResponseValue = data.Length > 0 ? data[0] : 0u };
         }
 
         public spiApiResponse WriteCmdFifoData(SQspiCommandParameters cmd, UInt32 address, byte[] data = null, bool checkStatus = true, bool checkError = true)
         {
             WriteEnable(cmd);
-            Write((byte)cmd.Instruction, address, data ?? Array.Empty<byte>());
+            Write((byte)cmd.Instruction, address, data ?? Array.Empty<byte>(), cmd.CmdBusWidth);
             return checkStatus ? CheckStatus(cmd, checkError, cmd.AlgoOpCommand) : new spiApiResponse { ResponseValue = Status() };
         }
 
@@ -199,7 +199,7 @@ namespace AlgoApi
         {
             if (cmd.WriteEnableCmd != 0)
             {
-                Write((byte)cmd.WriteEnableCmd, 0, Array.Empty<byte>());
+                Write((byte)cmd.WriteEnableCmd, 0, Array.Empty<byte>(), cmd.CmdBusWidth);
             }
         }
 
@@ -213,7 +213,7 @@ namespace AlgoApi
             {
                 return new spiApiResponse { ResponseValue = Status() };
             }
-            byte status = Read((byte)cmd.StatusCheckCmd, 0, 1)[0];
+            byte status = Read((byte)cmd.StatusCheckCmd, 0, 1, cmd.CmdBusWidth)[0];
             bool fail = checkError && (status & ~cmd.StatusCheckError & 0xFF) != 0;
             return new spiApiResponse
             {
@@ -228,20 +228,24 @@ namespace AlgoApi
             return Read(0x05, 0, 1)[0];
         }
 
-        private byte[] Read(byte opcode, long address, int length)
+        /// <summary>
+        /// lanes is the bus width the opcode goes out on; status polls and write enables go with
+        /// the command they belong to.
+        /// </summary>
+        private byte[] Read(byte opcode, long address, int length, uint lanes = 1)
         {
             if (!_powered)
             {
                 return Enumerable.Repeat((byte)0xFF, length).ToArray();
             }
-            return Chip.Read(opcode, address, length);
+            return Chip.Read(opcode, address, length, (int)lanes);
         }
 
-        private void Write(byte opcode, long address, byte[] data)
+        private void Write(byte opcode, long address, byte[] data, uint lanes = 1)
         {
             if (_powered)
             {
-                Chip.Write(opcode, address, data);
+                Chip.Write(opcode, address, data, (int)lanes);
             }
         }
 

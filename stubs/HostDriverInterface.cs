@@ -168,6 +168,11 @@ namespace DataIO.Viper.DriverInterface.Driver
         RW = 524288,
         RUN = 1048576,
         READ_ONLY = 2097152,
+        ReadWriteProtectedBySecurityLevel = 4194304,
+        ReadSet = 8388608,
+        Corporate = 16777216,
+        WriteOnlyProtectedBySecurityLevel = 33554432,
+        DirectRw = 67108864,
     }
 
     /// <summary>
@@ -202,6 +207,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         REGULAR = 8388608,
         HexadecimalString = 16777216,
         Boolean = 33554432,
+        ByteArray = 67108864,
+        BooleanCheck = 134217728,
     }
 
     public enum Condition
@@ -221,6 +228,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         Volt3_30 = 330,
         SW33 = 330,
         V3P3 = 330,
+        FPGA_VOLTAGE_LEVEL_1_8_VOLT = 180,
+        Volt1800 = 180,
     }
 
     public enum ClockFrequency
@@ -234,6 +243,8 @@ namespace DataIO.Viper.DriverInterface.Driver
         FIXED_12MHZ,
         Mhz12P5,
         Mhz50,
+        MEDIUM_SPEED_1_MHZ,
+        ClockSpeed10MHz,
     }
 
     /// <summary>
@@ -266,12 +277,23 @@ namespace DataIO.Viper.DriverInterface.Driver
     }
 
     /// <summary>
+    /// The values of JobBceProcessEnum that erase: 1 erase, 3 erase and blank check, 4 blank check,
+    /// erase and blank check.
+    /// </summary>
+    public enum ProcessJobOptions
+    {
+        Erase = 1,
+        EraseWrite = 3,
+        BlankCheckEraseWrite = 4,
+    }
+
+    /// <summary>
     /// A property the user can set; the host applies the values after Init.
     /// </summary>
     [AttributeUsage(AttributeTargets.Property)]
     public class ConfigurableAttribute : Attribute
     {
-        public ConfigurableAttribute(string name, ConfigurationAccess access, string note = null, ConfigurationPresentation presentation = 0)
+        public ConfigurableAttribute(string name = null, ConfigurationAccess access = 0, string note = null, ConfigurationPresentation presentation = 0)
         {
             Description = name;
             Access = access;

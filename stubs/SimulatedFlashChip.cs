@@ -19,6 +19,10 @@ namespace AlgoApi
         /// <summary>FL-P: OTP bytes 0x102-0x2FF in groups locked by the bits of the lock bytes 0x100,
         /// 0x112, 0x113, 0x214 and 0x215.</summary>
         FlP,
+        /// <summary>FS-S: OTP as FL-S; registers in an address space read with 0x65 and written with
+        /// 0x71 (non-volatile 0x000000-0x000005, volatile 0x800000-0x800005); volatile CR2 bit 7
+        /// selects 4-byte addressing and bit 6 QPI, where the chip only answers 4-line commands.</summary>
+        FsS,
     }
 
     /// <summary>
@@ -65,19 +69,27 @@ namespace AlgoApi
         }
 
         /// <summary>
-        /// An opcode that returns data: readLength bytes from address.
+        /// An opcode that returns data: readLength bytes from address. lanes is the width the opcode
+        /// is sent with; an FS-S chip ignores an opcode sent in the other interface, so it reads 0xFF.
         /// </summary>
-        public byte[] Read(byte opcode, long address, int readLength) => _die.Read(opcode, address, readLength);
+        public byte[] Read(byte opcode, long address, int readLength, int lanes = 1) =>
+            _die.WrongLanes(lanes) ? Enumerable.Repeat((byte)0xFF, readLength).ToArray() : _die.Read(opcode, address, readLength);
 
         /// <summary>
         /// An opcode that takes data (or none): register writes, program, write enable and the like.
         /// </summary>
-        public void Write(byte opcode, long address, byte[] data) => _die.Write(opcode, address, data);
+        public void Write(byte opcode, long address, byte[] data, int lanes = 1)
+        {
+            if (!_die.WrongLanes(lanes)) _die.Write(opcode, address, data);
+        }
 
         /// <summary>
         /// An erase opcode at address; sectorSize is the size of the array sector it erases.
         /// </summary>
-        public void Erase(byte opcode, long address, long sectorSize) => _die.Erase(opcode, address, sectorSize);
+        public void Erase(byte opcode, long address, long sectorSize, int lanes = 1)
+        {
+            if (!_die.WrongLanes(lanes)) _die.Erase(opcode, address, sectorSize);
+        }
 
         private class Die
         {
@@ -110,6 +122,9 @@ namespace AlgoApi
             // SR1, CR1 and the third and fourth bytes of the write registers command.
             private readonly byte[] _statusConfig = new byte[4];
             private readonly byte[] _oneTimeBits;
+            // FS-S register address space; SR1V is _statusConfig[0].
+            private readonly byte[] _nonVolatile = { 0x00, 0x00, 0x00, 0x08, 0x00, 0x10, 0x00, 0x00 };
+            private readonly byte[] _volatile = new byte[8];
             private byte _errors;
             private bool _writeEnabled;
             private bool _passwordUnlocked;
@@ -131,6 +146,11 @@ namespace AlgoApi
 
             public byte[] UniqueId { get; }
 
+            public bool WrongLanes(int lanes) => _chip.Family == ChipFamily.FsS && lanes != ((_volatile[3] & 0x40) != 0 ? 4 : 1);
+
+            private ref byte AnyRegister(long address) =>
+                ref address == 0x800000 ? ref _statusConfig[0] : ref (address >= 0x800000 ? _volatile : _nonVolatile)[address & 0x7];
+
             private bool PasswordMode => (_registers[0x2B][0] & 0x04) == 0;
 
             private bool ProtectionLocked => PasswordMode && !_passwordUnlocked;
@@ -140,6 +160,10 @@ namespace AlgoApi
                 _writeEnabled = false;
                 _errors = 0;
                 _passwordUnlocked = false;
+                if (_chip.Family == ChipFamily.FsS)
+                {
+                    for (int i = 0; i < 6; i++) AnyRegister(0x800000 + i) = _nonVolatile[i];
+                }
             }
 
             public byte[] Read(byte opcode, long address, int readLength)
@@ -171,6 +195,7 @@ namespace AlgoApi
                 switch (opcode)
                 {
                     case 0x9F:
+                    case 0xAF:
                         return index < _chip.Id.Length ? _chip.Id[index] : (byte)0xFF;
                     case 0x05:
                         return (byte)(_statusConfig[0] | _errors | (_writeEnabled ? WelBit : 0));
@@ -183,6 +208,8 @@ namespace AlgoApi
                         return _statusConfig[3];
                     case 0x16:
                         return _bankAddress;
+                    case 0x65:
+                        return AnyRegister(address);
                     case 0x4B:
                         return address < UniqueId.Length ? UniqueId[address] : _otp[address % _otp.Length];
                     case 0x48:
@@ -211,6 +238,9 @@ namespace AlgoApi
                         return;
                     case 0x17:
                         _bankAddress = data[0];
+                        return;
+                    case 0xB7:
+                        _volatile[3] |= 0x80;
                         return;
                 }
 
@@ -255,6 +285,11 @@ namespace AlgoApi
                         {
                             _otp[(address + i) % _otp.Length] &= data[i];
                         }
+                        break;
+                    case 0x71:
+                        // A non-volatile register write also loads its volatile copy.
+                        AnyRegister(address) = data[0];
+                        AnyRegister(address | 0x800000) = data[0];
                         break;
                     case 0xE9:
                         _passwordUnlocked = data.SequenceEqual(_registers[0xE7]);

@@ -396,22 +396,22 @@ namespace MelmeTro.AlgoS25FS512S
             var jobOperationIndex = Convert.ToInt32(this.JobProcessEnum);
 
             // Always Run PreRegion 0
-            result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[0]));
+            result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[0]));
 
             // Basic flow: PreRegion 0 (ID check and setup) is always queued first, before either
             // flow is chosen, so every queue starts by checking the chip.
-            if (type == ExecutionFlowType.BasicProcess)
+            if (type == ExecutionFlowType.ProgramVerifyFlow)
             {
                 // JobProcessEnum 0 selects write-then-verify; any other value sets up
                 // read-and-verify only. The same index drives the program/verify switch further
                 // down.
                 if (jobOperationIndex == 0)
                 {
-                    this.Parameters.JobOperation = SpkPlgaDefines.WriteVerifyEn;
+                    this.Parameters.JobOperation = JobOperation.Program;
                 }
                 else
                 {
-                    this.Parameters.JobOperation = SpkPlgaDefines.ReadVerifyReturn;
+                    this.Parameters.JobOperation = JobOperation.Verify;
                 }
 
                 // The BCE selector is used below both as raw numbers (2, 3, 4) and as
@@ -420,37 +420,40 @@ namespace MelmeTro.AlgoS25FS512S
                 var pro = Convert.ToInt32(this.JobBceProcessEnum);             
                  
                 // PreRegion Operations 1 to 4
-                result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[1]));
+                result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[1]));
                 // PreRegion 2 writes the status and config registers. It runs after the PPB unlock
                 // in 1 so register setup happens on an unlocked device.
-                result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[2]));
-                result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[3]));
-                // QPI is enabled here, before any blank check or erase. PreRegion 5 later puts the
-                // device back into SPI for the SSR path.
-                result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[4]));    
+                result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[2]));
+                result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[3]));
+
+                // Operation Type 9 - Execute Blank Check for requested regions. The SSR commands are
+                // single-line, so the SSR is blank checked before QPI is enabled.
+                if (pro == 4 || pro == 3 || pro == 2)
+                result.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, enabledRegions: new[] { 1 }));
+
+                // QPI is enabled here, before the main flash blank check or erase. PreRegion 5 later
+                // puts the device back into SPI for the SSR path.
+                result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[4]));    
 
                 // If any erase operation, Erase the device first -----------------------------------------------------
-                // Operation Type 9 - Execute Blank Check for requested regions.
-                if (pro == 4 || pro == 3 || pro == 2)
-                result.Enqueue(new DriverOperation(DriverOperationType.DriverExecuteBlankCheck, enabledRegions: new[] { 1 }));
 
                 // A chip erase is queued only when the main flash (region 0) is enabled. A
                 // blank-check-erase-write job on the SSR alone never erases the array.
                 if (pro == (int)ProcessJobOptions.BlankCheckEraseWrite && enabledRegions.Contains(0))
-                result.Enqueue(new DriverOperation(DriverOperationType.DriverUnlockAndChipErase, enabledRegions: new int[1]));
+                result.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, enabledRegions: new int[1]));
 
                 // With blank-check-erase-write, the erase only runs when region 0 is enabled.
                 // Erase-write and Erase always queue it, even when region 0 is off.
                 if ((pro == (int)ProcessJobOptions.BlankCheckEraseWrite && enabledRegions.Contains(0)) || (pro == (int)ProcessJobOptions.EraseWrite || pro == (int)ProcessJobOptions.Erase))
-                result.Enqueue(new DriverOperation(DriverOperationType.DriverEraseAll, this.EraseOperation));
+                result.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation));
 
                 // Execute Blank Check after erase, if requested
                 if (pro == 4 || pro == 3 || pro == 2)
-                result.Enqueue(new DriverOperation(DriverOperationType.DriverExecuteBlankCheck, enabledRegions: new int[1]));
+                result.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, enabledRegions: new int[1]));
                 // ------------------------------------------------
 
                 // PreRegion Operation 5, disable QPI mode
-                result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[5]));
+                result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[5]));
 
                 // PreRegion Operation 4, enable QPI mode for Main Flash
                 if (enabledRegions.Contains(0))
@@ -458,26 +461,26 @@ namespace MelmeTro.AlgoS25FS512S
                     // QPI is re-enabled only around the main flash program and verify. The
                     // matching PreRegion 5 afterwards leaves the device in SPI for whatever
                     // follows.
-                    result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[4]));
+                    result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[4]));
                     
                     // Always addded Program into Operation Queue. Go further and add verify if job does that.
                     switch (jobOperationIndex)
                     {
                         // A write job always verifies what it just programmed.
                         case 0: // Write Only
-                            result.Enqueue(new DriverOperation(DriverOperationType.DriverExecuteProgram, enabledRegions: new int[1]));
-                            result.Enqueue(new DriverOperation(DriverOperationType.DriverDoVerify, enabledRegions: new int[1]));
+                            result.Enqueue(new DriverOperation(DriverOperationType.Program, enabledRegions: new int[1]));
+                            result.Enqueue(new DriverOperation(DriverOperationType.Verify, enabledRegions: new int[1]));
                             break;
 
                         // A verify-only job programs nothing, so a blank or erased part will fail
                         // this verify.
                         case 1: // Read/Verify Only
-                            result.Enqueue(new DriverOperation(DriverOperationType.DriverDoVerify, enabledRegions: new int[1]));
+                            result.Enqueue(new DriverOperation(DriverOperationType.Verify, enabledRegions: new int[1]));
                             break;
                     }
 
                     // PreRegion Operation 5, disable QPI mode
-                    result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[5]));
+                    result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[5]));
                 }
 
                 // PreRegion Operation 5, disable QPI mode for SSR
@@ -485,33 +488,33 @@ namespace MelmeTro.AlgoS25FS512S
                 {
                     // The SSR commands are defined as single-line (1,1,1 widths), so the device
                     // must be out of QPI before this region is accessed.
-                    result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[5]));
+                    result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[5]));
 
                     // Always addded Program into Operation Queue. Go further and add verify if job does that.
                     switch (jobOperationIndex)
                     {
                         case 0: // Write Only
-                            result.Enqueue(new DriverOperation(DriverOperationType.DriverExecuteProgram, enabledRegions: new[] { 1 }));
-                            result.Enqueue(new DriverOperation(DriverOperationType.DriverDoVerify, enabledRegions: new[] { 1 }));
+                            result.Enqueue(new DriverOperation(DriverOperationType.Program, enabledRegions: new[] { 1 }));
+                            result.Enqueue(new DriverOperation(DriverOperationType.Verify, enabledRegions: new[] { 1 }));
                             break;
 
                         case 1: // Read/Verify Only
-                            result.Enqueue(new DriverOperation(DriverOperationType.DriverDoVerify, enabledRegions: new[] { 1 }));
+                            result.Enqueue(new DriverOperation(DriverOperationType.Verify, enabledRegions: new[] { 1 }));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.OnlyEnabledRegions)
+            else if (type == ExecutionFlowType.ReadFlow)
             {
                 // Reads force JobOperation, which replaces the write or verify choice from any
                 // earlier basic flow.
-                this.Parameters.JobOperation = SpkPlgaDefines.ForceReadOperation;
+                this.Parameters.JobOperation = JobOperation.Read;
 
                 // Always Run PreRegions 1 and 2, device setup
-                result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[1]));
+                result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[1]));
                 // Only the PPB unlock and the register setup run before a read. The unique ID read
                 // and the standalone QPI step are skipped.
-                result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[2]));
+                result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[2]));
                 
                 // PreRegion Operation
                 if (enabledRegions != null && enabledRegions.Length > 0)
@@ -519,18 +522,20 @@ namespace MelmeTro.AlgoS25FS512S
                     // PreRegion Operation 4, enable QPI mode for Main Flash
                     if (enabledRegions.Contains(0))
                     {
-                        // All enabled regions go to a single DriverRead while QPI is on. If region
-                        // 1 is also enabled, it is read in that same QPI state.
-                        result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[4]));
-                        result.Enqueue(new DriverOperation(DriverOperationType.DriverRead, enabledRegions: enabledRegions));
-                        result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[5]));
+                        // The main flash is read while QPI is on. The SSR, if enabled, is read after
+                        // QPI is off, since it is accessed with single-line commands.
+                        result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[4]));
+                        result.Enqueue(new DriverOperation(DriverOperationType.Read, enabledRegions: new int[1]));
+                        result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[5]));
+                        if (enabledRegions.Contains(1))
+                            result.Enqueue(new DriverOperation(DriverOperationType.Read, enabledRegions: new[] { 1 }));
                     }
                     else
                     {
                         // When the main flash is not enabled, the device is switched to SPI before
                         // the read, since the SSR is accessed with single-line commands.
-                        result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, this.PreRegionOperations[5]));
-                        result.Enqueue(new DriverOperation(DriverOperationType.DriverRead, enabledRegions: enabledRegions));
+                        result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[5]));
+                        result.Enqueue(new DriverOperation(DriverOperationType.Read, enabledRegions: enabledRegions));
                     }
                 }
                 else 
@@ -550,12 +555,12 @@ namespace MelmeTro.AlgoS25FS512S
             {
                 // During a read, every post operation runs whether or not it is enabled, so
                 // register state is read back. In the basic flow, only enabled ones run.
-                if (op.Enabled || type == ExecutionFlowType.OnlyEnabledRegions)
+                if (op.Enabled || type == ExecutionFlowType.ReadFlow)
                 {
                     // The order follows PostRegionOperations, so the ASP register, added last in
                     // Init, is always written last. It has to be last because once ASP is set it
                     // permanently locks CR1NV[5:2], CR2NV to CR4NV, PASS and NVDLR.
-                    result.Enqueue(new DriverOperation(DriverOperationType.RunOperationOperation, op));
+                    result.Enqueue(new DriverOperation(DriverOperationType.Run, op));
                 }
             }
 

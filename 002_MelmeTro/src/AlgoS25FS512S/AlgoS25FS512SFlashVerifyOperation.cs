@@ -67,7 +67,7 @@ namespace MelmeTro.AlgoS25FS512S
 			spiApiResponse response;
 			// The job operation picks the command; the page size is passed both as page size and
 			// as slice size.
-			if (_parms.JobOperation == JobOperation.ProgramVerify)
+			if (_parms.JobOperation == JobOperation.Program)
 			{
 				response = _api.BeginVerifyData(_progVerifyCommand, slice.NumberOfSlices, _parms.PageSize, SliceSize, slice.SliceOffset);
 			}

@@ -62,7 +62,7 @@ namespace MelmeTro.AlgoS25FS512S
 			var spiNvRegisterCommand = new SQspiCommandParameters("Read Id",
 				0x9F, 1, 1, 1,
 				0, 0, 0, 5, 6,
-				0xFFFFFFFE, 0);
+				0xFFFFFFFE, 0, 0xFFFFFFFF);
 				
 			//SPI Read ID command using SPI interface
 			
@@ -77,7 +77,7 @@ namespace MelmeTro.AlgoS25FS512S
 				spiNvRegisterCommand = new SQspiCommandParameters("Read Id",
 				0xAF, 4, 4, 4,
 				0, 0, 0, 5, 6,
-				0xFFFFFFFE, 0);
+				0xFFFFFFFE, 0, 0xFFFFFFFF);
 				_api.ReadDataFifo(spiNvRegisterCommand, 0, 1, idBytes, out spiResultFromApi);
 				Logger.Info(_api.CreateStringFromBuffer("Device Id with 9F command QPI :", spiResultFromApi));
 

@@ -60,7 +60,7 @@ namespace MelmeTro.AlgoS25FS512S
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.ProgramVerify:
+                case JobOperation.Program:
                     if (!PasswordProtectionModeEnabled())
                     {
                         // The password is written only in default persistent protection mode, when

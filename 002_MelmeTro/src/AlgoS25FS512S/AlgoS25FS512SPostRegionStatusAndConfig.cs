@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlgoBase;
 using MelmeTro.AlgoS25FS512S;
 using AlgoFoundation;
 using DataIO.Logger;
@@ -121,7 +120,7 @@ namespace MelmeTro.AlgoS25FS512S
                         // clear gives 0. This keeps the host in step with the chip before the next
                         // access.
                         _parms.InterfaceMode = (S25XInterfaceMode)(((_parms.OptimalVolatileRegisterSetup[2] & 0x40) == 0x40) ? 1 : 0);
-                        _dataHelper.ReadAnyRegister4(0x800003, "....t2 Volatile Configuration Register 2");     //It's up to us to change the interface mode at the appropriate time...
+                        _dataHelper.ReadAnyRegisterByte(0x800003, (uint)_parms.AddressLengthByte, _parms.InterfaceMode, "....t2 Volatile Configuration Register 2");     //It's up to us to change the interface mode at the appropriate time...
                         
                         // Configuration register 1 is written only when register 2 selects the
                         // quad interface. VerifyRegister checks it under the same condition.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using AlgoBase;
 using AlgoApi;
 using MelmeTro.AlgoS25FS512S;
 using AlgoFoundation;
@@ -209,7 +208,7 @@ namespace MelmeTro.AlgoS25FS512S {
         /// <param name="sectorSize">Sector Size of regular Sectors NOT the hybrid 4kb sectors</param>
         /// <returns></returns>
         public static long PpbRegistersCount(long sizeInBytes, S25XSectorStructureType sectorSetup, S25XSectorSize sectorSize) {
-            if (sectorSetup == S25XSectorStructureType.Uniform) {
+            if (sectorSetup == S25XSectorStructureType.UniformSectors) {
                 // A uniform layout has one PPB per sector. A hybrid layout adds 8, because the
                 // small sectors each have their own PPB.
                 return (long)(sizeInBytes / (long)(uint)sectorSize);

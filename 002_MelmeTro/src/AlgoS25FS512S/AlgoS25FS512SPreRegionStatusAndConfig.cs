@@ -77,7 +77,7 @@ namespace MelmeTro.AlgoS25FS512S
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.MainProgram:
+                case JobOperation.Program:
                     // 只在默认保护模式下写寄存器
                     if (_parms.ProtectionMode == ProtectionType.DefaultPersistentProtection)
                     {
@@ -117,14 +117,14 @@ namespace MelmeTro.AlgoS25FS512S
                     VerifyRegister((uint)_parms.AddressLengthByte, _parms.InterfaceMode);
                     break;
 
-                case JobOperation.MainVerify:
+                case JobOperation.Verify:
                     SetSectorSetup();
 
                     VerifyRegister((uint)_parms.AddressLengthByte, _parms.InterfaceMode);
 
                     break;
 
-                case JobOperation.ProgramNoSecurity:
+                case JobOperation.Read:
                     // This path reads the chip's current non-volatile values into the reference
                     // copy instead of writing the image. The sector layout is then derived from
                     // what the chip actually holds.

@@ -22,6 +22,10 @@ namespace MelmeTro.AlgoS25FS512S
     /// </summary>
     public class AlgoS25FS512SSsr : MemoryRegionV4
     {
+        /// <summary>
+        /// Size in bytes of one SSR region, which is one page; the SSR holds 32 of them.
+        /// </summary>
+        public const long SSR_PAGE_SIZE = 32;
 
         [Configurable("Lock Byte Programming Enable", ConfigurationAccess.ReadSet, "Enables the programming and verification of the lock bytes in the Secure Silicon Region", ConfigurationPresentation.BooleanCheck)]
         public bool SsrLockBitProgrammingEnabled { get; set; }

@@ -7,7 +7,6 @@ using System.Threading;
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
-using AlgoBase;
 using MelmeTro.AlgoS25FS512S;
 
 namespace MelmeTro.AlgoS25FS512S
@@ -74,9 +73,9 @@ namespace MelmeTro.AlgoS25FS512S
                 case JobOperation.Verify:
                     VerifyLockBytes();
                     break;
-                // A blank job only logs the current lock bytes and never fails on their value, so
-                // a partly locked device still passes this step.
-                case JobOperation.Blank:
+                // A read only logs the current lock bytes and never fails on their value, so a
+                // partly locked device still passes this step.
+                case JobOperation.Read:
                     // This must match the read in VerifyLockBytes: command 0x4B starting at 0x10,
                     // with the same 4-byte addressing flag, so both paths see the same four bytes.
                     byte[] cmdArray = AlgoS25FS512SData.GetCommandByteArray(0x4B, 0x10, _parms.Support4ByteAddressing, true);

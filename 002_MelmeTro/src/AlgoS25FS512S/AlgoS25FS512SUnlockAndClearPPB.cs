@@ -4,7 +4,6 @@ using System.Linq;
 using AlgoApi;
 using AlgoFoundation;
 using DataIO.Logger;
-using AlgoBase;
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;
 using MelmeTro.AlgoS25FS512S;
@@ -107,7 +106,7 @@ namespace MelmeTro.AlgoS25FS512S
 
                 //clear PPB
                 var cmdParamsClearPPB = new SQspiCommandParameters("Clear PPB", 0xE4, 1, 1, 1, 0, 0, 0, 5, 6, 0xFC, 0, 0xBF);
-                spiApiResponse respClearPPB = _api.WriteRegister(cmdParamsClearPPB);
+                spiApiResponse respClearPPB = _api.WriteRegister(cmdParamsClearPPB, 0, 0);
                 if (respClearPPB.Fail)
                 {
                     // Failed

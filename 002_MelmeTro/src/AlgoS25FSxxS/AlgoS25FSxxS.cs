@@ -216,29 +216,23 @@ namespace MelmeTro.AlgoS25FSxxS
             // go on 4 lines with 4-byte addresses. It is passed for both read slots of the flash
             // region.
             SQspiCommandParameters commandReadQuadOutput = new SQspiCommandParameters(
-            InstructionName: "Read Quad", Instruction: 0xEB, InstructionMode: 4, AddressMode: 4,
-            DataMode: 4, AddressSize: 4, AlternateMode: 0, DummyCycles: 10);
+            "Read Quad", 0xEB, 4, 4, 4, 4, 0, 10);
 
-            // This is a 4-line page program with 4-byte addresses. The Function fields describe
+            // This is a 4-line page program with 4-byte addresses. The last five arguments describe
             // the busy poll run after each program, using the same values as the single-line OTP
             // program below.
             SQspiCommandParameters commandQuadPageProgram = new SQspiCommandParameters
-            (InstructionName: "Page Programming", Instruction: 0x12, InstructionMode: 0x4,
-            AddressMode: 0x4, AddressSize: 4, DataMode: 4, AlternateMode: 0, DummyCycles: 0,
-            FunctionId: 5, FunctionPollDelayUs: 6, FunctionMask: 252, FunctionValue: 0, FunctionInvertMask: 191);
+            ("Page Programming", 0x12, 0x4, 0x4, 4, 4, 0, 0, 5, 6, 252, 0, 191);
 
             // This is the single-line, 4-byte-address read used only for the Secure Silicon
             // Region.
             SQspiCommandParameters commandRead4ByteOutput = new SQspiCommandParameters(
-            InstructionName: "Read 4 Byte Addressing", Instruction: 0x4B, InstructionMode: 1, AddressMode: 1,
-            DataMode: 1, AddressSize: 4, AlternateMode: 0, DummyCycles: 8);
+            "Read 4 Byte Addressing", 0x4B, 1, 1, 1, 4, 0, 8);
 
             // This single-line program command pairs with the OTP read above. Its poll settings
             // match the quad page program.
             SQspiCommandParameters commandProgram4ByteQuadInput = new SQspiCommandParameters
-            (InstructionName: "Write 4 Byte Addressing", Instruction: 0x42, InstructionMode: 1,
-            AddressMode: 1, AddressSize: 4, DataMode: 1, AlternateMode: 0, DummyCycles: 0,
-            FunctionId: 5, FunctionPollDelayUs: 6, FunctionMask: 252, FunctionValue: 0, FunctionInvertMask: 191);
+            ("Write 4 Byte Addressing", 0x42, 1, 1, 1, 4, 0, 0, 5, 6, 252, 0, 191);
 
             // Parameters must be built before AlgoS25FS512SData.Init and before any region or
             // operation is created, since all of them receive this instance.
