@@ -212,7 +212,7 @@ namespace DataIO.Viper.Host
                 if (read) producer.EndRange();
                 else consumer.EndRange();
             }
-            if (type == DriverOperationType.Read)
+            if (read)
             {
                 result.RegionData[index] = data;
             }

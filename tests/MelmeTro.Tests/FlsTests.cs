@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using AlgoApi;
 using DataIO.Viper.Host;
@@ -73,38 +71,11 @@ namespace MelmeTro.Tests
     /// <summary>
     /// The jobs of the S25FL512S and of the algorithms built on its operations.
     /// </summary>
-    public abstract class FlsTests<TAlgorithm> where TAlgorithm : AlgoS25FL512S.AlgoS25FL512S, new()
+    public abstract class FlsTests<TAlgorithm> : FlashJobTests<TAlgorithm> where TAlgorithm : AlgoS25FL512S.AlgoS25FL512S, new()
     {
-        protected readonly Bench<TAlgorithm> _bench = new Bench<TAlgorithm>(ChipFamily.FlS);
-        protected readonly byte[] _ssr = Bench<TAlgorithm>.Pattern(1024, 3);
-        private readonly byte[] _image = Bench<TAlgorithm>.Pattern(0x30000, 4);
-        private static readonly byte[] Password = { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88 };
-
-        protected static void Set(TAlgorithm algorithm, params object[] pairs)
+        protected FlsTests() : base(ChipFamily.FlS)
         {
-            for (int i = 0; i < pairs.Length; i += 2)
-            {
-                if (algorithm.GetType().GetProperty((string)pairs[i]) is { } property) property.SetValue(algorithm, pairs[i + 1]);
-                Bench<TAlgorithm>.Set(algorithm, (string)pairs[i], pairs[i + 1]);
-            }
         }
-
-        protected Dictionary<int, byte[]> Ssr() => new Dictionary<int, byte[]> { [1] = _ssr };
-
-        private Dictionary<int, byte[]> Flash(byte[] image) => new Dictionary<int, byte[]> { [0] = image };
-
-        protected string ReadLog()
-        {
-            var log = new StringWriter();
-            var listener = new TextWriterTraceListener(log);
-            Trace.Listeners.Add(listener);
-            Assert.True(_bench.Run(HostStep.Read, regions: new[] { 1 }).Passed);
-            Trace.Listeners.Remove(listener);
-            return log.ToString();
-        }
-
-        protected object PostValue(string property) =>
-            _bench.Last.PostRegionOperations.Select(op => op.GetType().GetProperty(property)?.GetValue(op)).First(v => v != null);
 
         /// <summary>
         /// The data learning register: programmed, checked in a verify job and read back.
@@ -120,8 +91,6 @@ namespace MelmeTro.Tests
             ReadLog();
             Assert.Equal(learning, PostValue("DataLearningRegister"));
         }
-
-        protected static object Get(TAlgorithm algorithm, string property) => algorithm.GetType().GetProperty(property).GetValue(algorithm);
 
         /// <summary>
         /// The SSR lock bits of the base operation; preCheck: the algorithm refuses lock bits the chip
@@ -165,38 +134,6 @@ namespace MelmeTro.Tests
             other[0x2FFFF] ^= 0x80;
             Assert.False(_bench.Run(HostStep.Verify, Flash(other)).Passed);
             Assert.Equal(_image, _bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0].Take(_image.Length));
-        }
-
-        [Fact]
-        public void EraseAndBlankChecks()
-        {
-            Assert.True(_bench.Run(HostStep.Program, Flash(_image), bce: 2).Passed);
-            JobResult notBlank = _bench.Run(HostStep.Program, Flash(_image), bce: 2);
-            Assert.False(notBlank.Passed);
-            Assert.StartsWith("BlankCheck            Flash: FAILED", notBlank.Steps.Last());
-
-            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], bce: 1).Passed);
-            Assert.True(Bench<TAlgorithm>.Blank(_bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0]));
-
-            Assert.True(_bench.Run(HostStep.Program, Flash(_image), bce: 3).Passed);
-            JobResult four = _bench.Run(HostStep.Program, Flash(_image), bce: 4);
-            Assert.True(four.Passed);
-            Assert.Contains(four.Steps, s => s.StartsWith("BlankCheckBeforeErase Flash: not blank"));
-            Assert.True(four.Steps.FindIndex(s => s.StartsWith("Erase")) < four.Steps.FindIndex(s => s.StartsWith("BlankCheck            Flash: ok")));
-        }
-
-        [Fact]
-        public void SecureSiliconRegionIsProgrammedVerifiedReadAndBlankChecked()
-        {
-            Assert.True(_bench.Run(HostStep.Program, Ssr(), bce: 2).Passed);
-            Assert.True(_bench.Run(HostStep.Verify, Ssr()).Passed);
-            byte[] other = (byte[])_ssr.Clone();
-            other[31 * 32] ^= 0x01;
-            Assert.False(_bench.Run(HostStep.Verify, new Dictionary<int, byte[]> { [1] = other }).Passed);
-            Assert.Equal(_ssr.Skip(32), _bench.Run(HostStep.Read, regions: new[] { 1 }).RegionData[1].Skip(32));
-            JobResult notBlank = _bench.Run(HostStep.Program, Ssr(), bce: 2);
-            Assert.False(notBlank.Passed);
-            Assert.StartsWith("BlankCheck            Secure Silicon Region: FAILED", notBlank.Steps.Last());
         }
 
         [Fact]

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using AlgoApi;
 using DataIO.Viper.Host;
@@ -20,45 +18,21 @@ namespace MelmeTro.Tests
     /// <summary>
     /// The jobs of the S25FS512S and of the S25FSxxS built on it.
     /// </summary>
-    public abstract class FssTests<TAlgorithm> where TAlgorithm : AlgoS25FS512S.AlgoS25FS512S, new()
+    public abstract class FssTests<TAlgorithm> : FlashJobTests<TAlgorithm> where TAlgorithm : AlgoS25FS512S.AlgoS25FS512S, new()
     {
-        private readonly Bench<TAlgorithm> _bench = new Bench<TAlgorithm>(ChipFamily.FsS);
-        private readonly byte[] _image = Bench<TAlgorithm>.Pattern(0x30000, 4);
-        private readonly byte[] _ssr = Bench<TAlgorithm>.Pattern(1024, 3);
-        private static readonly byte[] Password = { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88 };
-
-        private static void Set(TAlgorithm algorithm, params object[] pairs)
+        protected FssTests() : base(ChipFamily.FsS)
         {
-            for (int i = 0; i < pairs.Length; i += 2)
-            {
-                if (algorithm.GetType().GetProperty((string)pairs[i]) is { } property) property.SetValue(algorithm, pairs[i + 1]);
-                Bench<TAlgorithm>.Set(algorithm, (string)pairs[i], pairs[i + 1]);
-            }
         }
 
-        private static object Get(TAlgorithm algorithm, string property) => algorithm.GetType().GetProperty(property).GetValue(algorithm);
-
-        private object PostValue(string property) =>
-            _bench.Last.PostRegionOperations.Select(op => op.GetType().GetProperty(property)?.GetValue(op)).First(v => v != null);
-
-        private Dictionary<int, byte[]> Flash(byte[] image) => new Dictionary<int, byte[]> { [0] = image };
-
-        private Dictionary<int, byte[]> Ssr() => new Dictionary<int, byte[]> { [1] = _ssr };
+        /// <summary>
+        /// A top hybrid layout, so the erase clears its 4 KB sectors at the top of the array.
+        /// </summary>
+        protected override void EraseSettings(TAlgorithm algorithm) => Set(algorithm, "NonVolatileConfReg1", (byte)0x04);
 
         /// <summary>
         /// A register of the chip's address space, read in SPI.
         /// </summary>
         private byte Register(long address) => _bench.Hardware.Chip.Read(0x65, address, 1)[0];
-
-        private string ReadLog(System.Action<TAlgorithm> settings = null)
-        {
-            var log = new StringWriter();
-            var listener = new TextWriterTraceListener(log);
-            Trace.Listeners.Add(listener);
-            Assert.True(_bench.Run(HostStep.Read, regions: new[] { 1 }, settings: settings).Passed);
-            Trace.Listeners.Remove(listener);
-            return log.ToString();
-        }
 
         [Fact]
         public void IdCheckDeviceSetupAndUniqueId()
@@ -89,39 +63,6 @@ namespace MelmeTro.Tests
             other[0x2FFFF] ^= 0x80;
             Assert.False(_bench.Run(HostStep.Verify, Flash(other)).Passed);
             Assert.Equal(_image, _bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0].Take(_image.Length));
-        }
-
-        [Fact]
-        public void EraseAndBlankChecks()
-        {
-            Assert.True(_bench.Run(HostStep.Program, Flash(_image), bce: 2).Passed);
-            JobResult notBlank = _bench.Run(HostStep.Program, Flash(_image), bce: 2);
-            Assert.False(notBlank.Passed);
-            Assert.StartsWith("BlankCheck            Flash: FAILED", notBlank.Steps.Last());
-
-            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], bce: 1).Passed);
-            Assert.True(Bench<TAlgorithm>.Blank(_bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0]));
-
-            // A top hybrid layout erases its 4 KB sectors at the top of the array.
-            Assert.True(_bench.Run(HostStep.Program, Flash(_image), bce: 3, settings: a => Set(a, "NonVolatileConfReg1", (byte)0x04)).Passed);
-            JobResult four = _bench.Run(HostStep.Program, Flash(_image), bce: 4);
-            Assert.True(four.Passed);
-            Assert.Contains(four.Steps, s => s.StartsWith("BlankCheckBeforeErase Flash: not blank"));
-            Assert.True(four.Steps.FindIndex(s => s.StartsWith("Erase")) < four.Steps.FindIndex(s => s.StartsWith("BlankCheck            Flash: ok")));
-        }
-
-        [Fact]
-        public void SecureSiliconRegionIsProgrammedVerifiedReadAndBlankChecked()
-        {
-            Assert.True(_bench.Run(HostStep.Program, Ssr(), bce: 2).Passed);
-            Assert.True(_bench.Run(HostStep.Verify, Ssr()).Passed);
-            byte[] other = (byte[])_ssr.Clone();
-            other[31 * 32] ^= 0x01;
-            Assert.False(_bench.Run(HostStep.Verify, new Dictionary<int, byte[]> { [1] = other }).Passed);
-            Assert.Equal(_ssr.Skip(32), _bench.Run(HostStep.Read, regions: new[] { 1 }).RegionData[1].Skip(32));
-            JobResult notBlank = _bench.Run(HostStep.Program, Ssr(), bce: 2);
-            Assert.False(notBlank.Passed);
-            Assert.StartsWith("BlankCheck            Secure Silicon Region: FAILED", notBlank.Steps.Last());
         }
 
         [Fact]
