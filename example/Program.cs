@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -20,10 +21,11 @@ internal static class Program
     {
         if (args.Length < 2)
         {
-            Console.Error.WriteLine("usage: ALGORITHM [--image REGION=FILE] [--regions 0,1] [--bce N] [--set NAME=VALUE] [--chip-id 01,60,17] [--out DIR] STEP...");
+            Console.Error.WriteLine("usage: ALGORITHM [--image REGION=FILE] [--regions 0,1] [--bce N] [--set [OWNER.]NAME=VALUE] [--chip-id 01,60,17] [--out DIR] STEP...");
             Console.Error.WriteLine("STEP: program | verify | read; options apply to the steps after them");
             return 2;
         }
+        Trace.Listeners.Add(new ConsoleTraceListener());
         try
         {
             return RunSteps(args, FindAlgorithm(args[0])) ? 1 : 0;
@@ -185,12 +187,16 @@ internal static class Program
         return owner.GetType().GetProperties().Where(p => p.GetCustomAttribute<ConfigurableAttribute>() != null);
     }
 
+    /// <summary>
+    /// Sets the configurable NAME of every owner that has it, or OWNER.NAME of that owner only.
+    /// </summary>
     private static void Configure(BaseAlgo algorithm, string name, string value)
     {
         bool found = false;
-        foreach (var owner in ConfigurableOwners(algorithm))
+        int dot = name.LastIndexOf('.');
+        foreach (var owner in ConfigurableOwners(algorithm).Where(o => dot < 0 || o.Key == name.Substring(0, dot)))
         {
-            foreach (PropertyInfo property in Configurables(owner.Value).Where(p => p.Name == name))
+            foreach (PropertyInfo property in Configurables(owner.Value).Where(p => p.Name == name.Substring(dot + 1)))
             {
                 if (property.GetValue(owner.Value) is SpecialFeature feature)
                 {
