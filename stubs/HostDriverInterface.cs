@@ -9,26 +9,17 @@ namespace DataIO.Viper.DriverInterface.Driver
     public interface IOperation
     {
         string Name { get; }
-        bool Optional { get; }
         bool Enabled { get; set; }
-        bool ModifiesDevice { get; }
         bool Validate(Collection<DriverValidationError> errors);
-        bool Test(Collection<DriverValidationError> errors);
-        string Get(string msg);
-        string Put(string cmd);
     }
 
     public interface IRun : IOperation
     {
-        bool RunSerial { get; }
         void Run();
-        byte[] GetData(byte[] data);
-        byte[] PutData(byte[] data);
     }
 
     public interface ISliceOperation : IOperation
     {
-        long SliceSize { get; }
     }
 
     public interface IConsumeData : ISliceOperation
@@ -41,7 +32,6 @@ namespace DataIO.Viper.DriverInterface.Driver
 
     public interface IConsumeDataV3 : IConsumeData
     {
-        void EndRange(int[] rangeCrcs);
     }
 
     public interface IRepeatDataV3 : IConsumeDataV3
@@ -52,7 +42,6 @@ namespace DataIO.Viper.DriverInterface.Driver
 
     public interface IProduceData : ISliceOperation
     {
-        new long SliceSize { get; set; }
         void BeginRange(IMemoryRegion region, long startSliceIndex);
         void Read(IMultiSlice dataSlice);
         void EndRange();
@@ -60,7 +49,6 @@ namespace DataIO.Viper.DriverInterface.Driver
 
     public interface IMemoryRegion
     {
-        string Name { get; }
         long SliceSizeBytes { get; }
     }
 
@@ -209,6 +197,7 @@ namespace DataIO.Viper.DriverInterface.Driver
         Boolean = 33554432,
         ByteArray = 67108864,
         BooleanCheck = 134217728,
+        CheckBox = 268435456,
     }
 
     public enum Condition
@@ -216,6 +205,7 @@ namespace DataIO.Viper.DriverInterface.Driver
         Equals,
         EqualTo,
         EQUAL_TO,
+        IsEqual,
     }
 
     public enum VoltageLevel

@@ -10,8 +10,7 @@ namespace AlgoFoundation
     /// </summary>
     public enum ErrorCodes
     {
-        ActualMismatchException = 1,
-        AlgoBasicFail,
+        AlgoBasicFail = 1,
         AlgoValidationError,
         AlgoVerifyFailed,
         ApiFpgaProgramCommandFailure,
@@ -72,7 +71,6 @@ namespace AlgoFoundation
         ReadFail,
         ReadProtectionError,
         SecurityRegProtected,
-        SystemNotReadyException,
         TestFailed,
         VerifyDataFailure,
         VerifyError,
@@ -102,10 +100,7 @@ namespace AlgoFoundation
     {
         public AlgoVersioning(string version)
         {
-            Version = version;
         }
-
-        public string Version { get; }
     }
 }
 

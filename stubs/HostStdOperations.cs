@@ -77,10 +77,8 @@ namespace AlgoDioBase.StdOperations
         }
 
         public string Name => (ModifiesDevice ? "Program " : "Verify ") + _regionName;
-        public bool Optional => true;
         public bool Enabled { get; set; }
         public bool ModifiesDevice { get; }
-        public long SliceSize { get => _parms.PageSize; set { } }
         public long RepeatLength { get => RepeatData.Length; set { } }
 
         public byte[] RepeatData
@@ -131,14 +129,7 @@ namespace AlgoDioBase.StdOperations
         {
         }
 
-        public void EndRange(int[] rangeCrcs)
-        {
-        }
-
         public bool Validate(Collection<DriverValidationError> errors) => false;
-        public bool Test(Collection<DriverValidationError> errors) => false;
-        public string Get(string msg) => null;
-        public string Put(string cmd) => null;
     }
 
     /// <summary>
@@ -157,19 +148,11 @@ namespace AlgoDioBase.StdOperations
         protected StdSpiAlgorithmSettings Parameters { get; }
 
         public abstract string Name { get; }
-        public virtual bool Optional => true;
         public bool Enabled { get; set; }
-        public virtual bool ModifiesDevice => true;
-        public virtual bool RunSerial => false;
 
         public abstract void Run();
 
         public bool Validate(Collection<DriverValidationError> errors) => false;
-        public bool Test(Collection<DriverValidationError> errors) => false;
-        public string Get(string msg) => null;
-        public string Put(string cmd) => null;
-        public byte[] GetData(byte[] data) => null;
-        public byte[] PutData(byte[] data) => null;
 
         /// <summary>
         /// Writes status register 1 with the write registers command and checks that it reads back.
@@ -235,9 +218,6 @@ namespace AlgoDioBase.StdOperations
         }
 
         public override string Name => "ID Check";
-        public override bool Optional => false;
-        public override bool ModifiesDevice => false;
-        public override bool RunSerial => true;
 
         public override void Run()
         {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using AlgoApi;
-using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
 using DataIO.Viper.Host;
 using MelmeTro.AlgoS70FL01GS;
 using Xunit;

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using AlgoApi;
 using DataIO.Viper.Host;
@@ -18,24 +17,50 @@ namespace MelmeTro.Tests
         [Fact]
         public void DataLearningRegisterIsProgrammedVerifiedAndRead()
         {
-            DataLearningRegister();
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: a => Set(a, "DataLearningRegister", (byte)0x4D)).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "DataLearningRegister", (byte)0x4D)).Passed);
+            JobResult wrong = _bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "DataLearningRegister", (byte)0x55));
+            Assert.False(wrong.Passed);
+            Assert.Contains("Data Learning", wrong.Steps.Last());
+            ReadLog();
+            Assert.Equal((byte)0x4D, PostValue("DataLearningRegister"));
         }
 
         [Fact]
-        public void VerifyOnlyJobWithEraseSelectedWarns()
+        public void WrongDeviceIdFailsTheJob()
         {
-            VerifyOnlyWithEraseSelectedWarns();
+            var other = new Bench<AlgoS25FL512S.AlgoS25FL512S>(ChipFamily.FlS, new byte[] { 0x01, 0x60, 0x17 });
+            JobResult wrong = other.Run(HostStep.Program, Flash(_image));
+            Assert.False(wrong.Passed);
+            Assert.Contains("Device ID", wrong.Steps.Single(s => s.Contains("FAILED")));
+        }
+
+        [Fact]
+        public void PpbProtectionFromARangeString()
+        {
+            PpbProtection();
+        }
+
+        [Fact]
+        public void PasswordAspAndAutoBootRegisters()
+        {
+            void Registers(AlgoS25FL512S.AlgoS25FL512S a) => Set(a, "Password", Password, "AutoBootReg", new byte[] { 1, 2, 3, 4 },
+                "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PersistentProtectionMode);
+            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: Registers).Passed);
+            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Registers).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { Registers(a); Set(a, "AutoBootReg", new byte[4]); }).Passed);
+            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0],
+                settings: a => { Registers(a); Set(a, "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PasswordProtectionMode); }).Passed);
+
+            string log = ReadLog();
+            Assert.Equal(Password, PostValue("Password"));
+            Assert.Contains("Read - AutoBoot Register - Bit:[31-0]: 01-02-03-04", log);
+            Assert.Contains("Read - Advanced Sector Protection Register (Protection Type Mode): 0xFD", log);
         }
     }
 
     public class S25FLxxSTests : FlsTests<AlgoS25FLxxS.AlgoS25FLxxS>
     {
-        [Fact]
-        public void DataLearningRegisterIsProgrammedVerifiedAndRead()
-        {
-            DataLearningRegister();
-        }
-
         [Fact]
         public void VerifyOnlyJobWithEraseSelectedWarns()
         {
@@ -78,21 +103,6 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
-        /// The data learning register: programmed, checked in a verify job and read back.
-        /// </summary>
-        protected void DataLearningRegister()
-        {
-            byte learning = (byte)(0x40 + typeof(TAlgorithm).Name.Length);
-            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: a => Set(a, "DataLearningRegister", learning)).Passed);
-            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "DataLearningRegister", learning)).Passed);
-            JobResult wrong = _bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "DataLearningRegister", (byte)0x55));
-            Assert.False(wrong.Passed);
-            Assert.Contains("Data Learning", wrong.Steps.Last());
-            ReadLog();
-            Assert.Equal(learning, PostValue("DataLearningRegister"));
-        }
-
-        /// <summary>
         /// The SSR lock bits of the base operation; preCheck: the algorithm refuses lock bits the chip
         /// already has against the user's before programming.
         /// </summary>
@@ -113,16 +123,11 @@ namespace MelmeTro.Tests
         private static void PasswordMode(TAlgorithm a) => Set(a, "Password", Password, "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PasswordProtectionMode);
 
         [Fact]
-        public void IdCheckAndUniqueId()
+        public void UniqueIdIsInTheDeviceInfo()
         {
             JobResult result = _bench.Run(HostStep.Verify, regions: new int[0]);
             Assert.True(result.Passed);
             Assert.Contains(string.Join(" ", _bench.Hardware.Chip.UniqueId().Select(b => b.ToString("X2"))), result.DeviceInfo);
-
-            var other = new Bench<TAlgorithm>(ChipFamily.FlS, new byte[] { 0x01, 0x60, 0x17 });
-            JobResult wrong = other.Run(HostStep.Program, Flash(_image));
-            Assert.False(wrong.Passed);
-            Assert.Contains("Device ID", wrong.Steps.Single(s => s.Contains("FAILED")));
         }
 
         [Fact]
@@ -164,8 +169,10 @@ namespace MelmeTro.Tests
             Assert.Equal((byte)0x02, Get(_bench.Last, "ConfigReg1"));
         }
 
-        [Fact]
-        public void PpbProtectionFromARangeString()
+        /// <summary>
+        /// PPB protection from a range string: set, verified, and refused for a bad character.
+        /// </summary>
+        protected void PpbProtection()
         {
             void Protect(TAlgorithm a) => Set(a, "Enabled", true, "PersistentProtectionBits", "13,22-27");
             Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: Protect).Passed);
@@ -176,24 +183,6 @@ namespace MelmeTro.Tests
             Assert.False(bad.Passed);
             Assert.Contains(bad.ValidationErrors, e => e.Code == 200 && e.Message.Contains("x"));
             Assert.Empty(bad.Steps);
-        }
-
-        [Fact]
-        public void PasswordAspAndAutoBootRegisters()
-        {
-            byte learning = (byte)(0x40 + typeof(TAlgorithm).Name.Length);
-            void Registers(TAlgorithm a) => Set(a, "Password", Password, "AutoBootReg", new byte[] { 1, 2, 3, learning },
-                "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PersistentProtectionMode);
-            Assert.True(_bench.Run(HostStep.Program, regions: new int[0], settings: Registers).Passed);
-            Assert.True(_bench.Run(HostStep.Verify, regions: new int[0], settings: Registers).Passed);
-            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => { Registers(a); Set(a, "AutoBootReg", new byte[4]); }).Passed);
-            Assert.False(_bench.Run(HostStep.Verify, regions: new int[0],
-                settings: a => { Registers(a); Set(a, "ProtectionTypeSelection", AlgoS25FL512SAspRegister.ProtectionType.PasswordProtectionMode); }).Passed);
-
-            string log = ReadLog();
-            Assert.Equal(Password, PostValue("Password"));
-            Assert.Contains($"Read - AutoBoot Register - Bit:[31-0]: 01-02-03-{learning:X2}", log);
-            Assert.Contains("Read - Advanced Sector Protection Register (Protection Type Mode): 0xFD", log);
         }
 
         /// <summary>

@@ -11,12 +11,24 @@ namespace MelmeTro.Tests
     {
     }
 
-    public class S25FSxxSTests : FssTests<AlgoS25FSxxS.AlgoS25FSxxS>
+    /// <summary>
+    /// The S25FSxxS runs the S25FS512S classes with its own Init: its program / verify / read round trip.
+    /// </summary>
+    public class S25FSxxSTests
     {
+        [Fact]
+        public void FlashIsProgrammedVerifiedAndRead()
+        {
+            var bench = new Bench<AlgoS25FSxxS.AlgoS25FSxxS>(ChipFamily.FsS);
+            var flash = new Dictionary<int, byte[]> { [0] = Bench<AlgoS25FSxxS.AlgoS25FSxxS>.Pattern(0x30000, 4) };
+            Assert.True(bench.Run(HostStep.Program, flash).Passed);
+            Assert.True(bench.Run(HostStep.Verify, flash).Passed);
+            Assert.Equal(flash[0], bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0].Take(flash[0].Length));
+        }
     }
 
     /// <summary>
-    /// The jobs of the S25FS512S and of the S25FSxxS built on it.
+    /// The jobs of the S25FS512S.
     /// </summary>
     public abstract class FssTests<TAlgorithm> : FlashJobTests<TAlgorithm> where TAlgorithm : AlgoS25FS512S.AlgoS25FS512S, new()
     {

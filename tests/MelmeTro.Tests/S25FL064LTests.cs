@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AlgoApi;
 using DataIO.Viper.Host;
-using MelmeTro.AlgoS25FL064L;
 using Xunit;
 
 namespace MelmeTro.Tests

@@ -29,11 +29,17 @@ namespace MelmeTro.Tests
     }
 
     /// <summary>
-    /// The jobs the two S25FL127S device entries add to those of the S25FL512S: status register 2 and
-    /// the sector layout it selects.
+    /// The jobs the two S25FL127S device entries add to those of the S25FL512S: their own PPB settings,
+    /// status register 2 and the sector layout it selects.
     /// </summary>
     public abstract class S25FL127STests<TAlgorithm> : FlsTests<TAlgorithm> where TAlgorithm : AlgoS25FL512S.AlgoS25FL512S, new()
     {
+        [Fact]
+        public void PpbProtectionFromARangeString()
+        {
+            PpbProtection();
+        }
+
         [Fact]
         public void EraseCoversExactlyTheArrayInEveryLayout()
         {

@@ -137,7 +137,19 @@ namespace MelmeTro.AlgoS25FL064L
             case AlgoApi.JobOperation.Program:
                Logger.Info("   DUT{0} - Programming and Verify - Device Register ", _parms.DutId);
 
-               SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Registers", 0x01, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
+               SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Registers",
+                                                              0x01,
+                                                              0x01,
+                                                              0x01,
+                                                              0x01,
+                                                              0x00,
+                                                              0x00,
+                                                              0x00,
+                                                              0x05,
+                                                              0x06,
+                                                              0xFFFFFFFE,
+                                                              0x00,
+                                                              0xFFFFFFFF);
 
 
                apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Configuration Register
@@ -352,7 +364,19 @@ namespace MelmeTro.AlgoS25FL064L
 
       public void Run()
       {
-         SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Status and Configuration Register", 0x01, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFC, 0x00, 0b1011_1111);
+         SQspiCommandParameters writeRegisterCommand = new SQspiCommandParameters("Write Status and Configuration Register",
+                                                              0x01,
+                                                              0x01,
+                                                              0x01,
+                                                              0x01,
+                                                              0x00,
+                                                              0x00,
+                                                              0x00,
+                                                              0x05,
+                                                              0x06,
+                                                              0xFC,
+                                                              0x00,
+                                                              0b1011_1111);
 
          apiResponseDetails readConfigResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Read Configuration Register
          // Configuration is the low byte and status the high byte. For example, status 0x00 and

@@ -51,6 +51,16 @@ namespace MelmeTro.AlgoS25FL064L
         /// </summary>
         public byte OtpDataFlags { get; set; }
 
+        /// <summary>
+        /// The password the password operation publishes for the IBL clear operation.
+        /// </summary>
+        public byte[] Password { get; set; }
+
+        /// <summary>
+        /// The user's SRP1 configuration, checked against the IRP mode.
+        /// </summary>
+        public byte UserSRP1 { get; set; }
+
         #endregion
         /// <summary>
         /// Sets the device description only. Command structures, regions and operations are not
@@ -141,20 +151,49 @@ namespace MelmeTro.AlgoS25FL064L
               "Read Quad", 0x6b, 1, 1, 4, 3, 0, 8);
 
             // Normal page program command programming command
-            // Status mask, busy bit and response mask according to S25FL064 SPIxCx6DVb 10 October 2018
-            // Erase and Programming Performance
             var pCommandQuad = new SQspiCommandParameters(
-              "Page Programming Quad", 0x32, 1, 1, 4, 3, 0, 0, 5, 6, 0xfc, 0x00, 0xbf);
+              "Page Programming Quad",
+              0x32,
+              1,
+              1,
+              4, // setting the dataMode overrules this!!
+              3,
+              0,
+              0,
+              5,
+              6,
+              0xfc, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
+              0x00, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
+              0xbf); // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
             //.. See Electrical specification for readyBit, busyBit and responseMask
 
 
             // Read command for the security registers
             var srp1Command = new SQspiCommandParameters(
-              "Read Security Register", 0x48, 1, 1, 1, 3, 0, 0x8);
+              "Read Security Register",
+              0x48,
+              1,
+              1,
+              1, // setting the dataMode overrules this!!
+              3,
+              0,
+              0x8);
 
             // page program command for programming special pages
             var readOtpRegCommandByte = new SQspiCommandParameters(
-              "Program Security Registers", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xfc, 0x00, 0xff);
+              "Program Security Registers",
+              0x42,
+              1,
+              1,
+              1, // setting the dataMode overrules this!!
+              3,
+              0,
+              0, // see programming examples of device
+              5,
+              6,
+              0xfc, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
+              0x00, // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
+              0xff); // according to S25FL064 SPIxCx6DVb 10 October 2018 Erase and Programming Performance
 
             // Every operation and region built below shares this one settings object, so a later
             // change to JobOperation is visible to all of them.
@@ -309,7 +348,10 @@ namespace MelmeTro.AlgoS25FL064L
                     OtpDataFlags = 0;
                     foreach (int region in enabledRegions ?? new int[0])
                     {
-                        if (region >= 1 && region <= 4) OtpDataFlags |= (byte)(0x04 << (region - 1));
+                        if (region >= 1 && region <= 4)
+                        {
+                            OtpDataFlags |= (byte)(0x04 << (region - 1));
+                        }
                     }
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));

@@ -40,7 +40,7 @@ namespace MelmeTro.AlgoS25FL064L
         {
             var otp = _parms.Ref.OtpDataFlags;
 
-            var cmd_srp2 = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 0, 1);
+            var cmd_srp2 = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 0, 1, 0, 0, 0);
             _api.ReadDataFifo(cmd_srp2, 0, 1, 1, out var srp2);
 
             // Bits 2..5 are tested, one per security register; the loop shifts the mask from 0x04

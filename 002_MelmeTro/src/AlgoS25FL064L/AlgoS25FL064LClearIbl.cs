@@ -43,7 +43,7 @@ namespace MelmeTro.AlgoS25FL064L
         {
             var password = _parms.Ref.Password;
 
-            var cmd_Cfg2 = new SQspiCommandParameters("Read Configuration Register 2", 0x15, 1, 0, 1);
+            var cmd_Cfg2 = new SQspiCommandParameters("Read Configuration Register 2", 0x15, 1, 0, 1, 0, 0, 0);
             // The Configuration Register 2 value is not used; a failed read still stops the
             // operation before any write.
             if (_api.ReadDataFifo(cmd_Cfg2, 0, 1, 1, out var cfg2).Fail)

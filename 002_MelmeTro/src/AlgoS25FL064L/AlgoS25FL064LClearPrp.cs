@@ -39,7 +39,7 @@ namespace MelmeTro.AlgoS25FL064L
         /// </summary>
         public void Run()
         {
-            var cmd_prp = new SQspiCommandParameters("Read Pointer Region Protection Register", 0x65, dataValid: 1, mode: 1, dummy: 4, addrSize: 0, lane: 1, dataSize: 8);
+            var cmd_prp = new SQspiCommandParameters("Read Pointer Region Protection Register", 0x65, 1, 1, 1, 4, 0, 8);
             // Reads one byte at address 0x39; bit 2 of that byte decides whether protection needs
             // clearing.
             _api.ReadDataFifo(cmd_prp, 0x39, 1, 1, out byte[] prp);
@@ -61,8 +61,8 @@ namespace MelmeTro.AlgoS25FL064L
                 // 0xFF.
                 byte[] expected = new byte[] {0xFF, 0xFF, 0xFF};
                
-                var cmd_wrprp = new SQspiCommandParameters("Write Pointer Region Protection Register", 0xE3, dataValid: 1, mode: 1, dummy: 4, addrSize: 0, lane: 0, dataSize:0,
-                    lutTrigger: 5, lutReturn: 6, lutPoll: 0xFFFFFFFE, lutPollMask: 0, lutPollTimeout: 0xFFFFFFFF);
+                var cmd_wrprp = new SQspiCommandParameters("Write Pointer Region Protection Register", 0xE3, 1, 1, 0, 4, 0, 0,
+                    5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
                 var r = _api.WriteCmdFifoData(cmd_wrprp, mask, new byte[] { });
                 if (r.Fail)
                     throw new ViperException(ErrorCodes.FpgaFail, string.Format(" Failed to Disable Pointer Region Protection Register - Status:0x{0:X8} - {1}  ", r.ResponseValue, r.ResponseString));

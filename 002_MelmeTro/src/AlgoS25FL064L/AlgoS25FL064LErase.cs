@@ -96,7 +96,19 @@ namespace MelmeTro.AlgoS25FL064L
       Console.WriteLine(" *** Device Erase Operation() - 64k Command ");
       // Uses 4 address cycles and passes a sector count of 8 with a 64 KB step on each call.
       var eraseSectorParms = new SQspiCommandParameters(
-        "Erase Command - 64K or 256K", 0xDC, 1, 1, 1, 4, 0, 0, 5, 6, 0xfc, 0x00, 0xff);
+        "Erase Command - 64K or 256K",
+        0xDC,
+        1,
+        1,
+        1, // setting the dataMode overrules this!!
+        4,
+        0,
+        0x0,
+        5,
+        6,
+        0xfc,
+        0x00,
+        0xff);
 
       // The command will erase 8 x 64k pages in the user area and will increment the address of each successive
       // command by 64Kbytes until all the pages are erased.
@@ -126,7 +138,19 @@ namespace MelmeTro.AlgoS25FL064L
       // the erase of the security register will abort with a P_ERR bit
       Console.WriteLine("*** Erase Security register");
       var eraseSecurityRegParms = new SQspiCommandParameters(
-        "Erase Security Register", 0x44, 1, 1, 1, 3, 0, 0, 5, 6, 0xfffffffe, 0x00, 0xffffffff);
+        "Erase Security Register",
+        0x44,
+        1,
+        1,
+        1, // setting the dataMode overrules this!!
+        3,
+        0,
+        0,
+        5,
+        6,
+        0xfffffffe,
+        0x00,
+        0xffffffff);
 
       // LB[3:0] (Bit5-2)
       apiResponseDetails respInfo = _apiV04.ReadSpecialData(0x35, 1, 10, 0); // 35h = Read configuration register 1

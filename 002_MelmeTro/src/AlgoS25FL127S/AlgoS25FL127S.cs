@@ -229,7 +229,7 @@ namespace MelmeTro.AlgoS25FL127S
             PreRegionOperations.Add(new AlgoS25FL512SReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoS25FL512SCheckSsrLockBits(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoS25FL512SUnlockAndClearPPB(FpgaApiV04, Parameters));
-            // Position 4, queued only for VerifyAfterProgram jobs.
+            // Position 4, queued only for program jobs.
             PreRegionOperations.Add(new AlgoS25FL127SPreRegionStatusAndConfig(FpgaApiV04,Parameters,0,2,0));
 
             // Post-region operations are queued in this order after the region steps. The SSR lock

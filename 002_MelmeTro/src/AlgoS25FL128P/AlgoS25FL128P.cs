@@ -167,7 +167,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         var t = Convert.ToInt32(JobProcessEnum);
         if (type == ExecutionFlowType.ProgramVerifyFlow)
         {
-            // A job process value of 0 means blank check. Any other value is treated as erase.
+            // A job process value of 0 means program. Any other value is treated as verify.
             Parameters.JobOperation = (t == 0) ? JobOperation.Program : JobOperation.Verify;
 
             queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null)); // id check
@@ -177,34 +177,34 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
             }
     
             var bceJobProcess = Convert.ToInt32(JobBceProcessEnum);
-            // Value 4 injects a no-op before the erase, and then the erase and verify steps follow
-            // too.
+            // Value 4 queues a blank check report before the erase, and then the erase and blank check
+            // follow too.
             if (bceJobProcess == 4) //BC
             {
                 queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null, enabledRegions));
             }
 
             // Erase is queued for values 4, 3 and 1. Values outside 1–4 queue neither erase nor
-            // verify.
+            // blank check.
             if ((bceJobProcess == 4) || (bceJobProcess == 3) || (bceJobProcess == 1)) //E  BC || BCE || EO
             {
                 queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
             }
 
-            // Verify is queued for values 4, 3 and 2, so 2 verifies without erasing.
+            // Blank check is queued for values 4, 3 and 2, so 2 checks without erasing.
             if ((bceJobProcess == 4) || (bceJobProcess == 3) || (bceJobProcess == 2)) //Verify  BCE || E || VE || VER
             { 
                 queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions)); 
             }
 
-            // With no region enabled, the pre-region flow silently skips the blank check.
+            // With no region enabled, the program and verify flow silently skips the region steps.
             if (enabledRegions != null && enabledRegions.Length > 0)
             {
                 switch (Parameters.JobOperation)
                 {
                     case JobOperation.Program:
-                        // A blank job needs the start step before the check. An erase job only
-                        // runs the check.
+                        // A program job programs before the verify. A verify job only
+                        // runs the verify.
                         queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                         queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                         break;
@@ -216,7 +216,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         }
         else if (type == ExecutionFlowType.ReadFlow)
         {
-            // The post-region flow always treats the job as programming, whatever the pre-region
+            // The read flow always sets the job to Read, whatever the program and verify
             // flow set.
             Parameters.JobOperation = JobOperation.Read;
 
@@ -226,7 +226,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
             }
             else
             {
-                // Unlike the pre-region flow, the post-region flow refuses to run without a
+                // Unlike the program and verify flow, the read flow refuses to run without a
                 // region.
                 throw new ViperException(ErrorCodes.DriverBaseFailure, "ConstructOperationQueue has been called without a region enabled.");
             }
@@ -234,8 +234,8 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
 
         foreach (var operation in PostRegionOperations)
         {
-            // In the pre-region flow only enabled post-region operations are queued. In the
-            // post-region flow they are all queued, whatever Enabled says.
+            // In the program and verify flow only enabled post-region operations are queued. In the
+            // read flow they are all queued, whatever Enabled says.
             if (operation.Enabled || type == ExecutionFlowType.ReadFlow)
             {
                 queue.Enqueue(new DriverOperation(DriverOperationType.Run, operation, null));

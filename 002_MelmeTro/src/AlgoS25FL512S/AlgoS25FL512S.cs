@@ -395,13 +395,6 @@ Advanced Sector Protection:
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            int jobBceOp = Convert.ToInt32(JobBceProcessEnum);
-            // A verify-only job with an erase selected gets warning 200, which does not stop it.
-            if (Convert.ToInt32(JobProcessEnum) == 1 && (jobBceOp == 4 || jobBceOp == 3 || jobBceOp == 1))
-            {
-                errors.Add(new DriverValidationError(200, "Warning - BlankCheck/Erase Selection - An Erase operation is selected with a Verify Only job - Ignore this message if this is intentional"));
-            }
-
             bool error = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
 
             return error;

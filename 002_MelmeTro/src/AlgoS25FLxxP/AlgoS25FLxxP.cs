@@ -345,7 +345,7 @@ namespace MelmeTro.AlgoS25FLxxP
                         // Verify
                         case (int)RunOperationsEnum.Verify:
                             // A verify-only job runs without the register clear step, because
-                            // JobOperation is Otp in that case.
+                            // JobOperation is Verify in that case.
                             sm.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
@@ -357,7 +357,7 @@ namespace MelmeTro.AlgoS25FLxxP
                 // Otp Read Operation
                 case ExecutionFlowType.ReadFlow:
 
-                    // Set to None so that read jobs do not carry over the job mode from an earlier
+                    // Set to Read so that read jobs do not carry over the job mode from an earlier
                     // DriverOperation run.
                     Parameters.JobOperation = JobOperation.Read;
 

@@ -22,10 +22,7 @@ namespace MelmeTro.AlgoS25FS512S
         private readonly SQspiCommandParameters _readCommand = new SQspiCommandParameters("Read Advanced Sector Protection Register", 0x2B, 1, 0, 1, 0, 0, 0);
 
         #region IRun
-        public bool Optional => true;
         public string Name => "Security Settings";
-        public bool ModifiesDevice => true;
-        public bool RunSerial => false;
         public bool Enabled { get; set; }
 
         // User Params
@@ -83,18 +80,6 @@ namespace MelmeTro.AlgoS25FS512S
         {
             return false;
         }
-
-        public virtual bool Test(Collection<DriverValidationError> errors)
-        {
-            return false;
-        }
-        #endregion
-
-        #region IRun Utility
-        public byte[] GetData(byte[] dat) { return null; }
-        public byte[] PutData(byte[] dat) { return null; }
-        public string Get(string msg) { return null; }
-        public string Put(string cmd) { return null; }
         #endregion
     }
 }

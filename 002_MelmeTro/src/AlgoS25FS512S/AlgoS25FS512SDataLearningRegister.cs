@@ -22,11 +22,8 @@ namespace MelmeTro.AlgoS25FS512S
         private readonly SQspiCommandParameters _readCommand = new SQspiCommandParameters("Read Data Learning Register", 0x41, 1, 0, 1, 0, 0, 0);
 
         #region IRun Properties
-        public bool Optional => true;
         public string Name => "Data Learning Register";
-        public bool ModifiesDevice => true;
         public bool Enabled { get; set; }
-        public bool RunSerial => false;
 
         // User Params
         [Configurable("Data Learning Register (Bit: 7-0)", ConfigurationAccess.Editable, "See Notes for more info... ", ConfigurationPresentation.Hex)]
@@ -82,18 +79,6 @@ namespace MelmeTro.AlgoS25FS512S
         {
             return false;
         }
-
-        public virtual bool Test(Collection<DriverValidationError> errors)
-        {
-            return false;
-        }
-        #endregion
-
-        #region IRun Utility
-        public byte[] GetData(byte[] dat) { return null; }
-        public byte[] PutData(byte[] dat) { return null; }
-        public string Get(string msg) { return null; }
-        public string Put(string cmd) { return null; }
         #endregion
     }
 }

@@ -12,13 +12,7 @@ namespace MelmeTro.AlgoS25FS512S
     {
         private readonly AlgoS25FS512SData _dataHelper;
 
-        public bool Optional => true;
-
         public string Name => "Disable QPI Mode";
-
-        public bool ModifiesDevice => false;
-
-        public bool RunSerial => false;
 
         public bool Enabled { get; set; }
 
@@ -36,31 +30,6 @@ namespace MelmeTro.AlgoS25FS512S
         public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
-        }
-
-        public virtual bool Test(Collection<DriverValidationError> errors)
-        {
-            return false;
-        }
-
-        public byte[] GetData(byte[] data)
-        {
-            return null;
-        }
-
-        public byte[] PutData(byte[] data)
-        {
-            return null;
-        }
-
-        public string Get(string msg)
-        {
-            return null;
-        }
-
-        public string Put(string cmd)
-        {
-            return null;
         }
     }
 }

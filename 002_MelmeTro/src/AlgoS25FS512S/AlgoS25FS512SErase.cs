@@ -19,15 +19,9 @@ namespace MelmeTro.AlgoS25FS512S
         private readonly IAlgoFpgaV04 _api;
         private readonly AlgoS25FS512SAlgorithmSettings _parms;
 
-        public bool Optional => true;
-
         public bool Enabled { get; set; }
 
         public string Name => "S25FS512S-Erase";
-
-        public bool ModifiesDevice => true;
-
-        public bool RunSerial => false;
 
         public AlgoS25FS512SErase(IAlgoFpgaV04 api, AlgoS25FS512SAlgorithmSettings parms, AlgoS25FS512SData dataHelper)
         {
@@ -69,31 +63,6 @@ namespace MelmeTro.AlgoS25FS512S
         public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
-        }
-
-        public virtual bool Test(Collection<DriverValidationError> errors)
-        {
-            return false;
-        }
-
-        public byte[] GetData(byte[] data)
-        {
-            return null;
-        }
-
-        public byte[] PutData(byte[] data)
-        {
-            return null;
-        }
-
-        public string Get(string msg)
-        {
-            return null;
-        }
-
-        public string Put(string cmd)
-        {
-            return null;
         }
     }
 }
