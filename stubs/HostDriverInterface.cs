@@ -341,11 +341,6 @@ namespace DataIO.Viper.DriverInterface.Driver.SpecialFeature
         public ImageSpecialFeature(long value, long address, long length)
         {
             Value = value;
-            Address = address;
-            Length = length;
         }
-
-        public long Address { get; }
-        public long Length { get; }
     }
 }

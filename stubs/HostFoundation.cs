@@ -113,10 +113,7 @@ namespace ViperExceptions
     {
         public ViperException(AlgoFoundation.ErrorCodes code, string message) : base(message)
         {
-            Code = code;
         }
-
-        public AlgoFoundation.ErrorCodes Code { get; }
     }
 }
 
