@@ -60,6 +60,18 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
+        /// After the image is programmed: it verifies, a changed byte fails the verify, and a read gives it back.
+        /// </summary>
+        protected void FlashVerifiesAndReadsBack()
+        {
+            Assert.True(_bench.Run(HostStep.Verify, Flash(_image)).Passed);
+            byte[] other = (byte[])_image.Clone();
+            other[0x2FFFF] ^= 0x80;
+            Assert.False(_bench.Run(HostStep.Verify, Flash(other)).Passed);
+            Assert.Equal(_image, _bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0].Take(_image.Length));
+        }
+
+        /// <summary>
         /// The settings of the erase and blank check job of EraseAndBlankChecks.
         /// </summary>
         protected virtual void EraseSettings(TAlgorithm algorithm)

@@ -134,11 +134,7 @@ namespace MelmeTro.Tests
         public void FlashIsProgrammedVerifiedAndRead()
         {
             Assert.True(_bench.Run(HostStep.Program, Flash(_image)).Passed);
-            Assert.True(_bench.Run(HostStep.Verify, Flash(_image)).Passed);
-            byte[] other = (byte[])_image.Clone();
-            other[0x2FFFF] ^= 0x80;
-            Assert.False(_bench.Run(HostStep.Verify, Flash(other)).Passed);
-            Assert.Equal(_image, _bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0].Take(_image.Length));
+            FlashVerifiesAndReadsBack();
         }
 
         [Fact]

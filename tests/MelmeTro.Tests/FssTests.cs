@@ -70,11 +70,7 @@ namespace MelmeTro.Tests
             Assert.Contains("Disable QPI Mode", result.Steps[program + 2]);
             Assert.Equal(0, Register(0x800003) & 0x40);
 
-            Assert.True(_bench.Run(HostStep.Verify, Flash(_image)).Passed);
-            byte[] other = (byte[])_image.Clone();
-            other[0x2FFFF] ^= 0x80;
-            Assert.False(_bench.Run(HostStep.Verify, Flash(other)).Passed);
-            Assert.Equal(_image, _bench.Run(HostStep.Read, regions: new[] { 0 }).RegionData[0].Take(_image.Length));
+            FlashVerifiesAndReadsBack();
         }
 
         [Fact]
