@@ -194,9 +194,11 @@ internal static class Program
     {
         bool found = false;
         int dot = name.LastIndexOf('.');
-        foreach (var owner in ConfigurableOwners(algorithm).Where(o => dot < 0 || o.Key == name.Substring(0, dot)))
+        string ownerName = dot < 0 ? null : name.Substring(0, dot);
+        string propertyName = name.Substring(dot + 1);
+        foreach (var owner in ConfigurableOwners(algorithm).Where(o => ownerName == null || o.Key == ownerName))
         {
-            foreach (PropertyInfo property in Configurables(owner.Value).Where(p => p.Name == name.Substring(dot + 1)))
+            foreach (PropertyInfo property in Configurables(owner.Value).Where(p => p.Name == propertyName))
             {
                 if (property.GetValue(owner.Value) is SpecialFeature feature)
                 {
