@@ -195,6 +195,11 @@ namespace MelmeTro.Tests
             Assert.False(_bench.Run(HostStep.Verify, regions: new int[0], settings: a => Set(a, "StatusReg", (byte)0x0C, "ConfigReg", (byte)0x02)).Passed);
             ReadBack();
             Assert.Equal((byte)0x1C, PostValue("StatusReg"));
+
+            // BPNV (CR1 bit 3) needs all three BP bits.
+            JobResult bpnv = _bench.Run(HostStep.Program, regions: new int[0], settings: a => Set(a, "StatusReg", (byte)0x0C, "ConfigReg", (byte)0x08));
+            Assert.False(bpnv.Passed);
+            Assert.Empty(bpnv.Steps);
         }
 
         [Fact]

@@ -163,6 +163,11 @@ namespace MelmeTro.Tests
             ReadLog();
             Assert.Equal((byte)0x1C, Get(_bench.Last, "StatusReg"));
             Assert.Equal((byte)0x02, Get(_bench.Last, "ConfigReg1"));
+
+            // BPNV (CR1 bit 3) needs all three BP bits.
+            JobResult bpnv = _bench.Run(HostStep.Program, regions: new int[0], settings: a => Set(a, "StatusReg", (byte)0x0C, "ConfigReg1", (byte)0x08));
+            Assert.False(bpnv.Passed);
+            Assert.Empty(bpnv.Steps);
         }
 
         /// <summary>

@@ -124,6 +124,11 @@ namespace MelmeTro.Tests
             ReadLog();
             Assert.Equal(new object[] { (byte)0x0C, (byte)0x06, (byte)0x48, (byte)0x08, (byte)0x30 },
                 new[] { "StatusReg", "NonVolatileConfReg1", "NonVolatileConfReg2", "NonVolatileConfReg3", "NonVolatileConfReg4" }.Select(p => Get(_bench.Last, p)));
+
+            // QPI (CR2NV bit 6) needs QUAD (CR1NV bit 1).
+            JobResult qpi = _bench.Run(HostStep.Program, regions: new int[0], settings: a => { Registers(a); Set(a, "NonVolatileConfReg1", (byte)0x04); });
+            Assert.False(qpi.Passed);
+            Assert.Empty(qpi.Steps);
         }
 
         [Fact]

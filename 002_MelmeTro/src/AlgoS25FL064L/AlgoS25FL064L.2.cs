@@ -403,7 +403,7 @@ namespace MelmeTro.AlgoS25FL064L
          if ((_configRegClearValue & _maskOtpBitsConfigReg) != (readConfigResponse.ResponseData[0] & _maskOtpBitsConfigReg))
          {
             throw new ViperException(ErrorCodes.VerifyFailed,
-                                 $"Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{_configRegClearValue & 0b1101_0011:X} - Actual:0x{readConfigResponse.ResponseData[0]  & 0b1101_0011:X} ");
+                                 $"Failed to Clear Configuration Register - Bit:[7:0] - Expected:0x{_configRegClearValue & _maskOtpBitsConfigReg:X} - Actual:0x{readConfigResponse.ResponseData[0]  & _maskOtpBitsConfigReg:X} ");
 
          }
       }

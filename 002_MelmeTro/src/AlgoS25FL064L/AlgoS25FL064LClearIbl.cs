@@ -50,7 +50,8 @@ namespace MelmeTro.AlgoS25FL064L
                 throw new ViperException(ErrorCodes.ReadFail, string.Format("Fail to Read Configuration Register 2"));
 
             var cmd = new SQspiCommandParameters("Read IRP Register", 0x2B, 1, 1, 1, 0, 0, 1);
-            _api.ReadDataFifo(cmd, 0, 1, 1, out var irp);
+            if (_api.ReadDataFifo(cmd, 0, 1, 1, out var irp).Fail)
+                throw new ViperException(ErrorCodes.ReadFail, string.Format("Fail to Read IRP Register"));
             
             // Check if password protection mode bit of IRP register is cleared
             if ((irp[0] & 0x4) == 0)
@@ -66,7 +67,8 @@ namespace MelmeTro.AlgoS25FL064L
                 cmd = new SQspiCommandParameters("Protection Register Read", 0xA7, 1, 0, 1, 0, 0, 1);
                 // This re-reads into irp, so the GBLK test below uses the protection register
                 // value read after the unlock, not the IRP value.
-                _api.ReadDataFifo(cmd, 0, 1,1,out irp);
+                if (_api.ReadDataFifo(cmd, 0, 1,1,out irp).Fail)
+                    throw new ViperException(ErrorCodes.ReadFail, string.Format("Fail to Read Protection Register"));
                 // Bit 0 must read 1 after the unlock; otherwise the unlock did not take and the
                 // remaining steps are not tried.
                 if ((irp[0] & 1) != 1)

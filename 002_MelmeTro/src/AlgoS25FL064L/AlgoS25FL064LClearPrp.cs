@@ -42,10 +42,12 @@ namespace MelmeTro.AlgoS25FL064L
             var cmd_prp = new SQspiCommandParameters("Read Pointer Region Protection Register", 0x65, 1, 1, 1, 4, 0, 8);
             // Reads one byte at address 0x39; bit 2 of that byte decides whether protection needs
             // clearing.
-            _api.ReadDataFifo(cmd_prp, 0x39, 1, 1, out byte[] prp);
+            if (_api.ReadDataFifo(cmd_prp, 0x39, 1, 1, out byte[] prp).Fail)
+                throw new ViperException(ErrorCodes.ReadFail, string.Format("Fail to Read Pointer Region Protection Register"));
 
             var cmd = new SQspiCommandParameters("Read IRP Register", 0x2B, 1, 1, 1, 0, 0, 1);
-            _api.ReadDataFifo(cmd, 0, 1, 1, out var irp);
+            if (_api.ReadDataFifo(cmd, 0, 1, 1, out var irp).Fail)
+                throw new ViperException(ErrorCodes.ReadFail, string.Format("Fail to Read IRP Register"));
 
             // check if pointer region is permanently protected 
             if ((irp[0] & 0x1) == 0) 

@@ -66,7 +66,8 @@ namespace MelmeTro.AlgoS25FL064L
                 case JobOperation.Read:
                     var cmd = new SQspiCommandParameters("Read Data Learning Register", 0x41, 1, 0, 1, 0, 0, 1);
                     // Two bytes are requested, but only the first one is used.
-                    _api.ReadDataFifo(cmd, 0, 1, 2, out var dlr);
+                    if (_api.ReadDataFifo(cmd, 0, 1, 2, out var dlr).Fail)
+                        throw new ViperException(ErrorCodes.ReadFail, string.Format("Fail to Read Data Learning Register"));
                     Logger.Info($"Read - Data Learning Register: 0x{dlr[0]:X2}");
                     // Storing the value read lets a later Verify or Program with these settings
                     // compare against it.
@@ -79,7 +80,8 @@ namespace MelmeTro.AlgoS25FL064L
         {
             var cmd = new SQspiCommandParameters("Read Data Learning Register", 0x41, 1, 0, 1, 0, 0, 1);
             // Only the first of the two bytes read is compared with DLReg.
-            _api.ReadDataFifo(cmd, 0, 1, 2, out var v);
+            if (_api.ReadDataFifo(cmd, 0, 1, 2, out var v).Fail)
+                throw new ViperException(ErrorCodes.ReadFail, string.Format("Fail to Read Data Learning Register"));
             if (v[0] != DLReg)
                 throw new ViperException(ErrorCodes.VerifyFail, String.Format("Verify Error: Data Learning Register - Bit:[7-0] - Expected:0x{0:X2} - Actual:0x{1:X2} ", DLReg, v[0]));
         }

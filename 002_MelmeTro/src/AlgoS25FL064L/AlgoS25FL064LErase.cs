@@ -154,6 +154,8 @@ namespace MelmeTro.AlgoS25FL064L
 
       // LB[3:0] (Bit5-2)
       apiResponseDetails respInfo = _apiV04.ReadSpecialData(0x35, 1, 10, 0); // 35h = Read configuration register 1
+      if (respInfo.Status != spiApiResponseStatus.apiSuccess)
+        throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Configuration Register 1 !!! ");
       Console.WriteLine(_apiV04.CreateStringFromBuffer("*** read Configuration Register values from device: ", respInfo.ResponseData));
       byte dataRegisterSelect = 0x04;
       for (uint otpCount = 0; otpCount < 4; otpCount++)  //not otp locked Register

@@ -89,6 +89,9 @@ namespace MelmeTro.AlgoS25FL064L
                         {
                             wCmd = new SQspiCommandParameters("Exit QPI", 0xF5, 4, 0, 0, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
                             response = _api.WriteCmdFifoData(wCmd, 0, new byte[] { }, true, false);
+                            if (response.Fail)
+                                throw new ViperException(ErrorCodes.ProgrammingError,
+                                    $" Failed to Exit QPI - Status:0x{response.ResponseValue:X8} - {response.ResponseString}  ");
                         }
 
                         Thread.Sleep(100);

@@ -53,7 +53,8 @@ namespace MelmeTro.AlgoS25FL064L
                                 $" Failed to Write Configuration Register 1 - Status:0x{response.ResponseValue:X8} - {response.ResponseString}  ");
 
                         SQspiCommandParameters rCmd = new SQspiCommandParameters("Read Configuration Register 1", 0x35, 1, 0, 1, 0, 0, 0);
-                        _api.ReadDataFifo(rCmd, 0x02, 1, 1, out byte[] config1);
+                        if (_api.ReadDataFifo(rCmd, 0x02, 1, 1, out byte[] config1).Fail)
+                            throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Configuration Register 1");
                         if ((_parms.Ref.UserSRP1 & _parms.ConfigurationRegMask[0]) != (config1[0] & _parms.ConfigurationRegMask[0]))
                             throw new ViperException(ErrorCodes.VerifyError,
                                 $"Verify Error: Configuration Register 1 - " +

@@ -86,6 +86,8 @@ namespace MelmeTro.AlgoS25FL064L
             // Each register is read with its own single-byte command, and only byte 0 of the
             // result is compared.
             tgtResponse = _api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] statusRegValue);
+            if (tgtResponse.Fail)
+                throw new ViperException(ErrorCodes.ReadFail, $" Failed to read Status Register - Status: {tgtResponse.ResponseValue:X}  ");
 
             // Only bits set in StatusRegisterMask are compared. For example, with mask 0x7C, clear
             // value 0x00 and readback 0x83, both sides become 0x00 and the check passes.
@@ -102,6 +104,8 @@ namespace MelmeTro.AlgoS25FL064L
             // ConfigurationRegMask[0]; a bit must be set in both masks to be checked. With the
             // default 0xFF only the parms mask applies.
             tgtResponse = _api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] configRegValue1);
+            if (tgtResponse.Fail)
+                throw new ViperException(ErrorCodes.ReadFail, $" Failed to read Configuration Register 1 - Status: {tgtResponse.ResponseValue:X}  ");
 
             // Verify bit[7:0] of Configuration Register 1
             if ((_configRegClearValue1 & _maskOtpBitsConfigReg & _parms.ConfigurationRegMask[0]) != 
@@ -117,6 +121,8 @@ namespace MelmeTro.AlgoS25FL064L
             // Bit 1 of configuration register 2 is dropped from the comparison by the 0xFD mask,
             // so a readback that differs only in bit 1 still passes.
             tgtResponse = _api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] configRegValue2);
+            if (tgtResponse.Fail)
+                throw new ViperException(ErrorCodes.ReadFail, $" Failed to read Configuration Register 2 - Status: {tgtResponse.ResponseValue:X}  ");
 
             // Ignore bit[1] of Configuration Register 2
             if ((_configRegClearValue2 & _parms.ConfigurationRegMask[1] & 0xFD) !=
@@ -130,6 +136,8 @@ namespace MelmeTro.AlgoS25FL064L
             cmdParams = new SQspiCommandParameters("Read Configuration Register 3", 0x33, 1, 0, 1, 0, 0, 0);
 
             tgtResponse = _api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] configRegValue3);
+            if (tgtResponse.Fail)
+                throw new ViperException(ErrorCodes.ReadFail, $" Failed to read Configuration Register 3 - Status: {tgtResponse.ResponseValue:X}  ");
 
             // Configuration register 3 is compared under ConfigurationRegMask[2] alone, with no
             // extra bit excluded.

@@ -90,6 +90,8 @@ namespace MelmeTro.AlgoS25FL064L
       byte dataRegisterSelect = _parms.Ref.OtpDataFlags;
       // Only ResponseData[0] is examined. The loop expects it to hold configuration register 1.
       apiResponseDetails respInfo = _apiV04.ReadSpecialData(0x35, 1, 10, 0); // 35h = Read configuration register 1
+      if (respInfo.Status != spiApiResponseStatus.apiSuccess)
+        throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Configuration Register 1 !!! ");
       Logger.Info(_apiV04.CreateStringFromBuffer("Configuration Register 1 values from device: ", respInfo.ResponseData));
       // Starts at bit 2 and shifts left four times to test bits 2, 3, 4 and 5. For example, flags
       // 0x08 with a register value of 0x08 means register 1 is both selected and locked, so the

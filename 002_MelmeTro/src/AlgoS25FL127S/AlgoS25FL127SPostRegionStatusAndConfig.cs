@@ -204,11 +204,11 @@ namespace MelmeTro.AlgoS25FL127S
                 errors.Add(new DriverValidationError(ValidationCategory.Error, $"Invalid value in Configuration Register - Value:0x{_parms.Ref.ConfigReg1:X2} - Already programmed bits:0x{_configRegisterDefault:X2} "));
                 retVal = true;
             }
-            // This check adds an error but does not set retVal, so on its own it does not make
-            // Validate return true.
+            // When CR1 bit 3 (BPNV) is set, SR1 bits 4:2 (0x1C) must all be set too.
             if (((_parms.Ref.ConfigReg1 & 0x08) == 0x08) && ((_parms.Ref.StatusReg & 0x1C) != 0x1C))
             {
                 errors.Add(new DriverValidationError(ValidationCategory.RangeError, $"Invalid value in Status Register 1 - BP_NV bit (CR1[3]) has been set, BP bits (SR1[4:2]) must also be set - Configuration Register 1 Value:0x{_parms.Ref.ConfigReg1:X2}, Status Register 1 Value:0x{_parms.Ref.StatusReg:X2} "));
+                retVal = true;
             }
             return retVal;
         }

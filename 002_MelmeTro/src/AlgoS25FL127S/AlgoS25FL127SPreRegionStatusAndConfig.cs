@@ -43,10 +43,18 @@ namespace MelmeTro.AlgoS25FL127S
             SQspiCommandParameters statusRegisterParms = new SQspiCommandParameters("Read ASP Register",
                 FL127SCsrCommands.ReadAdvanceSectorProtectionRegister, 1, 0, 1, 0, 0, 0);
             spiApiResponse response = _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut1);
+            if (response.Fail)
+            {
+                throw new ViperException(ErrorCodes.ReadFail, string.Format(" Failed to read ASP Register - Status: {0:X}  ", response.ResponseValue));
+            }
             Logger.Info($"Advanced Sector Protection Register Value - {dataOut1[0]:X2}");
             statusRegisterParms = new SQspiCommandParameters("Read Configuration Register",
                 FL127SCsrCommands.ReadConfigurationRegister, 1, 0, 1, 0, 0, 0);
             response = _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut2);
+            if (response.Fail)
+            {
+                throw new ViperException(ErrorCodes.ReadFail, string.Format(" Failed to read Configuration Register - Status: {0:X}  ", response.ResponseValue));
+            }
             Logger.Info($"Configuration Register Value - {dataOut2[0]:X2}");
             // Configuration bits 5, 3 and 2 (mask 0x2C) that are set on the device or in the
             // reference are kept in the clear value. For example, a device value of 0x04 and a
@@ -57,6 +65,10 @@ namespace MelmeTro.AlgoS25FL127S
             statusRegisterParms = new SQspiCommandParameters("Read Status Register 2",
                 FL127SCsrCommands.ReadStatusRegister2, 1, 0, 1, 0, 0, 0);
             response = _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut3);
+            if (response.Fail)
+            {
+                throw new ViperException(ErrorCodes.ReadFail, string.Format(" Failed to read Status Register 2 - Status: {0:X}  ", response.ResponseValue));
+            }
             Logger.Info($"Status Register 2 Value - {dataOut3[0]:X2}");
             // The top three bits of status register 2 are kept from the device, and the reference
             // value is ORed on top.

@@ -104,7 +104,10 @@ namespace MelmeTro.AlgoS25FL512S
 
                     // Only the low byte of the register is read, because that is the byte that
                     // holds the mode bits.
-                    _api.ReadDataFifo(srReadCmd, 0, 1, 1, out results);
+                    response = _api.ReadDataFifo(srReadCmd, 0, 1, 1, out results);
+
+                    if (response.Fail)
+                        throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Advanced Sector Protection Register - " + response.ResponseString);
                     
                     Logger.Info($"Read - Advanced Sector Protection Register (Protection Type Mode): 0x{results[0]:X}");
                     break;

@@ -81,14 +81,14 @@ namespace MelmeTro.AlgoS25FL512S
                                                             1, 0, 1, 0, 0, 0,
                                                             5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
                     // The device takes the bytes in the reverse of the stored order. The array is
-                    // reversed in place for the write and reversed back afterwards, so the verify
-                    // compares in user order. If the write throws, the array is left reversed.
+                    // reversed in place for the write and reversed back before the result is
+                    // checked, so the setting and the verify stay in user order.
                     Array.Reverse(AutoBootReg);
                     response = _api.WriteCmdFifoData(srRegCmd, 0, AutoBootReg, true, true);
+                    Array.Reverse(AutoBootReg);
 
                     if (response.Fail)
                         throw new ViperException(ErrorCodes.WriteFail, $" Failed to write AutoBoot Register - Status:0x{response.ResponseValue:X8} - {response.ResponseString}");
-                    Array.Reverse(AutoBootReg);
                     VerifyRegister();
                     break;
 
@@ -105,6 +105,9 @@ namespace MelmeTro.AlgoS25FL512S
                     byte[] result;
                     
                     response = _api.ReadDataFifo(srReadAutoBootCmd, 0, 1, 4, out result);
+
+                    if (response.Fail)
+                        throw new ViperException(ErrorCodes.ReadFail, "Failed to Read AutoBoot Register - " + response.ResponseString);
                     // Reversed so the log shows bits 31 to 0, most significant byte first,
                     // matching AutoBootReg.
                     Array.Reverse(result);
@@ -130,8 +133,8 @@ namespace MelmeTro.AlgoS25FL512S
             // AutoBootReg.
             Array.Reverse(verify);
 
-            // The loop runs over the four bytes read from the device, so AutoBootReg must hold at
-            // least four bytes.
+            // The loop runs over the four bytes read from the device; Validate makes sure
+            // AutoBootReg holds four bytes.
             for (int i = 0; i < verify.Length; i++)
             {
                 if (AutoBootReg[i] != verify[i])
@@ -142,6 +145,13 @@ namespace MelmeTro.AlgoS25FL512S
 
 		public bool Validate (Collection<DriverValidationError> errors)
 		{
+            // Returning true aborts the job when the register value is not exactly 4 bytes long.
+            if (AutoBootReg.Length != _default.Length)
+            {
+                errors.Add(new DriverValidationError(200, $"Invalid AutoBoot Register definition length, AutoBoot Register definition must be {_default.Length} bytes in length. " +
+                                                          $"Current AutoBoot Register definition length: {AutoBootReg.Length}"));
+                return true; // abort
+            }
             return false;
         }
 

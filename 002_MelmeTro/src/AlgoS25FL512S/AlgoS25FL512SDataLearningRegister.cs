@@ -92,6 +92,9 @@ namespace MelmeTro.AlgoS25FL512S
                     byte[] results;
                     response = _api.ReadDataFifo(srRegCmd, 0, 1, 1, out results);
 
+                    if (response.Fail)
+                        throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Data Learning Register - " + response.ResponseString);
+
                     Logger.Info($"Read - Data Learning Register: {results[0]:X2}");
                     // The value read is stored back into the parameter, so the configuration
                     // reflects what the device holds.
@@ -103,7 +106,10 @@ namespace MelmeTro.AlgoS25FL512S
         private void VerifyDataLearningRegister()
         {
             SQspiCommandParameters srRegCmd = new SQspiCommandParameters("Read Data Learning Register", (uint)_readCommand, 1, 0, 1, 0, 0, 0);
-            _api.ReadDataFifo(srRegCmd, 0, 1, 1, out byte[] results);
+            spiApiResponse response = _api.ReadDataFifo(srRegCmd, 0, 1, 1, out byte[] results);
+
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Data Learning Register - " + response.ResponseString);
 
             Logger.Info($"Data Learning Register value from device: {results[0]:X2} ");
             // The whole byte is compared here, unlike the masked compare used for the ASP

@@ -151,7 +151,10 @@ namespace MelmeTro.AlgoS25FL512S
                                                                             _readPassRegCommand,
                                                                             1, 0, 1, 0, 0, 0);
             
-            _api.ReadDataFifo(srReadCmd, 0, 1, 8, out byte[] passwordBytes);
+            AlgoApi.spiApiResponse response = _api.ReadDataFifo(srReadCmd, 0, 1, 8, out byte[] passwordBytes);
+
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Password Register - " + response.ResponseString);
             
             // normalize the order of the result bytes
             return passwordBytes.Reverse().ToArray();
@@ -162,7 +165,10 @@ namespace MelmeTro.AlgoS25FL512S
             AlgoApi.SQspiCommandParameters srReadAspCmd = new AlgoApi.SQspiCommandParameters("Read ASP Register",
                                                             (uint)_readAspRegCommand,
                                                             1, 0, 1, 0, 0, 0);
-            _api.ReadDataFifo(srReadAspCmd, 0, 1, 2, out byte[] results);
+            AlgoApi.spiApiResponse response = _api.ReadDataFifo(srReadAspCmd, 0, 1, 2, out byte[] results);
+
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Advanced Sector Protection Register - " + response.ResponseString);
 
             // The result is true only when bit 2 of the ASP low byte is clear. For example, 0xFB
             // masks to 0x0B, and 0x0B OR 0xFB gives 0xFB, so it returns true; 0xFF gives 0xFF, so

@@ -628,9 +628,8 @@ namespace MelmeTro.AlgoS25FL512S
                     0,
                     0);
 
-            // The transaction result is discarded, so a failed read is not reported here.
-            // aspData[0] is used as returned.
-            _ = _api.ReadDataFifo(readAspCommand, 0, 1, 1, out aspData);
+            if (_api.ReadDataFifo(readAspCommand, 0, 1, 1, out aspData).Fail)
+                throw new ViperException(ErrorCodes.DUT_CommunicationError, "Failed to Read ASP Register");
 
             // OR with 0xFB leaves only bit 2 variable, so the result equals 0xFB exactly when bit
             // 2 of the ASP byte is 0. For example, 0xFB | 0xFB = 0xFB unlocks, but 0xFF | 0xFB =

@@ -239,6 +239,7 @@ namespace MelmeTro.AlgoS25FL512S
                 errors.Add(new DriverValidationError(201, string.Format(
                     "Invalid value in Status Register 1 - BP_NV bit (CR1[3]) has been set, BP bits (SR1[4:2]) must also be set - Configuration Register 1 Value:0x{0:X2}, Status Register 1 Value:0x{1:X2} ",
                     _parms.Ref.ConfigReg1, _parms.Ref.StatusReg)));
+                configError = true;
             }
             return configError;
         }

@@ -321,7 +321,7 @@ namespace MelmeTro.AlgoS25FLxxP
                         jobBceOperation == (int)BceRunOperationsEnum.BlankCheck)
                     {
                         // The Flash region is checked in its erased state before the write and verify steps that
-                        // follow do not stay on OTP.
+                        // follow.
                         sm.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { (int)RegionMaskEnum.Flash }));
                     }
 

@@ -60,6 +60,8 @@ namespace MelmeTro.AlgoS25FLxxP
                     // One byte per command at address i. Data is indexed from the slice start via
                     // cur, so slice.Data[0] belongs to address SliceOffset.
                     var res = _api.WriteSpecialMemory(AlgoS25FLxxPOtp.GetCommandByteArray(0x42, i), new byte[] {slice.Data[cur]}, 10, 8);
+                    if (res.Fail)
+                        throw new ViperExceptions.ViperException(ErrorCodes.ProgramOtpFail, $" Failed to write OTP Byte {i:X} - Status:0x{res.ResponseValue:X8} - {res.ResponseString}  ");
                     Logger.Info("Otp Write Operation with command byte array {0} with data {1:X}", _api.CreateStringFromBuffer("", AlgoS25FLxxPOtp.GetCommandByteArray(0x42, i)), slice.Data[cur]);
                     }
                 }
@@ -502,7 +504,7 @@ namespace MelmeTro.AlgoS25FLxxP
                 System.Console.WriteLine("Write Enable Command Failed Status Value = {0}", SR1);
             }
 
-            // Unlike the data write, a failed lock-byte write throws here, before any verify.
+            // As in the data write, a failed lock-byte write throws here, before any verify.
             AlgoApi.spiApiResponse res = _api.WriteSpecialMemory(reqByteCommand, lbd, 4, 8);
 
             if (res.Fail)

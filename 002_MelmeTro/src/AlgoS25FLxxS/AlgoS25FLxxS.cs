@@ -184,7 +184,7 @@ The TBPROT & TBPARM bits must not be programmed after programming or erasing is 
             // false. The OTP commands below use 3 address bytes.
             SQspiCommandParameters singleReadCommand = new SQspiCommandParameters("Read", 0x13, 1, 1, 1, 4, 0x00, 0);
 
-            SQspiCommandParameters quadReadCommand = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0x00, 0);
+            SQspiCommandParameters quadReadCommand = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0x00, 8);
 
             SQspiCommandParameters quadProgramCommand = new SQspiCommandParameters("Page Programming Quad", 0x34, 1, 1, 4, 4, 0x00, 0, 5, 6, 0xFC, 0, 0xBF);
 

@@ -106,7 +106,11 @@ namespace MelmeTro.AlgoS25FLxxS
 
 
             // Check the BAR Value
-            _api.ReadSpecialData(0x16, 1, 10);
+            response = _api.ReadSpecialData(0x16, 1, 10);
+            if (response.ResponseData[0] != _barClearValue)
+                throw new ViperException(Foundation.ErrorCodes.OutputVerificationFailure,
+                                             String.Format("Bank Address Register - Expected:0x{0:X} - Actual:0x{1:X} ",
+                                                            _barClearValue, response.ResponseData[0]));
 
         }
 

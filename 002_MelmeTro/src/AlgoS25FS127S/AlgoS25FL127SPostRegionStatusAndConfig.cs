@@ -171,12 +171,12 @@ namespace MelmeTro.AlgoS25FS127S
                 errorFound = true;
             }
 
-            // When CR1 bit 3 (0x08) is set, SR1 bits 4..2 (0x1C) must all be set too. This check
-            // adds an error but does not set errorFound, so it does not change the return value.
+            // When CR1 bit 3 (0x08) is set, SR1 bits 4..2 (0x1C) must all be set too.
             if (((_parms.Ref.ConfigReg1 & 0x08) == 0x08) && ((_parms.Ref.StatusReg & 0x1C) != 0x1C))
             {
                 errors.Add(new DriverValidationError(201,
                     $"Invalid value in Status Register 1 - BP_NV bit (CR1[3]) has been set, BP bits (SR1[4:2]) must also be set - Configuration Register 1 Value:0x{_parms.Ref.ConfigReg1:X2}, Status Register 1 Value:0x{_parms.Ref.StatusReg:X2} "));
+                errorFound = true;
             }
             return errorFound;
         }

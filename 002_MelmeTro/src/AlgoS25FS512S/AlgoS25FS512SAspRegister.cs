@@ -58,7 +58,8 @@ namespace MelmeTro.AlgoS25FS512S
                     break;
 
                 case JobOperation.Read:
-                    _api.ReadDataFifo(_readCommand, 0, 1, 1, out byte[] results);
+                    if (_api.ReadDataFifo(_readCommand, 0, 1, 1, out byte[] results).Fail)
+                        throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Advanced Sector Protection Register");
                     Logger.Info($"Read - Advanced Sector Protection Register (Protection Type Mode): 0x{results[0]:X}");
                     break;
             }
@@ -69,7 +70,8 @@ namespace MelmeTro.AlgoS25FS512S
         /// </summary>
         private void VerifyAspRegister()
         {
-            _api.ReadDataFifo(_readCommand, 0, 1, 2, out byte[] verify);
+            if (_api.ReadDataFifo(_readCommand, 0, 1, 2, out byte[] verify).Fail)
+                throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Advanced Sector Protection Register");
             if (((byte)ProtectionTypeSelection & 0x06) != (verify[0] & 0x06))
                 throw new ViperException(ErrorCodes.VerifyFailed, $"Verify Protection Type, Advanced Sector Protection Register - Bit:[7-0] - Expected:0x{(byte)ProtectionTypeSelection:X} - Actual:0x{verify[0]:X}");
 

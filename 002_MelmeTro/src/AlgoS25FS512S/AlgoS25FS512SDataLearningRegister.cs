@@ -60,7 +60,8 @@ namespace MelmeTro.AlgoS25FS512S
                     break;
 
                 case JobOperation.Read:
-                    _api.ReadDataFifo(_readCommand, 0, 1, 1, out byte[] results);
+                    if (_api.ReadDataFifo(_readCommand, 0, 1, 1, out byte[] results).Fail)
+                        throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Data Learning Register");
                     Logger.Info($"Read - Data Learning Register: {results[0]:X2}");
                     DataLearningRegister = results[0]; // update parameter
                     break;
@@ -69,7 +70,8 @@ namespace MelmeTro.AlgoS25FS512S
 
         private void VerifyDataLearningRegister()
         {
-            _api.ReadDataFifo(_readCommand, 0, 1, 1, out byte[] results);
+            if (_api.ReadDataFifo(_readCommand, 0, 1, 1, out byte[] results).Fail)
+                throw new ViperException(ErrorCodes.ReadFail, "Failed to Read Data Learning Register");
             Logger.Info($"Data Learning Register value from device: {results[0]:X2} ");
             if (DataLearningRegister != results[0])
                 throw new ViperException(ErrorCodes.VerifyFailed, $"Data Learning Register - Bit:[7-0] - Expected:0x{DataLearningRegister:X} - Actual:0x{results[0]:X} ");

@@ -24,7 +24,7 @@ namespace MelmeTro.AlgoS25FS512S
 
 		public bool Optional => true;
         public bool Enabled { get; set; }
-        public string Name => "Verify";
+        public string Name => "Blank Check";
         public bool ModifiesDevice => false;
 		public long SliceSize => _parms.PageSize;
 

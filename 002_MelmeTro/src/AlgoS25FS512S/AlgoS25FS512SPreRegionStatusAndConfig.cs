@@ -199,10 +199,9 @@ namespace MelmeTro.AlgoS25FS512S
             if ((_parms.Ref.NonVolatileConfReg3 | _parms.ConfigurationRegisterMask3) != _parms.ConfigurationRegisterMask3)
             { errors.Add(new DriverValidationError((int)ErrorCodes.AlgoValidationError, string.Format("Invalid value in Non Volatile Configuration Register 3 - Value:0x{0:X2} - Usable bit Mask:0x{1:X2} ", _parms.Ref.NonVolatileConfReg3, _parms.ConfigurationRegisterMask3))); hasError = true; }
 
-            // This error is added, but it does not set hasError, so the return value does not
-            // reflect it.
+            // QPI_NV (CR2NV bit 6) needs QUAD_NV (CR1NV bit 1).
             if ((_parms.Ref.NonVolatileConfReg2 & 0x40) == 0x40 && (_parms.Ref.NonVolatileConfReg1 & 0x2) != 0x2)
-            { errors.Add(new DriverValidationError((int)ErrorCodes.AlgoValidationError, string.Format("Invalid value in CR1NV - QPI_NV bit (CR2NV[6]) has been set, QUAD_NV bit (CR1NV[1]) must also be set - CR1NV Value:0x{0:X2}, CR2NV Value:0x{1:X2} ", _parms.Ref.NonVolatileConfReg1, _parms.Ref.NonVolatileConfReg2))); }
+            { errors.Add(new DriverValidationError((int)ErrorCodes.AlgoValidationError, string.Format("Invalid value in CR1NV - QPI_NV bit (CR2NV[6]) has been set, QUAD_NV bit (CR1NV[1]) must also be set - CR1NV Value:0x{0:X2}, CR2NV Value:0x{1:X2} ", _parms.Ref.NonVolatileConfReg1, _parms.Ref.NonVolatileConfReg2))); hasError = true; }
 
             // Run here as well, so the sector layout is known right after validation and before
             // any Run.

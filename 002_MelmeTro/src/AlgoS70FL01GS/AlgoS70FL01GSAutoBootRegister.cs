@@ -86,15 +86,13 @@ namespace MelmeTro.AlgoS70FL01GS
                         // The register is held most significant byte first in the setting but goes
                         // to the device in the reversed order.
                         var ret = _api.WriteCmdFifoData(apiCommandParams, 0, AutoBootReg);
-                        // If the write fails, the exception is thrown before the second reverse,
-                        // so the setting stays byte-swapped.
+                        // Restores the original byte order before the result is checked, so the
+                        // later compare and any later run see the value as configured.
+                        Array.Reverse(AutoBootReg);
                         if (ret.Fail)
                         {
                             throw new ViperException(ErrorCodes.ProblemWritingData, $" Failed to write AutoBoot Register - Status:0x{ret.ResponseValue:X8} - {ret.ResponseString}");
                         }
-                        // Restores the original byte order so the later compare and any later run
-                        // see the value as configured.
-                        Array.Reverse(AutoBootReg);
                         VerifyRegister();
                         break;
                     }
@@ -116,9 +114,12 @@ namespace MelmeTro.AlgoS70FL01GS
 
 
                         byte[] readDataRegister;
-                        // Four bytes are read and reversed to the same order as the setting; the
-                        // response status is not checked on this path.
+                        // Four bytes are read and reversed to the same order as the setting.
                         var ret = _api.ReadDataFifo(apiCommandParmsRead, 0, 1, 4, out readDataRegister);
+                        if (ret.Fail)
+                        {
+                            throw new ViperException(ErrorCodes.ProblemReadingData, "Failed to Read AutoBoot Register - " + ret.ResponseString);
+                        }
                         Array.Reverse(readDataRegister);
                         Logger.Info($"Die {((uint)_dieIndex)}: Read - AutoBoot Register - Bit:[31-0]: {BitConverter.ToString(readDataRegister)}");
                         break;
@@ -147,9 +148,8 @@ namespace MelmeTro.AlgoS70FL01GS
             }
 
             Array.Reverse(readDataRegister);
-            // The loop runs over the device data length and indexes AutoBootReg by the same index,
-            // so a setting shorter than the read data throws an index error instead of a verify
-            // failure.
+            // The loop runs over the device data length and indexes AutoBootReg by the same index;
+            // Validate makes sure the setting holds four bytes.
             for (int i = 0; i < readDataRegister.Length; i++)
             {
                 if (AutoBootReg[i] != readDataRegister[i])
@@ -163,6 +163,12 @@ namespace MelmeTro.AlgoS70FL01GS
 
         public bool Validate(Collection<DriverValidationError> errors)
         {
+            if (AutoBootReg.Length != _default.Length)
+            {
+                errors.Add(new DriverValidationError(200, $"Die {(uint)_dieIndex}: Invalid AutoBoot Register definition length, AutoBoot Register definition must be {_default.Length} bytes in length. " +
+                                                          $"Current AutoBoot Register definition length: {AutoBootReg.Length}"));
+                return true;
+            }
             return false;
         }
 

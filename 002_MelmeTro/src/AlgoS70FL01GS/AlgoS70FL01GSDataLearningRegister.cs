@@ -103,8 +103,10 @@ namespace MelmeTro.AlgoS70FL01GS
                             0,                     // AddressCount
                             0);                    // DummyByteCount
 
-                        // The read status is not checked; data[0] is used straight away.
-                        _api.ReadDataFifo(apiCommandParms, 0, 1, 1, out byte[] data);
+                        if (_api.ReadDataFifo(apiCommandParms, 0, 1, 1, out byte[] data).Fail)
+                        {
+                            throw new ViperException(ErrorCodes.ProblemReadingData, $"Die {(uint)_dieIndex}: Failed to Read Data Learning Register");
+                        }
                         Logger.Info($"Die {((uint)_dieIndex)}: Read - Data Learning Register: {data[0]:X2}");
                         // Copying the read value into the setting makes a later verify compare
                         // against what the device held.
@@ -124,9 +126,10 @@ namespace MelmeTro.AlgoS70FL01GS
                 0,                     // AddressCount
                 0);                    // DummyByteCount
 
-            // The response status is ignored here as well, so a failed read surfaces as a mismatch
-            // or an error on data.
-            _api.ReadDataFifo(apiCommandParmsRead, 0, 1, 1, out byte[] data);
+            if (_api.ReadDataFifo(apiCommandParmsRead, 0, 1, 1, out byte[] data).Fail)
+            {
+                throw new ViperException(ErrorCodes.ProblemReadingData, $"Die {(uint)_dieIndex}: Failed to Read Data Learning Register");
+            }
             Logger.Info($"Data Learning Register value from device: {data[0]:X2}");
 
             if (DataLearningRegister != data[0])

@@ -124,9 +124,7 @@ namespace MelmeTro.AlgoS70FL01GS
                 if ((i == 0 ? _parms.SectorSizeDie0 : _parms.SectorSizeDie1) == S25XSectorSize.Sectors64Kb)
                 {
 
-                    // The die index argument is missing from this call, so "{0}" is printed
-                    // literally.
-                    Console.WriteLine("Die {0}: Using 64KB Command");                  
+                    Console.WriteLine("Die {0}: Using 64KB Command", i);                  
                     stepFor64k = 4;
                 }
 

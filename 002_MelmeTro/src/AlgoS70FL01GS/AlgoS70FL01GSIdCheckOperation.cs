@@ -41,15 +41,15 @@ namespace MelmeTro.AlgoS70FL01GS
             // Read ID opcode 0x9F. The response length equals the configured ChipId length.
             SQspiCommandParameters command = new SQspiCommandParameters("Read ID", 0x9F, 1, 0, 1, 0, 0, 0);
             spiApiResponse status = _api.ReadDataFifo(command, 0, 1, idResponseSize, out byte[] data);
-            // Indexes three bytes, so this assumes ChipId and the response are at least 3 bytes
-            // long.
-            Logger.Info($"Die {(uint)_dieIndex}: ID String: {data[0]:X2} {data[1]:X2} {data[2]:X2}");
             if (status.Fail)
                 throw new ViperException(ErrorCodes.DeviceIdMismatch, $"Die {(uint)_dieIndex}: Device ID Error !!! ");
             // The length is checked before the contents, so a short response is reported as such
             // rather than as a mismatch.
             if (data.Length != idResponseSize)
                 throw new ViperException(ErrorCodes.DeviceIdMismatch, $"Device ID Error - unexpected ID length from device - {data.Length} !!! ");
+            // Indexes three bytes, so this assumes ChipId and the response are at least 3 bytes
+            // long.
+            Logger.Info($"Die {(uint)_dieIndex}: ID String: {data[0]:X2} {data[1]:X2} {data[2]:X2}");
             if (!System.Linq.Enumerable.SequenceEqual(data, _parms.ChipId))
                 throw new ViperException(ErrorCodes.DeviceIdMismatch, $"Device ID Error -  Expected: {_parms.ChipId[0]:X2} {_parms.ChipId[1]:X2} {_parms.ChipId[2]:X2} -  {data[0]:X2} {data[1]:X2} {data[2]:X2} !!! ");
         }

@@ -139,12 +139,12 @@ namespace MelmeTro.AlgoS70FL01GS
                 errorPresent = true;
             }
 
-            // When CR1 bit 3 is set, all three BP bits (SR1 bits 4-2, 0x1C) are required. This
-            // check adds an error but does not set errorPresent.
+            // When CR1 bit 3 is set, all three BP bits (SR1 bits 4-2, 0x1C) are required.
             if ((ConfigReg & 0x08) == 0x08 && (StatusReg & 0x1C) != 0x1C)
             {
                 errors.Add(new DriverValidationError(201,
                                $"Die {(uint)_dieIndex}: Invalid value in Status Register 1 - BP_NV bit (CR1[3]) has been set, BP bits (SR1[4:2]) must also be set - Configuration Register 1 Value:0x{ConfigReg:X2}, Status Register 1 Value:0x{StatusReg:X2} "));
+                errorPresent = true;
             }
 
             // Stored even when validation found errors.

@@ -442,7 +442,7 @@ namespace MelmeTro.AlgoS70FL01GS
                 }
                 // For job type 4, the flash region is reported blank or not before the erase, only
                 // when it is enabled.
-                if (jobType == 4 && enabledRegions.Contains<int>(0))
+                if (jobType == 4 && enabledRegions != null && enabledRegions.Contains<int>(0))
                 {
                     driverOperations.Enqueue(new
                     DriverOperation(DriverOperationType.BlankCheckBeforeErase,
@@ -450,7 +450,7 @@ namespace MelmeTro.AlgoS70FL01GS
                 }
                 // Erase is queued for types 1 and 3, and for type 4 only when the flash region is
                 // enabled. Type 2 never erases.
-                if (((jobType == 4 && enabledRegions.Contains<int>(0)) ||
+                if (((jobType == 4 && enabledRegions != null && enabledRegions.Contains<int>(0)) ||
                       jobType == 3) ||
                       jobType == 1)//Program, Erase or Erase & Program
                 {

@@ -35,7 +35,7 @@ namespace MelmeTro.AlgoS70FL01GS
         }
         public bool Optional => true;
         public bool Enabled { get; set ; }
-        public string Name => "Verify";
+        public string Name => "Blank Check";
         public bool ModifiesDevice => false;
 
         public long SliceSize => _parms.PageSize;

@@ -352,7 +352,7 @@ namespace MelmeTro.AlgoS9950400
 
                 // With erase-blank-check-program and the main array (region 0) requested, region 0
                 // is reported blank or not before the erase runs, and blank checked after it.
-                if (jobBceProcessEnum == (int)JobBceProcessType.EraseBlankCheckProgram && enabledRegions.Contains(0))
+                if (jobBceProcessEnum == (int)JobBceProcessType.EraseBlankCheckProgram && enabledRegions != null && enabledRegions.Contains(0))
                 {
                     Operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase,
                                                            null,
@@ -363,7 +363,7 @@ namespace MelmeTro.AlgoS9950400
                 // Runs Erase only when region 0 is enabled under erase-blank-check-program, or for
                 // blank-check-program or erase-only. Because && binds tighter than ||, the
                 // Contains(0) test applies only to the first term.
-                if (jobBceProcessEnum == (int)JobBceProcessType.EraseBlankCheckProgram && enabledRegions.Contains(0) ||
+                if (jobBceProcessEnum == (int)JobBceProcessType.EraseBlankCheckProgram && enabledRegions != null && enabledRegions.Contains(0) ||
                     jobBceProcessEnum == (int)JobBceProcessType.BlankCheckProgram ||
                     jobBceProcessEnum == (int)JobBceProcessType.EraseOnly)
                 {

@@ -219,6 +219,7 @@ namespace MelmeTro.AlgoS9950400
             if(((ConfigReg & 8) == 8) && ((StatusReg & 28) != 28) && ((ConfigReg & 16) != 16))
             {
                 errors.Add(new DriverValidationError(201, $"Die {(uint)_dieIndex}: Invalid value in Status Register 1 - BP_NV bit (CR1[3]) has been set, BP bits (SR1[4:2]) must also be set - Configuration Register 1 Value:0x{ConfigReg:X2}, Status Register 1 Value:0x{StatusReg:X2} "));
+                validationInvalid = true;
             }
 
             // Stores the validated configuration value per die. The pre-region driver later takes
