@@ -381,7 +381,7 @@ namespace MelmeTro.AlgoS25FL064L
          apiResponseDetails readConfigResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Read Configuration Register
          // Configuration is the low byte and status the high byte. For example, status 0x00 and
          // configuration 0x02 give 0x0002; the length argument 2 sends both bytes.
-         spiApiResponse writeResponse = this._apiV04.WriteRegister( writeRegisterCommand, (uint)(_configRegClearValue + ((uint)_statusRegClearValue << 0x08)), 0x0002);
+         spiApiResponse writeResponse = this._apiV04.WriteRegister( writeRegisterCommand, _configRegClearValue + ((uint)_statusRegClearValue << 0x08), 0x0002);
          if (true == writeResponse.Fail)
          {
             throw new ViperException(ErrorCodes.ProgrammingError, $" Failed to write Status and Configuration Register - Status: {writeResponse.ResponseValue:X}  ");

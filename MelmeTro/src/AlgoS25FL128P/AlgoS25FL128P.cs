@@ -51,7 +51,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         AdapterListString = "130106";
 
         // Programmable settings
-        NumUserPages = (long)65536;
+        NumUserPages = 65536;
         SectorSize = S25XSectorSize.Sectors256Kb;
         ChipId = new byte[] { 0x01, 0x20, 0x18 };
         IoVoltage = VoltageLevel.V3P3;
@@ -60,7 +60,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         // is derived from them.
         DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
 
-        PageSize = (long)256;
+        PageSize = 256;
         InitTimeoutMs = 3000;
         BusyTimeoutMs = 500;
         ClockSpeed = ClockFrequency.Mhz12P5;

@@ -98,7 +98,7 @@ namespace MelmeTro.AlgoS25FL512S
 
 				case JobOperation.Read:
                     SQspiCommandParameters srReadCmd = new SQspiCommandParameters("Read Advanced Sector Protection Register",
-                                                            (uint)_readAspRegCommand,
+                                                            _readAspRegCommand,
                                                             1, 0, 1, 0, 0, 0);
                     byte[] results;
 
@@ -117,7 +117,7 @@ namespace MelmeTro.AlgoS25FL512S
 		private void VerifyAspRegister()
 		{
             SQspiCommandParameters srReadVerifyCmd = new SQspiCommandParameters("Read Advanced Sector Protection Register",
-                                                            (uint)_readAspRegCommand,
+                                                            _readAspRegCommand,
                                                             1, 0, 1, 0, 0, 0);
             byte[] verify;
 

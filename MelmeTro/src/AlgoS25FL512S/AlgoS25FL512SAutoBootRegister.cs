@@ -77,7 +77,7 @@ namespace MelmeTro.AlgoS25FL512S
 				case JobOperation.Program:
 
                     srRegCmd = new SQspiCommandParameters("Write AutoBoot Register",
-                                                            (uint)_writeRegisterCommand,
+                                                            _writeRegisterCommand,
                                                             1, 0, 1, 0, 0, 0,
                                                             5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
                     // The device takes the bytes in the reverse of the stored order. The array is
@@ -100,7 +100,7 @@ namespace MelmeTro.AlgoS25FL512S
 				case JobOperation.Read:
 
                     SQspiCommandParameters srReadAutoBootCmd = new SQspiCommandParameters("Read AutoBoot Register",
-                                                            (uint)_readRegisterCommand,
+                                                            _readRegisterCommand,
                                                             1, 0, 1, 0, 0, 0);
                     byte[] result;
                     
@@ -120,7 +120,7 @@ namespace MelmeTro.AlgoS25FL512S
         private void VerifyRegister()
         {
             SQspiCommandParameters srReadVerifyCmd = new SQspiCommandParameters("Read AutoBoot Register",
-                                                            (uint)_readRegisterCommand,
+                                                            _readRegisterCommand,
                                                             1, 0, 1, 0, 0, 0);
             byte[] verify;
 

@@ -88,7 +88,7 @@ namespace MelmeTro.AlgoS25FL512S
 
 				case JobOperation.Read:
 
-                    srRegCmd = new SQspiCommandParameters("Read Data Learning Register", (uint)_readCommand, 1, 0, 1, 0, 0, 0);
+                    srRegCmd = new SQspiCommandParameters("Read Data Learning Register", _readCommand, 1, 0, 1, 0, 0, 0);
                     byte[] results;
                     response = _api.ReadDataFifo(srRegCmd, 0, 1, 1, out results);
 
@@ -105,7 +105,7 @@ namespace MelmeTro.AlgoS25FL512S
 
         private void VerifyDataLearningRegister()
         {
-            SQspiCommandParameters srRegCmd = new SQspiCommandParameters("Read Data Learning Register", (uint)_readCommand, 1, 0, 1, 0, 0, 0);
+            SQspiCommandParameters srRegCmd = new SQspiCommandParameters("Read Data Learning Register", _readCommand, 1, 0, 1, 0, 0, 0);
             spiApiResponse response = _api.ReadDataFifo(srRegCmd, 0, 1, 1, out byte[] results);
 
             if (response.Fail)

@@ -163,7 +163,7 @@ namespace MelmeTro.AlgoS25FL512S
         private bool PasswordProtectionModeEnabled()
         {
             AlgoApi.SQspiCommandParameters srReadAspCmd = new AlgoApi.SQspiCommandParameters("Read ASP Register",
-                                                            (uint)_readAspRegCommand,
+                                                            _readAspRegCommand,
                                                             1, 0, 1, 0, 0, 0);
             AlgoApi.spiApiResponse response = _api.ReadDataFifo(srReadAspCmd, 0, 1, 2, out byte[] results);
 

@@ -118,10 +118,10 @@ namespace MelmeTro.AlgoS25FL512S
                 // The address is the page index in the region times the page size. Example: with a
                 // page size of 32, slice offset 2 and i = 1, the address is 3 * 32 = 96 and the
                 // data offset is 32.
-                uint address = (uint)(((long)i + slice.SliceOffset) * _parms.OtpPageSize);
-                uint dataOffset = (uint)((long)i * _parms.OtpPageSize);
+                uint address = (uint)((i + slice.SliceOffset) * _parms.OtpPageSize);
+                uint dataOffset = (uint)(i * _parms.OtpPageSize);
                 //both offsets are in bytes, I basically just copy the OtpPageSize bytes to a temp array so it is properly aligned. 
-                Array.Copy(slice.Data, (long)dataOffset, _writeBuffer, 0L, _parms.OtpPageSize);
+                Array.Copy(slice.Data, dataOffset, _writeBuffer, 0L, _parms.OtpPageSize);
                 _api.WriteCmdFifoData(_writeCommand, address, _writeBuffer, true, true);
             }
 

@@ -44,7 +44,7 @@ namespace MelmeTro.AlgoS25FLxxP
                 Logger.Info("Slice Offset {0:X} Number of Slices {1:X}", slice.SliceOffset, slice.NumberOfSlices);
                 for(uint i = (uint)slice.SliceOffset; i < (slice.NumberOfSlices + slice.SliceOffset); i++)
                 {
-                    uint cur = (uint)(i - (uint)slice.SliceOffset);
+                    uint cur = i - (uint)slice.SliceOffset;
                     // Only bytes from 0x102 upward, outside 0x112-0x113 and 0x214-0x215, are
                     // written. Lock bytes are programmed only by AlgoS25FLxxPOtpLockBits.
                     if(i >= 0x102 && (i <= 0x111 || i >= 0x114) && (i <= 0x213 || i >= 0x216))

@@ -120,7 +120,7 @@ namespace MelmeTro.AlgoS25FLxxS
 
             // A failed write enable is only printed and does not stop the write, so the read-back
             // in VerifyLockBytes is what catches the failure.
-            if (_api.SendCommand(out response, (byte)0x06))
+            if (_api.SendCommand(out response, 0x06))
             {
                 Console.WriteLine("Write Enable Command Failed Status Value = {0}", response);
             }

@@ -58,10 +58,10 @@ namespace MelmeTro.AlgoS25FLxxS
         {
             // The lock bytes default to 0xFF, which is the value the blank check treats as every
             // region unlocked.
-            OtpLockBits0X10 = new ImageSpecialFeature((byte)0xFF, 0x10, 1);
-            OtpLockBits0X11 = new ImageSpecialFeature((byte)0xFF, 0x11, 1);
-            OtpLockBits0X12 = new ImageSpecialFeature((byte)0xFF, 0x12, 1);
-            OtpLockBits0X13 = new ImageSpecialFeature((byte)0xFF, 0x13, 1);
+            OtpLockBits0X10 = new ImageSpecialFeature(0xFF, 0x10, 1);
+            OtpLockBits0X11 = new ImageSpecialFeature(0xFF, 0x11, 1);
+            OtpLockBits0X12 = new ImageSpecialFeature(0xFF, 0x12, 1);
+            OtpLockBits0X13 = new ImageSpecialFeature(0xFF, 0x13, 1);
 
 
             SsrWriteOperationV04 ssrWrite = new SsrWriteOperationV04(apiV04, parameters, writeCommand);

@@ -62,7 +62,7 @@ namespace MelmeTro.AlgoS25FLxxS
                     {
                         uint response;
                         //write enable = 0x06XXXXXX
-                        if (_api.SendCommand(out response, (byte)0x06))
+                        if (_api.SendCommand(out response, 0x06))
                         {
                             Console.WriteLine("Write Enable Command Failed Status Value = {0}", response);
                         }

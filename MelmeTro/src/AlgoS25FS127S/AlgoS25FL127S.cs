@@ -80,9 +80,9 @@ namespace MelmeTro.AlgoS25FS127S
             ClockSpeed = ClockFrequency.FIXED_12MHZ;
 
             // configuration control
-            StatusReg = (byte)0;
-            StatusReg2 = (byte)0;
-            ConfigReg1 = (byte)0;
+            StatusReg = 0;
+            StatusReg2 = 0;
+            ConfigReg1 = 0;
 
             FootNotes = "Device Register description:\r\n" +
                         "Status Register 1:\r\n" +

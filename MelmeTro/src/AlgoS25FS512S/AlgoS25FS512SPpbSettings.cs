@@ -211,9 +211,9 @@ namespace MelmeTro.AlgoS25FS512S {
             if (sectorSetup == S25XSectorStructureType.UniformSectors) {
                 // A uniform layout has one PPB per sector. A hybrid layout adds 8, because the
                 // small sectors each have their own PPB.
-                return (long)(sizeInBytes / (long)(uint)sectorSize);
+                return sizeInBytes / (uint)sectorSize;
             }
-            return (long)(sizeInBytes / (long)(uint)sectorSize + 8);
+            return sizeInBytes / (uint)sectorSize + 8;
         }
 
         /// <summary>

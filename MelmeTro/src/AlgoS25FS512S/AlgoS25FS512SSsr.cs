@@ -52,10 +52,10 @@ namespace MelmeTro.AlgoS25FS512S
         {
             // Each lock byte defaults to 0xFF, with all lock bits clear, at its own offset and one
             // byte long.
-            OtpLockBits0X10 = new ImageSpecialFeature((byte)0xFF, 0x10, 1);
-            OtpLockBits0X11 = new ImageSpecialFeature((byte)0xFF, 0x11, 1);
-            OtpLockBits0X12 = new ImageSpecialFeature((byte)0xFF, 0x12, 1);
-            OtpLockBits0X13 = new ImageSpecialFeature((byte)0xFF, 0x13, 1);
+            OtpLockBits0X10 = new ImageSpecialFeature(0xFF, 0x10, 1);
+            OtpLockBits0X11 = new ImageSpecialFeature(0xFF, 0x11, 1);
+            OtpLockBits0X12 = new ImageSpecialFeature(0xFF, 0x12, 1);
+            OtpLockBits0X13 = new ImageSpecialFeature(0xFF, 0x13, 1);
 
             Operations.Add(new SsrWriteOperation(apiV04, parameters, writeCommand));
             Operations.Add(new SsrReadOperation(apiV04, parameters, readCommand));

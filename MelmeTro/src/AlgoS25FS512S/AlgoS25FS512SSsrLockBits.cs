@@ -132,7 +132,7 @@ namespace MelmeTro.AlgoS25FS512S
             // stop the step, and the write below is still attempted.
             uint cmdStatus;
             // Enable Write - Send Command 
-            if (_api.SendCommand(out cmdStatus, (byte)0x06))
+            if (_api.SendCommand(out cmdStatus, 0x06))
             {
                 Console.WriteLine("Write Enable Command Failed Status Value = {0}", cmdStatus);
             }

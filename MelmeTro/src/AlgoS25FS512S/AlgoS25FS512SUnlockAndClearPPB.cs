@@ -78,7 +78,7 @@ namespace MelmeTro.AlgoS25FS512S
                    
                     // Enable Write - Send Command 
                     uint cmdStatus;
-                    if (_api.SendCommand(out cmdStatus, (byte)0x06))
+                    if (_api.SendCommand(out cmdStatus, 0x06))
                     {
                         Console.WriteLine("Write Enable Command Failed Status Value = {0}", cmdStatus);
                     }
@@ -123,7 +123,7 @@ namespace MelmeTro.AlgoS25FS512S
             // The default is set first so a value left over from an earlier run never survives
             // when neither bit is clear.
             _parms.ProtectionMode = ProtectionType.DefaultPersistentProtection;
-            var resp = _api.ReadSpecialData((byte)0x2B, 1, 10, 0);
+            var resp = _api.ReadSpecialData(0x2B, 1, 10, 0);
             if((resp.ResponseData[0] | 0xFB) == 0xFB)
             {
                 _parms.ProtectionMode = ProtectionType.PasswordProtectionMode;

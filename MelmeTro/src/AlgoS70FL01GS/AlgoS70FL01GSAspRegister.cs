@@ -97,7 +97,7 @@ namespace MelmeTro.AlgoS70FL01GS
                 case JobOperation.Read:
                     {
                         // read and get data from Die
-                        var response = _api.ReadSpecialData(_readAspRegCommand, (byte)2, 10);
+                        var response = _api.ReadSpecialData(_readAspRegCommand, 2, 10);
 
                         // Byte 1 is logged before byte 0 so the register reads most significant
                         // byte first.
@@ -115,7 +115,7 @@ namespace MelmeTro.AlgoS70FL01GS
         private void VerifyAspRegister()
         {
             // read and get data from Die
-            var response = _api.ReadSpecialData(_readAspRegCommand, (byte)2, 10);
+            var response = _api.ReadSpecialData(_readAspRegCommand, 2, 10);
 
             Logger.Info(string.Format("Die {0}: Protection Type, Advanced Sector Protection Register - Bit:[7-0] from device:0x{1:X}",
                 (uint)_dieIndex, response.ResponseData[0]));

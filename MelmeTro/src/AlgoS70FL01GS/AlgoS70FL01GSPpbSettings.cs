@@ -113,7 +113,7 @@ namespace MelmeTro.AlgoS70FL01GS
                 // index.
                 long address = GetAddressFromRegionIndex(regionIndex, sectorSetup, sectorSize);
 
-                SQspiCommandParameters readIdCmd = new SQspiCommandParameters("Read PPB", (uint)_readPpbCommand, 1, 1, 1, 4, 0, 8);
+                SQspiCommandParameters readIdCmd = new SQspiCommandParameters("Read PPB", _readPpbCommand, 1, 1, 1, 4, 0, 8);
 
                 _api.ReadDataFifo(readIdCmd, (uint)address, 1, 1, out var data);
 
@@ -180,7 +180,7 @@ namespace MelmeTro.AlgoS70FL01GS
         /// </summary>
         private void ReadSectorProtection(S25XSectorStructureType sectorSetup, S25XSectorSize sectorSize)
         {
-            SQspiCommandParameters readIdCmd = new SQspiCommandParameters("Read PPB", (uint)_readPpbCommand, 1, 1, 1, 4, 0, 8);
+            SQspiCommandParameters readIdCmd = new SQspiCommandParameters("Read PPB", _readPpbCommand, 1, 1, 1, 4, 0, 8);
 
             _api.ReadDataFifo(readIdCmd, (uint)GetAddressFromRegionIndex(0, sectorSetup, sectorSize), 1, 1, out var data);
 

@@ -56,9 +56,9 @@ namespace MelmeTro.AlgoS70FL01GS
             // Each lock bit feature is one byte at its own offset. Only byte 0x10 takes a
             // caller-chosen default; the others default to 0xFF.
             OtpLockBits0X10 = new ImageSpecialFeature(lockByte0x10DefaultValue, 0x10, 0x01);
-            OtpLockBits0X11 = new ImageSpecialFeature((byte)0xFF, 0x11, 0x01);
-            OtpLockBits0X12 = new ImageSpecialFeature((byte)0xFF, 0x12, 0x01);
-            OtpLockBits0X13 = new ImageSpecialFeature((byte)0xFF, 0x13, 0x01);
+            OtpLockBits0X11 = new ImageSpecialFeature(0xFF, 0x11, 0x01);
+            OtpLockBits0X12 = new ImageSpecialFeature(0xFF, 0x12, 0x01);
+            OtpLockBits0X13 = new ImageSpecialFeature(0xFF, 0x13, 0x01);
 
             // Operations are added in the order write, read, verify. Blank check is kept in its
             // own list.

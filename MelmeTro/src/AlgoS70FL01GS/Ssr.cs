@@ -874,29 +874,29 @@ namespace MelmeTro.AlgoS70FL01GS
 
 			// Die 0 uses the SecureSiliconRegionDie0 settings and any other die uses Die1; the
 			// same choice is made in every check below.
-			if (readBytes[0] != (byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X10).Value)
+			if (readBytes[0] != (byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X10.Value)
 				throw new ViperException(ErrorCodes.DriverData,
 					String.Format("Die {0}: Lock Byte at Address 0x10, Bit:[7-0] - Expected:0x{1:X} - Actual:0x{2:X} ",
 					(uint)_dieIndex,
-					((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X10).Value,
+					((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X10.Value,
 					readBytes[0]));
-			if (readBytes[1] != (byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X11).Value)
+			if (readBytes[1] != (byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X11.Value)
 				throw new ViperException(ErrorCodes.DriverData,
 					String.Format("Die {0}: Lock Byte at Address 0x11, Bit:[7-0] - Expected:0x{1:X} - Actual:0x{2:X} ",
 					(uint)_dieIndex,
-					((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X11).Value,
+					((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X11.Value,
 					readBytes[1]));
-			if (readBytes[2] != (byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X12).Value)
+			if (readBytes[2] != (byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X12.Value)
 				throw new ViperException(ErrorCodes.DriverData,
 					String.Format("Die {0}: Lock Byte at Address 0x12, Bit:[7-0] - Expected:0x{1:X} - Actual:0x{2:X} ",
 					(uint)_dieIndex,
-					((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X12).Value,
+					((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X12.Value,
 					readBytes[2]));
-			if (readBytes[3] != (byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X13).Value)
+			if (readBytes[3] != (byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X13.Value)
 				throw new ViperException(ErrorCodes.DriverData,
 					String.Format("Die {0}: Lock Byte at Address 0x13, Bit:[7-0] - Expected:0x{1:X} - Actual:0x{2:X} ",
 					(uint)_dieIndex,
-					((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X13).Value,
+					((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X13.Value,
 					readBytes[3]));
 		}
 
@@ -915,10 +915,10 @@ namespace MelmeTro.AlgoS70FL01GS
 			// All four lock bytes are written from 0x10 in one command, in order 0x10, 0x11, 0x12,
 			// 0x13.
 			_api.WriteCmdFifoData(cmd, 0x10, new byte[] {
-				(byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X10).Value,
-				(byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X11).Value,
-				(byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X12).Value,
-				(byte)((SpecialFeature)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X13).Value,
+				(byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X10.Value,
+				(byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X11.Value,
+				(byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X12.Value,
+				(byte)((uint)_dieIndex == 0 ? _parms.Ref.SecureSiliconRegionDie0 : _parms.Ref.SecureSiliconRegionDie1).OtpLockBits0X13.Value,
 				}, true, true);
 
 			// A set programming error bit is cleared here and not thrown, so any failure is caught

@@ -94,7 +94,7 @@ namespace MelmeTro.AlgoS9950400
             {
                 case JobOperation.Program:
                     SQspiCommandParameters writeBothConfigStatus = new SQspiCommandParameters("Write Registers", 
-                        0x01, 1, (byte)0, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
+                        0x01, 1, 0, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
 
                     SQspiCommandParameters readConfigReg = new SQspiCommandParameters("Read Configuration Register", 
                         0x35, 1, 0, 1, 0, 0, 0);

@@ -98,7 +98,7 @@ namespace MelmeTro.AlgoS9950400
 
             //Write Status & Configuration Register
             SQspiCommandParameters writeBothConfigStatus = new SQspiCommandParameters("Write Status and Configuration Register", 
-                0x01, 1, (byte)0, 1, 0, 0, 0, 5, 6, 0xFC, 0, 0xBF);
+                0x01, 1, 0, 1, 0, 0, 0, 5, 6, 0xFC, 0, 0xBF);
 
             // The status byte goes first and the configuration byte second, the same order the
             // post-region driver uses.

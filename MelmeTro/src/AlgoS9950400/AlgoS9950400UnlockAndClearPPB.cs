@@ -170,7 +170,7 @@ namespace MelmeTro.AlgoS9950400
             else
             {
                 // In the uniform layout, every region is one sector.
-                return (int)  regionIndex * (long)sectorSize;
+                return regionIndex * (long)sectorSize;
             }
         }
 
