@@ -322,8 +322,7 @@ namespace MelmeTro.AlgoS25FS127S
             var UniqueId = new { };
             var JsonOutput = new { Version = 1, output, UniqueId };
 
-            string json = JsonConvert.SerializeObject(JsonOutput);
-            return json;
+            return JsonConvert.SerializeObject(JsonOutput);
         }
 
         /// <summary>

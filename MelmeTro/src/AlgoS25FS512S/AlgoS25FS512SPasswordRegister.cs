@@ -128,8 +128,7 @@ namespace MelmeTro.AlgoS25FS512S
 
         private byte[] ReadPasswordRegister()
         {
-            var rxData = _api.ReadSpecialData(_readPassRegCommand, 0x08, 0x0a, 0).ResponseData.Reverse().ToArray();
-            return rxData;
+            return _api.ReadSpecialData(_readPassRegCommand, 0x08, 0x0a, 0).ResponseData.Reverse().ToArray();
         }
 
         private bool PasswordProtectionModeEnabled()
