@@ -49,8 +49,8 @@ namespace MelmeTro.AlgoS25FL064L
             switch (_parms.JobOperation)
             {
                 case JobOperation.Program:
-                    var s = new SQspiCommandParameters("Write Data Learning Register", 0x43, 1, 0, 1, 0, 0, 0,5,6, 0xFFFFFFFE,0, 0xFFFFFFFF);
-                    var ret = _api.WriteCmdFifoData(s, 0, new byte[] { DLReg });
+                    var writeCommand = new SQspiCommandParameters("Write Data Learning Register", 0x43, 1, 0, 1, 0, 0, 0,5,6, 0xFFFFFFFE,0, 0xFFFFFFFF);
+                    var ret = _api.WriteCmdFifoData(writeCommand, 0, new byte[] { DLReg });
                     if (ret.Fail)
                         throw new ViperException(ErrorCodes.FpgaFail, string.Format(" Failed to Write Data Learning Register - Status:0x{0:X8} - {1}  ", ret.ResponseValue, ret.ResponseString));
 

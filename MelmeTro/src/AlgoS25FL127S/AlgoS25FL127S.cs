@@ -180,8 +180,8 @@ namespace MelmeTro.AlgoS25FL127S
 
             // The secure silicon region commands use three-byte addressing. Only 32 regions of 32
             // bytes (1024 bytes) are addressed there.
-            SQspiCommandParameters otpHack03ByteReadCommand = new SQspiCommandParameters("Read OTP 3 Byte Addressing", (uint)ThreeByteAddressing.ReadOtp, 1, 1, 1, 3, 0, 8);
-            SQspiCommandParameters otpHack03ByteProgramCommand = new SQspiCommandParameters("Write OTP 3 Byte Addressing", (uint)ThreeByteAddressing.ProgrammingOtp, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xBF);
+            SQspiCommandParameters readOtpCommand = new SQspiCommandParameters("Read OTP 3 Byte Addressing", (uint)ThreeByteAddressing.ReadOtp, 1, 1, 1, 3, 0, 8);
+            SQspiCommandParameters writeOtpCommand = new SQspiCommandParameters("Write OTP 3 Byte Addressing", (uint)ThreeByteAddressing.ProgrammingOtp, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xBF);
 
             // The masks match the bits listed in FootNotes. 0x9C keeps SR1 bits 7, 4, 3 and 2
             // (SRWD and BP[2:0]). 0xE0 keeps SR2 bits 7 to 5. 0xEE keeps CR1 bits 7, 6, 5, 3, 2
@@ -218,7 +218,7 @@ namespace MelmeTro.AlgoS25FL127S
 
             IDictionary<string, string> sourceParameters = new Dictionary<string, string>();
             // Region index 1. The 32 is the OTP region size, the same as OtpPageSize.
-            SecureSiliconRegion = new AlgoS25FL512SSsr("Secure Silicon Region", 32, sourceParameters, FpgaApiV04, Parameters, otpHack03ByteReadCommand, otpHack03ByteProgramCommand);
+            SecureSiliconRegion = new AlgoS25FL512SSsr("Secure Silicon Region", 32, sourceParameters, FpgaApiV04, Parameters, readOtpCommand, writeOtpCommand);
             MemoryRegions.Add(SecureSiliconRegion);
 
             PowerUp = new AlgoDioBase.StdOperations.PowerUpOperation(FpgaApiV04, Parameters);

@@ -48,9 +48,9 @@ namespace MelmeTro.AlgoS25FL127S
             switch (_parms.JobOperation)
             {
                 case JobOperation.Program:
-                    SQspiCommandParameters statusRegisterParms = new SQspiCommandParameters("Read Configuration Register",
+                    SQspiCommandParameters registerParms = new SQspiCommandParameters("Read Configuration Register",
                         FL127SCsrCommands.ReadConfigurationRegister, 1, 0, 1, 0, 0, 0);
-                    _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut);
+                    _api.ReadDataFifo(registerParms, 0, 1, 1, out byte[] dataOut);
                     // Bits 5, 3 and 2 of the configuration register (mask 0x2C) are kept from the
                     // device value and ORed into the requested value. For example, a requested
                     // 0x02 with a device value of 0x24 gives 0x26.

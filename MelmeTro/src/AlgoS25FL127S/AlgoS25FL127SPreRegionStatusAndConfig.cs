@@ -40,17 +40,17 @@ namespace MelmeTro.AlgoS25FL127S
 
         public void Run()
         {
-            SQspiCommandParameters statusRegisterParms = new SQspiCommandParameters("Read ASP Register",
+            SQspiCommandParameters registerParms = new SQspiCommandParameters("Read ASP Register",
                 FL127SCsrCommands.ReadAdvanceSectorProtectionRegister, 1, 0, 1, 0, 0, 0);
-            spiApiResponse response = _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut1);
+            spiApiResponse response = _api.ReadDataFifo(registerParms, 0, 1, 1, out byte[] dataOut1);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.ReadFail, string.Format(" Failed to read ASP Register - Status: {0:X}  ", response.ResponseValue));
             }
             Logger.Info($"Advanced Sector Protection Register Value - {dataOut1[0]:X2}");
-            statusRegisterParms = new SQspiCommandParameters("Read Configuration Register",
+            registerParms = new SQspiCommandParameters("Read Configuration Register",
                 FL127SCsrCommands.ReadConfigurationRegister, 1, 0, 1, 0, 0, 0);
-            response = _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut2);
+            response = _api.ReadDataFifo(registerParms, 0, 1, 1, out byte[] dataOut2);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.ReadFail, string.Format(" Failed to read Configuration Register - Status: {0:X}  ", response.ResponseValue));
@@ -62,9 +62,9 @@ namespace MelmeTro.AlgoS25FL127S
             byte configRegClearValue = (byte)(_configRegClearValue | (dataOut2[0] & 0x2C));
             configRegClearValue |= (byte)(_parms.Ref.ConfigReg1 & 0x2C);
             Logger.Info($"Config Register clear value: {configRegClearValue:X2}");
-            statusRegisterParms = new SQspiCommandParameters("Read Status Register 2",
+            registerParms = new SQspiCommandParameters("Read Status Register 2",
                 FL127SCsrCommands.ReadStatusRegister2, 1, 0, 1, 0, 0, 0);
-            response = _api.ReadDataFifo(statusRegisterParms, 0, 1, 1, out byte[] dataOut3);
+            response = _api.ReadDataFifo(registerParms, 0, 1, 1, out byte[] dataOut3);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.ReadFail, string.Format(" Failed to read Status Register 2 - Status: {0:X}  ", response.ResponseValue));

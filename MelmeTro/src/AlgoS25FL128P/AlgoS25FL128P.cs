@@ -103,7 +103,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         PartNames = CreatePartNamesListFromPartNamesString(PartNamesString);
         FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
-        var imlCommand = new SQspiCommandParameters("Fast Read", 0x0b, 1, 1, 1, 3, 0, 8);
+        var fastReadCommand = new SQspiCommandParameters("Fast Read", 0x0b, 1, 1, 1, 3, 0, 8);
         var pageWrite = new SQspiCommandParameters("Page Programming", 0x02, 1, 1, 1, 3, 0, 0, 5, 6, 0xfc, 0, 0xff); 
 
         Parameters = new AlgoS25FL128PAlgorithmSettings(this)
@@ -130,7 +130,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         IDictionary<string, string> param = new Dictionary<string, string>();
         // Each sub range is at most 1 MiB (1048576 bytes).
         param.Add("MaxSubRangeSize",  "1048576");
-        FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, param, FpgaApiV04, Parameters, imlCommand, pageWrite);
+        FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, param, FpgaApiV04, Parameters, fastReadCommand, pageWrite);
         MemoryRegions.Add(FlashCrc32);
 
         PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
@@ -164,11 +164,11 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
     {
         var queue = new Queue<DriverOperation>();
 
-        var t = Convert.ToInt32(JobProcessEnum);
+        var jobProcess = Convert.ToInt32(JobProcessEnum);
         if (type == ExecutionFlowType.ProgramVerifyFlow)
         {
             // A job process value of 0 means program. Any other value is treated as verify.
-            Parameters.JobOperation = (t == 0) ? JobOperation.Program : JobOperation.Verify;
+            Parameters.JobOperation = (jobProcess == 0) ? JobOperation.Program : JobOperation.Verify;
 
             queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null)); // id check
             if (Parameters.JobOperation == JobOperation.Program)
@@ -254,7 +254,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         // still comes from ValidateOperations alone.
         if (jobProcess == 1)
         {
-            if ((bceJobProcess == 3) || (bceJobProcess == 1) || (bceJobProcess == 4)) //Sections, verify - can't use E|BCE|BC 
+            if ((bceJobProcess == 3) || (bceJobProcess == 1) || (bceJobProcess == 4)) //Sections, verify - can'jobProcess use E|BCE|BC 
             {
                 errors.Add(new DriverValidationError(200, "Warning - BlankCheck/Erase Selection - An Erase operation is selected with a Verify Only job - Ignore this message if this is intentional"));
             }

@@ -59,17 +59,17 @@ namespace MelmeTro.AlgoS25FL512S
             
             // The 16 ID bytes come back in the out array, not in apiResponse, which only carries
             // pass or fail.
-            var apiResponse = _api.ReadDataFifo(qCommand, 0, 1, 16, out var spiIoExecuteStatus);
+            var apiResponse = _api.ReadDataFifo(qCommand, 0, 1, 16, out var uniqueId);
             if (apiResponse.Fail)
                 throw new ViperException(ErrorCodes.AlgoBasicFail, "Read Unique ID Error !!! ");
             // Assert
-            if (spiIoExecuteStatus.Length!= 16)
-                throw new ViperException(ErrorCodes.AlgoBasicFail, $"Read Unique ID Error - unexpected ID length from device - {spiIoExecuteStatus.Length} !!! ");
+            if (uniqueId.Length!= 16)
+                throw new ViperException(ErrorCodes.AlgoBasicFail, $"Read Unique ID Error - unexpected ID length from device - {uniqueId.Length} !!! ");
             _parms.UniqueId = new byte[16];
-            Array.Copy(spiIoExecuteStatus, 0, _parms.UniqueId, 0, 16);
+            Array.Copy(uniqueId, 0, _parms.UniqueId, 0, 16);
             // BitConverter.ToString writes the bytes as dash-separated hex pairs, for example
             // 01-A2-FF.
-            Logger.Info("Unique ID: " + BitConverter.ToString(spiIoExecuteStatus));
+            Logger.Info("Unique ID: " + BitConverter.ToString(uniqueId));
         }
    
         public bool Validate(Collection<DriverValidationError> errors)

@@ -72,16 +72,16 @@ namespace MelmeTro.AlgoS25FLxxP
 
                 case JobOperation.Read:
                     // Status Register - Read
-                    var serial16 = _api.ReadSpecialData(serialBuffer: 0x05, bufferLength: 1, waitTime: 10, rdId: 0);
-                    Logger.Info(_api.CreateStringFromBuffer("Read - Status Register: ", serial16.ResponseData));
+                    var response = _api.ReadSpecialData(serialBuffer: 0x05, bufferLength: 1, waitTime: 10, rdId: 0);
+                    Logger.Info(_api.CreateStringFromBuffer("Read - Status Register: ", response.ResponseData));
                     // Read stores the device values into the project settings, so a later Program
                     // writes them back unchanged.
-                    _parms.Ref.StatusReg = serial16.ResponseData[0];
+                    _parms.Ref.StatusReg = response.ResponseData[0];
 
                     // Configuration Register 1
-                    serial16 = _api.ReadSpecialData(serialBuffer: 0x35, bufferLength: 1, waitTime: 10, rdId: 0);
-                    Logger.Info(_api.CreateStringFromBuffer("Read - Configuration Register: ", serial16.ResponseData));
-                    _parms.Ref.ConfigurationReg = serial16.ResponseData[0];
+                    response = _api.ReadSpecialData(serialBuffer: 0x35, bufferLength: 1, waitTime: 10, rdId: 0);
+                    Logger.Info(_api.CreateStringFromBuffer("Read - Configuration Register: ", response.ResponseData));
+                    _parms.Ref.ConfigurationReg = response.ResponseData[0];
 
                     break;
             }
@@ -94,19 +94,19 @@ namespace MelmeTro.AlgoS25FLxxP
         private void VerifyRegister()
         {
             // Status Register - Verify
-            var serial16 = _api.ReadSpecialData(serialBuffer: 0x05, bufferLength: 1, waitTime: 10, rdId: 0);
-            Logger.Info(_api.CreateStringFromBuffer("Status Register values from device: ", serial16.ResponseData));
-            if (_parms.Ref.StatusReg != serial16.ResponseData[0])
+            var response = _api.ReadSpecialData(serialBuffer: 0x05, bufferLength: 1, waitTime: 10, rdId: 0);
+            Logger.Info(_api.CreateStringFromBuffer("Status Register values from device: ", response.ResponseData));
+            if (_parms.Ref.StatusReg != response.ResponseData[0])
             {
-                throw new ViperException(ErrorCodes.AlgoVerifyFailed, string.Format("Status Register - Bit:[7-0] - Expected:0x{0:X2} - Actual:0x{1:X2} ", _parms.Ref.StatusReg, serial16.ResponseData[0]));
+                throw new ViperException(ErrorCodes.AlgoVerifyFailed, string.Format("Status Register - Bit:[7-0] - Expected:0x{0:X2} - Actual:0x{1:X2} ", _parms.Ref.StatusReg, response.ResponseData[0]));
             }
 
             // Configuration Register 1 - Verify
-            serial16 = _api.ReadSpecialData(serialBuffer: 0x35, bufferLength: 1, waitTime: 10, rdId: 0);
-            Logger.Info(_api.CreateStringFromBuffer("Configuration Register values from device: ", serial16.ResponseData));
-            if (_parms.Ref.ConfigurationReg != serial16.ResponseData[0])
+            response = _api.ReadSpecialData(serialBuffer: 0x35, bufferLength: 1, waitTime: 10, rdId: 0);
+            Logger.Info(_api.CreateStringFromBuffer("Configuration Register values from device: ", response.ResponseData));
+            if (_parms.Ref.ConfigurationReg != response.ResponseData[0])
             {
-                throw new ViperException(ErrorCodes.AlgoVerifyFailed, string.Format("Configuration Register - Bit:[7-0] - Expected:0x{0:X2} - Actual:0x{1:X2} ", _parms.Ref.ConfigurationReg, serial16.ResponseData[0]));
+                throw new ViperException(ErrorCodes.AlgoVerifyFailed, string.Format("Configuration Register - Bit:[7-0] - Expected:0x{0:X2} - Actual:0x{1:X2} ", _parms.Ref.ConfigurationReg, response.ResponseData[0]));
             }
         }
 

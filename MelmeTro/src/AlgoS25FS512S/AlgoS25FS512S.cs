@@ -417,7 +417,7 @@ namespace MelmeTro.AlgoS25FS512S
                 // The BCE selector is used below both as raw numbers (2, 3, 4) and as
                 // ProcessJobOptions values. Changing either one changes which blank-check and
                 // erase steps get queued.
-                var pro = Convert.ToInt32(this.JobBceProcessEnum);             
+                var bceJobProcess = Convert.ToInt32(this.JobBceProcessEnum);             
                  
                 // PreRegion Operations 1 to 4
                 result.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[1]));
@@ -428,7 +428,7 @@ namespace MelmeTro.AlgoS25FS512S
 
                 // Operation Type 9 - Execute Blank Check for requested regions. The SSR commands are
                 // single-line, so the SSR is blank checked before QPI is enabled.
-                if (pro == 4 || pro == 3 || pro == 2)
+                if (bceJobProcess == 4 || bceJobProcess == 3 || bceJobProcess == 2)
                 result.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, enabledRegions: new[] { 1 }));
 
                 // QPI is enabled here, before the main flash blank check or erase. PreRegion 5 later
@@ -439,16 +439,16 @@ namespace MelmeTro.AlgoS25FS512S
 
                 // A chip erase is queued only when the main flash (region 0) is enabled. A
                 // blank-check-erase-write job on the SSR alone never erases the array.
-                if (pro == (int)ProcessJobOptions.BlankCheckEraseWrite && enabledRegions.Contains(0))
+                if (bceJobProcess == (int)ProcessJobOptions.BlankCheckEraseWrite && enabledRegions.Contains(0))
                 result.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, enabledRegions: new int[1]));
 
                 // With blank-check-erase-write, the erase only runs when region 0 is enabled.
                 // Erase-write and Erase always queue it, even when region 0 is off.
-                if ((pro == (int)ProcessJobOptions.BlankCheckEraseWrite && enabledRegions.Contains(0)) || (pro == (int)ProcessJobOptions.EraseWrite || pro == (int)ProcessJobOptions.Erase))
+                if ((bceJobProcess == (int)ProcessJobOptions.BlankCheckEraseWrite && enabledRegions.Contains(0)) || (bceJobProcess == (int)ProcessJobOptions.EraseWrite || bceJobProcess == (int)ProcessJobOptions.Erase))
                 result.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation));
 
                 // Execute Blank Check after erase, if requested
-                if (pro == 4 || pro == 3 || pro == 2)
+                if (bceJobProcess == 4 || bceJobProcess == 3 || bceJobProcess == 2)
                 result.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, enabledRegions: new int[1]));
                 // ------------------------------------------------
 

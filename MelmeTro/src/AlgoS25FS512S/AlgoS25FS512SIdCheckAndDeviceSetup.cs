@@ -59,14 +59,14 @@ namespace MelmeTro.AlgoS25FS512S
 
             byte[] spiResultFromApi;
 
-			var spiNvRegisterCommand = new SQspiCommandParameters("Read Id",
+			var readIdCommand = new SQspiCommandParameters("Read Id",
 				0x9F, 1, 1, 1,
 				0, 0, 0, 5, 6,
 				0xFFFFFFFE, 0, 0xFFFFFFFF);
 				
 			//SPI Read ID command using SPI interface
 			
-			_api.ReadDataFifo(spiNvRegisterCommand, 0, 1, idBytes, out spiResultFromApi);
+			_api.ReadDataFifo(readIdCommand, 0, 1, idBytes, out spiResultFromApi);
 			Logger.Info(_api.CreateStringFromBuffer("Device Id with 9F command SPI :", spiResultFromApi));
 
 			// If the SPI ID read does not match, the same ID is tried with a 4-4-4 command; a
@@ -74,11 +74,11 @@ namespace MelmeTro.AlgoS25FS512S
 			if (!spiResultFromApi.SequenceEqual(_parms.ChipId))
 			{
 				//SPI Read ID command using QPI interface
-				spiNvRegisterCommand = new SQspiCommandParameters("Read Id",
+				readIdCommand = new SQspiCommandParameters("Read Id",
 				0xAF, 4, 4, 4,
 				0, 0, 0, 5, 6,
 				0xFFFFFFFE, 0, 0xFFFFFFFF);
-				_api.ReadDataFifo(spiNvRegisterCommand, 0, 1, idBytes, out spiResultFromApi);
+				_api.ReadDataFifo(readIdCommand, 0, 1, idBytes, out spiResultFromApi);
 				Logger.Info(_api.CreateStringFromBuffer("Device Id with 9F command QPI :", spiResultFromApi));
 
 				if (spiResultFromApi.SequenceEqual(_parms.ChipId))

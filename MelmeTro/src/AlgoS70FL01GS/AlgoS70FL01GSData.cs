@@ -32,8 +32,8 @@ namespace MelmeTro.AlgoS70FL01GS
         {
             // Reads one status byte; bit 6 (0x40) or bit 5 (0x20) set counts as a programming
             // error.
-            var SRAndFsr = _api.ReadSpecialData(0x05, 0x01, 8, 8); // cmdStatusReg = 0x05
-            return (SRAndFsr.ResponseData[0] & 0x40) == 0x40 || (SRAndFsr.ResponseData[0] & 0x20) == 0x20;
+            var statusRegister = _api.ReadSpecialData(0x05, 0x01, 8, 8); // cmdStatusReg = 0x05
+            return (statusRegister.ResponseData[0] & 0x40) == 0x40 || (statusRegister.ResponseData[0] & 0x20) == 0x20;
         }
 
         /// <summary>

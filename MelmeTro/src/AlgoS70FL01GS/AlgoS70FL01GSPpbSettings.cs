@@ -113,9 +113,9 @@ namespace MelmeTro.AlgoS70FL01GS
                 // index.
                 long address = GetAddressFromRegionIndex(regionIndex, sectorSetup, sectorSize);
 
-                SQspiCommandParameters readIdCmd = new SQspiCommandParameters("Read PPB", _readPpbCommand, 1, 1, 1, 4, 0, 8);
+                SQspiCommandParameters readPpbCmd = new SQspiCommandParameters("Read PPB", _readPpbCommand, 1, 1, 1, 4, 0, 8);
 
-                _api.ReadDataFifo(readIdCmd, (uint)address, 1, 1, out var data);
+                _api.ReadDataFifo(readPpbCmd, (uint)address, 1, 1, out var data);
 
                 // Expected values are 0x00 for indexes the user selected and 0xFF for all others,
                 // as filled in by Validate.
@@ -180,9 +180,9 @@ namespace MelmeTro.AlgoS70FL01GS
         /// </summary>
         private void ReadSectorProtection(S25XSectorStructureType sectorSetup, S25XSectorSize sectorSize)
         {
-            SQspiCommandParameters readIdCmd = new SQspiCommandParameters("Read PPB", _readPpbCommand, 1, 1, 1, 4, 0, 8);
+            SQspiCommandParameters readPpbCmd = new SQspiCommandParameters("Read PPB", _readPpbCommand, 1, 1, 1, 4, 0, 8);
 
-            _api.ReadDataFifo(readIdCmd, (uint)GetAddressFromRegionIndex(0, sectorSetup, sectorSize), 1, 1, out var data);
+            _api.ReadDataFifo(readPpbCmd, (uint)GetAddressFromRegionIndex(0, sectorSetup, sectorSize), 1, 1, out var data);
 
             byte prevValue = data[0];
 
@@ -195,7 +195,7 @@ namespace MelmeTro.AlgoS70FL01GS
             //Log the first and last PPB register values if there is only one PPB region. Else log the rest PPB register value ranges
             for (int i = 1; i < _numberOfPpbRegisters; i++)
             {
-                _api.ReadDataFifo(readIdCmd, (uint)GetAddressFromRegionIndex(i, sectorSetup, sectorSize), 1, 1, out data);
+                _api.ReadDataFifo(readPpbCmd, (uint)GetAddressFromRegionIndex(i, sectorSetup, sectorSize), 1, 1, out data);
 
                 // The last index must close the open run. If its value differs, it is logged as
                 // its own one-register run.

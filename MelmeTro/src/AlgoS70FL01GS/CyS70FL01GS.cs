@@ -240,7 +240,7 @@ namespace MelmeTro.AlgoS70FL01GS
             // These command descriptors are shared. The flash region takes the three main commands
             // and both secure silicon regions take the two OTP commands.
             SQspiCommandParameters commandRead = new SQspiCommandParameters("Read", 19, 1, 1, 1, 4, 0, 0);
-            SQspiCommandParameters commandRead1 = new SQspiCommandParameters("Read Quad", 108, 1, 1, 4, 4, 0, 8);
+            SQspiCommandParameters commandReadQuad = new SQspiCommandParameters("Read Quad", 108, 1, 1, 4, 4, 0, 8);
             SQspiCommandParameters commandPageProgramming = new SQspiCommandParameters("Page Programming Quad", 52, 1, 1, 4, 4, 0, 0, 5, 6, 252, 0, 191);
             SQspiCommandParameters commandReadOTP = new SQspiCommandParameters("Read OTP 3 Byte Addressing", 75, 1, 1, 1, 3, 0, 8);
             SQspiCommandParameters commandWriteOTP = new SQspiCommandParameters("Write OTP 3 Byte Addressing", 66, 1, 1, 1, 3, 0, 0, 5, 6, 252, 0, 191);
@@ -295,7 +295,7 @@ namespace MelmeTro.AlgoS70FL01GS
                 FpgaApiV04,
                 Parameters,
                 commandRead,
-                commandRead1,
+                commandReadQuad,
                 commandPageProgramming);
 
             // Regions are added in index order: Flash is 0, SSR die 0 is 1 and SSR die 1 is 2.

@@ -122,11 +122,11 @@ namespace MelmeTro.AlgoS9950400
                 case JobOperation.Program:
 
                     //Write Advanced Sector Protection Register
-                    SQspiCommandParameters pattern = new SQspiCommandParameters("Write Advanced Sector Protection Register",
+                    SQspiCommandParameters writeAspReg = new SQspiCommandParameters("Write Advanced Sector Protection Register",
                         0x2F, 1, 0, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
                     // Sends two data bytes: the selected mode as the low byte, then 0xFF as the
                     // high byte. For example, PasswordProtectionMode sends 0xFB then 0xFF.
-                    var response = _api.WriteCmdFifoData(pattern, 0, new byte[] { (byte)ProtectionTypeSelection, 0xFF }, true);
+                    var response = _api.WriteCmdFifoData(writeAspReg, 0, new byte[] { (byte)ProtectionTypeSelection, 0xFF }, true);
 
                     // A failed transfer throws before any read-back, so Verify never runs against
                     // a half-written register.

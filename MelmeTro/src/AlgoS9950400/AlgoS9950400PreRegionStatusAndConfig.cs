@@ -138,9 +138,9 @@ namespace MelmeTro.AlgoS9950400
         private void VerifyOtpBits()
         {
             //Verify OTP bits.
-            SQspiCommandParameters readCfgRegSiliconId = new SQspiCommandParameters("Read Configuration Register", 0x35, 1, 0, 1, 0, 0, 0);
+            SQspiCommandParameters readConfigReg = new SQspiCommandParameters("Read Configuration Register", 0x35, 1, 0, 1, 0, 0, 0);
             byte[] configRegCheckVal;
-            _api.ReadDataFifo(readCfgRegSiliconId, 0, 1, 1, out configRegCheckVal);
+            _api.ReadDataFifo(readConfigReg, 0, 1, 1, out configRegCheckVal);
 
             // Bit 5, the one bit Run writes from the value the post-region driver's Validate stored
             // for this die, must equal that value on the device.
