@@ -54,10 +54,10 @@ namespace MelmeTro.AlgoS25FL064L
    /// <summary>
    /// Read opcodes of the status register and configuration register 1.
    /// </summary>
-   public enum SpecialLabel
+   public enum RegisterReadCommand
    {
-      StatusReg0ByteOffset = 0x05,
-      ConfigReg1ByteOffset = 0x35,
+      ReadStatusRegister = 0x05,
+      ReadConfigurationRegister1 = 0x35,
    }
 
    #endregion Enumerations
@@ -152,7 +152,7 @@ namespace MelmeTro.AlgoS25FL064L
                                                               0xFFFFFFFF);
 
 
-               apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Configuration Register
+               apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadConfigurationRegister1, 0x1, 10); // Configuration Register
                // Configuration register goes in the low byte and status in the high byte. For
                // example, StatusReg 0x1C and ConfigReg1 0x08 give 0x1C08; the length argument 2
                // sends both bytes.
@@ -177,11 +177,11 @@ namespace MelmeTro.AlgoS25FL064L
             // This overwrites the reference values in _parms.Ref with the device bytes, so a later
             // Program or Verify with the same settings uses what was read.
             case AlgoApi.JobOperation.Read:
-               readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.StatusReg0ByteOffset, 0x1, 10); // Status Register
+               readStatusResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadStatusRegister, 0x1, 10); // Status Register
                Logger.Info(_apiV04.CreateStringFromBuffer("Read - Status Register: ", readStatusResponse.ResponseData));
                _parms.Ref.StatusReg = readStatusResponse.ResponseData[0];
 
-               readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Configuration Register
+               readStatusResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadConfigurationRegister1, 0x1, 10); // Configuration Register
                Logger.Info(_apiV04.CreateStringFromBuffer("Read - Configuration Register: ", readStatusResponse.ResponseData));
                _parms.Ref.ConfigReg1 = readStatusResponse.ResponseData[0];
                break;
@@ -194,7 +194,7 @@ namespace MelmeTro.AlgoS25FL064L
       /// </summary>
       private void VerifyRegister()
       {
-         apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.StatusReg0ByteOffset, 0x1, 10); // Status Register
+         apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadStatusRegister, 0x1, 10); // Status Register
          Logger.Info(_apiV04.CreateStringFromBuffer("Status Register values from device: ", readStatusResponse.ResponseData));
          if (_parms.Ref.StatusReg != readStatusResponse.ResponseData[0])
          {
@@ -203,7 +203,7 @@ namespace MelmeTro.AlgoS25FL064L
                                  $"Status Register - Bit:[7-0] - Expected:0x{_parms.Ref.StatusReg:X2} - Actual:0x{readStatusResponse.ResponseData[0]:X2} ");
          }
 
-         readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Configuration Register
+         readStatusResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadConfigurationRegister1, 0x1, 10); // Configuration Register
          Logger.Info(_apiV04.CreateStringFromBuffer("Configuration Register values from device: ", readStatusResponse.ResponseData));
          if (_parms.Ref.ConfigReg1 != readStatusResponse.ResponseData[0])
          {
@@ -378,7 +378,7 @@ namespace MelmeTro.AlgoS25FL064L
                                                               0x00,
                                                               0b1011_1111);
 
-         apiResponseDetails readConfigResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Read Configuration Register
+         apiResponseDetails readConfigResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadConfigurationRegister1, 0x1, 10); // Read Configuration Register
          // Configuration is the low byte and status the high byte. For example, status 0x00 and
          // configuration 0x02 give 0x0002; the length argument 2 sends both bytes.
          spiApiResponse writeResponse = this._apiV04.WriteRegister( writeRegisterCommand, _configRegClearValue + ((uint)_statusRegClearValue << 0x08), 0x0002);
@@ -387,7 +387,7 @@ namespace MelmeTro.AlgoS25FL064L
             throw new ViperException(ErrorCodes.ProgrammingError, $" Failed to write Status and Configuration Register - Status: {writeResponse.ResponseValue:X}  ");
          }
 
-         apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.StatusReg0ByteOffset, 0x1, 10); // Read Status Register
+         apiResponseDetails readStatusResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadStatusRegister, 0x1, 10); // Read Status Register
          Logger.Info(_apiV04.CreateStringFromBuffer("Status Register value from device: ", readStatusResponse.ResponseData));
          // Compared on all eight bits, with no mask.
          if (_statusRegClearValue != readStatusResponse.ResponseData[0])
@@ -396,7 +396,7 @@ namespace MelmeTro.AlgoS25FL064L
                                  $"Failed to Clear Status Register - Bit:[7-0] - Expected:0x{_statusRegClearValue:X} - Actual:0x{readStatusResponse.ResponseData[0]:X} ");
          }
 
-         readConfigResponse = _apiV04.ReadSpecialData((byte)SpecialLabel.ConfigReg1ByteOffset, 0x1, 10); // Read Configuration Register
+         readConfigResponse = _apiV04.ReadSpecialData((byte)RegisterReadCommand.ReadConfigurationRegister1, 0x1, 10); // Read Configuration Register
          Logger.Info(_apiV04.CreateStringFromBuffer("Configuration Register value from device: ", readConfigResponse.ResponseData));
          // Bits that are clear in _maskOtpBitsConfigReg are ignored. For example, with mask 0xFB,
          // a read-back of 0x04 still matches a clear value of 0x00.

@@ -42,7 +42,7 @@ namespace MelmeTro.AlgoS25FL512S
    /// <summary>
    /// Dummy clocks of a read: one byte on one lane.
    /// </summary>
-   public static class LogicSystem
+   public static class DummyClocks
    {
       public const byte Cypress_8bit = 8;
    }

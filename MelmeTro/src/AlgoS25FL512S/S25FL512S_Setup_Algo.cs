@@ -422,7 +422,7 @@ namespace MelmeTro.AlgoS25FL512S
                 long address = GetAddressFromRegionIndex(i);
                 SQspiCommandParameters query = new SQspiCommandParameters("Read PPB",
                     _readPpbCommand,
-                    1, 1, 1, 4, 0U, LogicSystem.Cypress_8bit);
+                    1, 1, 1, 4, 0U, DummyClocks.Cypress_8bit);
                 _api.ReadDataFifo(query, (uint)address, 1, 1, out var pp);
                 // Regions is built by Validate and has one entry per PPB, so Validate must run
                 // before Run. 0x00 means protected and 0xFF means unprotected.
@@ -472,7 +472,7 @@ namespace MelmeTro.AlgoS25FL512S
         {
             SQspiCommandParameters query = new SQspiCommandParameters("Read PPB",
                     _readPpbCommand,
-                    1, 1, 1, 4, 0U, LogicSystem.Cypress_8bit);
+                    1, 1, 1, 4, 0U, DummyClocks.Cypress_8bit);
 
             // Index 0 is read at address 0 before the loop, and the loop starts at 1. Runs of
             // equal values are merged into one log line each.

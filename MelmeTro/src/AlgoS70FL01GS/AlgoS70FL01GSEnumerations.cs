@@ -35,12 +35,12 @@ namespace MelmeTro.AlgoS70FL01GS
    }
 
    /// <summary>
-   /// SPI opcodes. ReadSecuritySiliconRegion reads the ASP register, whose bit 2 tells password mode.
+   /// SPI opcodes. Bit 2 of the ASP register tells password mode.
    /// </summary>
    public enum Command
    {
       WriteEnable               = 0x06,
-      ReadSecuritySiliconRegion = 0x2B,
+      ReadAspRegister = 0x2B,
       WriteRegionLockBits       = 0x42,
       ReadOTPRegion             = 0x4B,
       ClearPPB                  = 0xE4,
@@ -59,7 +59,7 @@ namespace MelmeTro.AlgoS70FL01GS
    /// </summary>
    public static class S25X1XSMemoryDevice
    {
-      public enum RegionCrFmr
+      public enum RegisterReadCommand
       {
          StatusRegister = 0x05,
          Configuration1 = 0x35,

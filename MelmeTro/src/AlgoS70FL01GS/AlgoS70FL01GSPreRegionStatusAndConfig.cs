@@ -73,7 +73,7 @@ namespace MelmeTro.AlgoS70FL01GS
 
             // Reads the current CR1 to find one-time bits that are already set; these cannot be
             // cleared by the write below.
-            apiResponseDetails rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegionCrFmr.Configuration1, 1);
+            apiResponseDetails rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegisterReadCommand.Configuration1, 1);
 
             var configurationRegister1Value = (_dieIndex == DieIndex.DIE_INDEX0) ? _parms.Ref.ConfigReg1Die0 : _parms.Ref.ConfigReg1Die1;
 
@@ -120,7 +120,7 @@ namespace MelmeTro.AlgoS70FL01GS
             }
 
             //Read the Status register
-            rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegionCrFmr.StatusRegister, 1);
+            rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegisterReadCommand.StatusRegister, 1);
 
             Logger.Info(_api.CreateStringFromBuffer($"Die {(uint)_dieIndex}: Status Register value from device: ", rsp.ResponseData));
 
@@ -131,7 +131,7 @@ namespace MelmeTro.AlgoS70FL01GS
             }
 
             //Read the Configuration register
-            rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegionCrFmr.Configuration1, 1);
+            rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegisterReadCommand.Configuration1, 1);
 
             Logger.Info(_api.CreateStringFromBuffer($"Die {(uint)_dieIndex}: Configuration Register value from device: ", rsp.ResponseData));
 
@@ -152,7 +152,7 @@ namespace MelmeTro.AlgoS70FL01GS
 
         private void VerifyOtpBits()
         {
-            apiResponseDetails rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegionCrFmr.Configuration1, 1);
+            apiResponseDetails rsp = _api.ReadSpecialData((byte)S25X1XSMemoryDevice.RegisterReadCommand.Configuration1, 1);
 
             if (((_dieIndex == DieIndex.DIE_INDEX0) ? _parms.Ref.ConfigReg1Die0 & 0x20 : _parms.Ref.ConfigReg1Die1 & 0x20) != (rsp.ResponseData[0] & 0x20))
             {

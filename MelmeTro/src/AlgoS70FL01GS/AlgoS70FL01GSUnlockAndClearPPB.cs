@@ -72,7 +72,7 @@ namespace MelmeTro.AlgoS70FL01GS
 			// Every command below goes to the die chosen here.
 			_api.EnableChipSelect2(_dieIndex == DieIndex.DIE_INDEX1);
 			//Check if the device is configured in password protection mode
-			var status = _api.ReadSpecialData((byte)Command.ReadSecuritySiliconRegion, 1, (uint)PasswordDelay.tPASSUL, 0);
+			var status = _api.ReadSpecialData((byte)Command.ReadAspRegister, 1, (uint)PasswordDelay.tPASSUL, 0);
 			// The test is true only when bit 2 of the response byte is 0. For example 0xFB passes,
 			// while 0xFF or 0x04 does not.
 			if ((status.ResponseData[0] | 0xFB) == 0xFB)
