@@ -254,7 +254,7 @@ public class AlgoS25FL128P : BaseAlgo, IDriverOperationQueue
         // still comes from ValidateOperations alone.
         if (jobProcess == 1)
         {
-            if ((bceJobProcess == 3) || (bceJobProcess == 1) || (bceJobProcess == 4)) //Sections, verify - can'jobProcess use E|BCE|BC 
+            if ((bceJobProcess == 3) || (bceJobProcess == 1) || (bceJobProcess == 4)) //Sections, verify - can't use E|BCE|BC 
             {
                 errors.Add(new DriverValidationError(200, "Warning - BlankCheck/Erase Selection - An Erase operation is selected with a Verify Only job - Ignore this message if this is intentional"));
             }
